@@ -16,6 +16,15 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM
     public static class Sys
     {
         /// <summary>
+        /// 系统状态：未启动、正帐（启动后）。
+        /// </summary>
+        public enum StateEnum
+        {
+            未启动 = 0,
+            正帐状态 = 1
+        }
+
+        /// <summary>
         /// 系统当前状态。
         /// </summary>
         public static int CurrentState

@@ -9,9 +9,6 @@ using Solvarix.Common;
 using Solvarix.SyncPlant.Common;
 using Solvarix.SyncPlant.Bll.Frame;
 using Solvarix.SyncPlant.MIS.Bll.WM.SysConfig;
-using Solvarix.Common.Config;
-using Solvarix.Config;
-using Solvarix.WorkFlow;
 using Microsoft.Practices.EnterpriseLibrary.Data;
 using Solvarix.SyncPlant.MIS.Bll.WM.BaseData;
 namespace Solvarix.SyncPlant.MIS.Bll.WM.BaseData

@@ -21,7 +21,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
     /// <summary>
     /// 采购到货单类。
     /// </summary>    
-    public class ArrivalOrder : BillType, IBizForm, IRouteHandle
+    public class ArrivalOrder : SysConfig.BillType, IBizForm, IRouteHandle
     {
         #region Static BLL virtual Member (static)
         /// <summary>
@@ -226,7 +226,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
                     sql += (u_supplier == null || string.IsNullOrEmpty(u_supplier.InnerText)) ? "" : " AND A.SGUID =" + SqlHelper.Parameter("SGUID", SolvarixDB.Business) + " ";
                     // Material filters apply inside the subquery, so a bill matches when any one
                     // of its open lines matches. The closing parenthesis is appended at line 221.
-                    sql += " AND A.GUID IN (SELECT BILLGUID FROM WM_IOBILLDETAIL C WHERE C. RUBRICN1<C.N1 AND C.INVOICETYPE IN (" + (int)InvoiceType.ArrivalOrderInvoice + "," + (int)InvoiceType.ReturnMaterialInvoice + ")";
+                    sql += " AND A.GUID IN (SELECT BILLGUID FROM WM_IOBILLDETAIL C WHERE C. RUBRICN1<C.N1 AND C.INVOICETYPE IN (" + (int)InvoiceKind.EvaluationCurrent + "," + (int)InvoiceKind.EvaluationBefore + ")";
                     sql += (u_mcode == null || string.IsNullOrEmpty(u_mcode.InnerText)) ? "" : " AND " + SqlHelper.SqlLike("C.MCODE", u_mcode.InnerText.Trim(), true, true);
                     sql += (u_mname == null || string.IsNullOrEmpty(u_mname.InnerText)) ? "" : " AND " + SqlHelper.SqlLike("C.MNAME", u_mname.InnerText.Trim(), true, true);
                     sql += (u_specs == null || string.IsNullOrEmpty(u_specs.InnerText)) ? "" : " AND " + SqlHelper.SqlLike("C.SPECS", u_specs.InnerText.Trim(), true, true);
@@ -290,7 +290,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
                                     FROM WM_IOBILLDETAIL A 
                                     LEFT JOIN WM_MATCODE B ON A.MGUID=B.GUID
                                     LEFT JOIN WM_WAREHOUSE C ON A.WHPOSID=C.WHID";
-                    sql += " WHERE A.RUBRICN1<A.N1 AND A.INVOICETYPE IN (" + (int)InvoiceType.ArrivalOrderInvoice + "," + (int)InvoiceType.ReturnMaterialInvoice + ") AND A.BILLGUID=" + SqlHelper.Parameter("BILLGUID", SolvarixDB.Business);
+                    sql += " WHERE A.RUBRICN1<A.N1 AND A.INVOICETYPE IN (" + (int)InvoiceKind.EvaluationCurrent + "," + (int)InvoiceKind.EvaluationBefore + ") AND A.BILLGUID=" + SqlHelper.Parameter("BILLGUID", SolvarixDB.Business);
                     sql += " ORDER BY A.SHOWORDER";
                     DbCommand cmd = db.GetSqlStringCommand(sql);
                     db.AddInParameter(cmd, "BILLGUID", DbType.String, billGuid);

@@ -17,7 +17,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
     /// <summary>
     /// 物资采购订单
     /// </summary>
-    public class PurchaseOrder : BillType, IBizForm, IRouteHandle
+    public class PurchaseOrder : SysConfig.BillType, IBizForm, IRouteHandle
     {
         /// <summary>
         /// 业务单据功能单号
@@ -786,7 +786,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
             string poID = "";
             // In manual mode the number comes from BILLID in the request; otherwise it is
             // generated inside the same transaction.
-            if (base.AutoCode() == BillCodeControl.Manual)
+            if (base.AutoCode() == 0)
                 poID = xmlDoc.SelectSingleNode("//BILLID").InnerText.Trim();
             else
                 poID = base.GenerateCode(db, dbTrans);
@@ -1464,15 +1464,15 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
                 }
                 int unit = Convert.ToInt32(dt.Rows[i]["UNITFLAG"]);
                 // The quantity checked is the approved amount (CN) when one is set, else the
-                // ordered amount (ON); UNITFLAG picks the assistant (1) or base (0) column, so
+                // ordered amount (ON); UNITFLAG picks the main-unit (1) or base (0) column, so
                 // both figures are compared in the same unit as the source line.
-                double on = unit == (int)BillUnitFlag.辅助 ? (dt.Rows[i]["CN1"] == DBNull.Value ? Convert.ToDouble(dt.Rows[i]["ON1"]) : Convert.ToDouble(dt.Rows[i]["CN1"])) : (dt.Rows[i]["CN0"] == DBNull.Value ? Convert.ToDouble(dt.Rows[i]["ON0"]) : Convert.ToDouble(dt.Rows[i]["CN0"]));
+                double on = unit == (int)BillUnitFlag.MainUnit ? (dt.Rows[i]["CN1"] == DBNull.Value ? Convert.ToDouble(dt.Rows[i]["ON1"]) : Convert.ToDouble(dt.Rows[i]["CN1"])) : (dt.Rows[i]["CN0"] == DBNull.Value ? Convert.ToDouble(dt.Rows[i]["ON0"]) : Convert.ToDouble(dt.Rows[i]["CN0"]));
                 // Rounding to 6 places on both sides keeps float noise from conversions (for
                 // example 10 / 3 * 3) from tripping the over-quantity check.
                 on = BillFrameWork.Round(on, 6);
-                double pn = unit == (int)BillUnitFlag.辅助 ? Convert.ToDouble(dt.Rows[i]["PN1"]) : Convert.ToDouble(dt.Rows[i]["PN0"]);
+                double pn = unit == (int)BillUnitFlag.MainUnit ? Convert.ToDouble(dt.Rows[i]["PN1"]) : Convert.ToDouble(dt.Rows[i]["PN0"]);
                 pn = BillFrameWork.Round(pn, 6);
-                double leftn = unit == (int)BillUnitFlag.辅助 ? Convert.ToDouble(dt.Rows[i]["LEFTN1"]) : Convert.ToDouble(dt.Rows[i]["LEFTN0"]);
+                double leftn = unit == (int)BillUnitFlag.MainUnit ? Convert.ToDouble(dt.Rows[i]["LEFTN1"]) : Convert.ToDouble(dt.Rows[i]["LEFTN0"]);
                 leftn = BillFrameWork.Round(leftn, 6);
                 // Two limits apply: the quantity offered on this order (PN) and what is still open
                 // on the plan line (RN - ON). Example: PN 5, LEFTN 4, on 4.5 fails because of
@@ -1490,7 +1490,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
                     }
                     double? cn0 = null;
                     double cn1;
-                    if (unit == (int)BillUnitFlag.辅助)
+                    if (unit == (int)BillUnitFlag.MainUnit)
                     {
                         cn1 = on;
                         if (convert.HasValue)
@@ -1541,11 +1541,11 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
                 int unit = Convert.ToInt32(dt.Rows[i]["UNITFLAG"]);
                 // Same rule as CheckNumber but against requisition lines: the remaining amount is
                 // approved requisition quantity minus what is already ordered (CN - ORDN).
-                double on = unit == (int)BillUnitFlag.辅助 ? (dt.Rows[i]["CN1"] == DBNull.Value ? Convert.ToDouble(dt.Rows[i]["ON1"]) : Convert.ToDouble(dt.Rows[i]["CN1"])) : (dt.Rows[i]["CN0"] == DBNull.Value ? Convert.ToDouble(dt.Rows[i]["ON0"]) : Convert.ToDouble(dt.Rows[i]["CN0"]));
+                double on = unit == (int)BillUnitFlag.MainUnit ? (dt.Rows[i]["CN1"] == DBNull.Value ? Convert.ToDouble(dt.Rows[i]["ON1"]) : Convert.ToDouble(dt.Rows[i]["CN1"])) : (dt.Rows[i]["CN0"] == DBNull.Value ? Convert.ToDouble(dt.Rows[i]["ON0"]) : Convert.ToDouble(dt.Rows[i]["CN0"]));
                 on = BillFrameWork.Round(on, 6);
-                double pn = unit == (int)BillUnitFlag.辅助 ? Convert.ToDouble(dt.Rows[i]["PN1"]) : Convert.ToDouble(dt.Rows[i]["PN0"]);
+                double pn = unit == (int)BillUnitFlag.MainUnit ? Convert.ToDouble(dt.Rows[i]["PN1"]) : Convert.ToDouble(dt.Rows[i]["PN0"]);
                 pn = BillFrameWork.Round(pn, 6);
-                double leftn = unit == (int)BillUnitFlag.辅助 ? Convert.ToDouble(dt.Rows[i]["LEFTN1"]) : Convert.ToDouble(dt.Rows[i]["LEFTN0"]);
+                double leftn = unit == (int)BillUnitFlag.MainUnit ? Convert.ToDouble(dt.Rows[i]["LEFTN1"]) : Convert.ToDouble(dt.Rows[i]["LEFTN0"]);
                 leftn = BillFrameWork.Round(leftn, 6);
                 if (on > pn || on > leftn)
                     throw new Exception("采购需求单[" + dt.Rows[i]["BILLID"].ToString() + "]中的物料[" + dt.Rows[i]["MCODE"].ToString() + "]下订单数量不能超出需求数量。");
@@ -1558,7 +1558,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
                     }
                     double? cn0 = null;
                     double cn1;
-                    if (unit == (int)BillUnitFlag.辅助)
+                    if (unit == (int)BillUnitFlag.MainUnit)
                     {
                         cn1 = on;
                         if (convert.HasValue)

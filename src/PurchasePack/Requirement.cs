@@ -20,7 +20,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
     /// workflow, 2 when approved, 3 when ended without approval and 4 when voided. CLOSESTATE is 0
     /// for open and 1 for closed, on both the bill and each line.
     /// </summary>
-    public class Requirement : BillType, IBizForm, IRouteHandle
+    public class Requirement : SysConfig.BillType, IBizForm, IRouteHandle
     {
         protected override string BillID
         {

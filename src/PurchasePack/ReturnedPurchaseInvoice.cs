@@ -5,8 +5,6 @@ using System.Data.Common;
 using Microsoft.Practices.EnterpriseLibrary.Data;
 using System.Xml.Serialization;
 using Solvarix.SyncPlant.MIS.Bll.WM.StockPack;
-using Solvarix.SyncPlant.WorkFlow.Kernel;
-using Solvarix.SyncPlant.WorkFlow.Public;
 using Solvarix.SyncPlant.Common;
 using Solvarix.Common;
 

@@ -17,7 +17,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
     /// <summary>
     /// 出入库单
     /// </summary>
-    public abstract class Bill : BillType
+    public abstract class Bill : SysConfig.BillType
     {
         protected Database _db;
         protected DbTransaction _dbTransaction;
@@ -1523,7 +1523,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
                     CheckUsed(mat);
 
                     //只有未勾兑、未红冲的专用发票物料才能取消确认
-                    if (mat.InvoiceKind != InvoiceKind.Invoice
+                    if (mat.InvoiceKind != InvoiceKind.EvaluationCurrent
                         || (BillFlag == BillFlag.Normal && mat.RubricN1 != null && mat.RubricN1 != 0)
                         || mat.HasInvoice || !string.IsNullOrEmpty(mat.BlandDID))
                     {

@@ -7,8 +7,6 @@ using Solvarix.Common;
 using Solvarix.SyncPlant.Common;
 using Solvarix.SyncPlant.Bll.Frame;
 using Solvarix.SyncPlant.MIS.Bll.WM.BaseData;
-using Solvarix.SyncPlant.MIS.Bll.WM.BaseData.BaseDataAdd;
-using Solvarix.SyncPlant.MIS.Bll.WM.Usual;
 using Solvarix.SyncPlant.MIS.Bll.WM;
 
 

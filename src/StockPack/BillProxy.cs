@@ -186,7 +186,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
                     sql += hasSguid ? " AND A.SGUID =" + SqlHelper.Parameter("SGUID", SolvarixDB.Business) + " " : "";
                     sql += hasWhid ? " AND A.WHID =" + SqlHelper.Parameter("WHID", SolvarixDB.Business) + " " : "";
                     sql += " AND A.GUID IN (SELECT BILLGUID FROM WM_IOBILLDETAIL C WHERE C.RUBRICN1<C.N1 AND C.INVOICETYPE IN ("
-                        + (int)InvoiceType.CurrentCost + "," + (int)InvoiceType.EvaluationCost + ")";
+                        + (int)InvoiceKind.EvaluationCurrent + "," + (int)InvoiceKind.EvaluationBefore + ")";
                     sql += mCodeNode == null || string.IsNullOrEmpty(mCodeNode.InnerText) ? "" : " AND " + SqlHelper.SqlLike("C.MCODE", mCodeNode.InnerText.Trim());
                     sql += mNameNode == null || string.IsNullOrEmpty(mNameNode.InnerText) ? "" : " AND " + SqlHelper.SqlLike("C.MNAME", mNameNode.InnerText.Trim());
                     sql += specsNode == null || string.IsNullOrEmpty(specsNode.InnerText) ? "" : " AND " + SqlHelper.SqlLike("C.SPECS", specsNode.InnerText.Trim());
@@ -243,7 +243,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
                                     LEFT JOIN WM_MATCODE B ON A.MGUID=B.GUID
                                     LEFT JOIN WM_WAREHOUSE C ON A.WHPOSID=C.WHID";
                     sql += @" WHERE A.RUBRICN1<A.N1 AND A.INVOICETYPE IN ("
-                        + (int)InvoiceType.CurrentCost + "," + (int)InvoiceType.EvaluationCost + @")                           AND A.BILLGUID=" + SqlHelper.Parameter("BILLGUID", SolvarixDB.Business);
+                        + (int)InvoiceKind.EvaluationCurrent + "," + (int)InvoiceKind.EvaluationBefore + @")                           AND A.BILLGUID=" + SqlHelper.Parameter("BILLGUID", SolvarixDB.Business);
                     sql += @" ORDER BY A.SHOWORDER";
                     DbCommand cmd = db.GetSqlStringCommand(sql);
                     db.AddInParameter(cmd, "BILLGUID", DbType.String, billGuid);
@@ -409,7 +409,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
                                     SELECT C.BILLGUID FROM WM_IOBILLDETAIL C WHERE
                                     (C.HASINVOICE=0 OR C.HASINVOICE IS NULL)
                                     AND (C.BLENDDID IS NULL OR C.BLENDDID='')
-                                    AND (C.INVOICETYPE="+(int)InvoiceType.CurrentCost+@")
+                                    AND (C.INVOICETYPE="+(int)InvoiceKind.EvaluationCurrent+@")
                                     AND (C.RUBRICN1=0 OR C.RUBRICN1 IS NULL) ";
                 if (filterMsids.Length > 0)
                 {
@@ -788,7 +788,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
                         mat.HasInvoice = false; ;
                         mat.SpecID = specidNode == null || string.IsNullOrEmpty(specidNode.InnerText) ? null : specidNode.InnerText;
                         mat.SpecName = specnameNode == null || string.IsNullOrEmpty(specnameNode.InnerText) ? null : specnameNode.InnerText;
-                        arg.BillMaterials.Add(mat as BillMaterialBase);
+                        arg.BillMaterials.Add(mat);
                     }
                     result = BillFrameWork.Insert(billFactory, arg);
                     Log.Write("WM_IOBILL", "出入库单", Log.LogType.insert, "新增出入库单[" + result.CUSTOMERINFO + "]");               
@@ -918,7 +918,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
                         mat.HasInvoice = false; ;
                         mat.SpecID = specidNode == null || string.IsNullOrEmpty(specidNode.InnerText) ? null : specidNode.InnerText;
                         mat.SpecName = specnameNode == null || string.IsNullOrEmpty(specnameNode.InnerText) ? null : specnameNode.InnerText;
-                        arg.BillMaterials.Add(mat as BillMaterialBase);
+                        arg.BillMaterials.Add(mat);
                     }
                     result = BillFrameWork.Update(billFactory, arg);
                     Log.Write("WM_IOBILL", "出入库单", Log.LogType.update, "更新出入库单[" + result.CUSTOMERINFO + "]");                

@@ -47,4 +47,22 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
         FullArrivalAfter = 6,
         PartArrivalCurrentMonth = 7,
     }
+
+    // 单据状态（WM_IOBILL.STATE）：确认后为 1
+    public enum BillState
+    {
+        Used = 1
+    }
+
+    // 单位标记（UNITFLAG）：1 为主单位，对应 N1 数量列
+    public enum BillUnitFlag
+    {
+        MainUnit = 1
+    }
+
+    // 出入库标记（IOFLAG）
+    public enum BillIOFlag
+    {
+        InStock = 1
+    }
 }

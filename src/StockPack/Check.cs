@@ -14,7 +14,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
     /// <summary>
     /// 物资盘点单 
     /// </summary>
-    public class Check : BillType
+    public class Check : SysConfig.BillType
     {
         #region 单据类型
         protected override string BillID

@@ -428,7 +428,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
                                      LEFT JOIN WM_IOBILL B ON A.BILLGUID=B.GUID 
                                      WHERE 1=1 ";
 
-                sql += " AND (A.INVOICETYPE=" + (int)InvoiceKind.FullArrivalCurrent + " OR A.INVOICETYPE=" + (int)InvoiceKind.FullArrivalAfter + " OR A.INVOICETYPE=" + (int)InvoiceKind.EvaluationBefore + ") AND B.BILLTYPE=" + (int)BillType.Purchase;
+                sql += " AND (A.INVOICETYPE=" + (int)InvoiceKind.ArrivalCurrent + " OR A.INVOICETYPE=" + (int)InvoiceKind.FullArrivalAfter + " OR A.INVOICETYPE=" + (int)InvoiceKind.EvaluationBefore + ") AND B.BILLTYPE=" + (int)BillType.Purchase;
 
                 sql += (node_Apyear == null || string.IsNullOrEmpty(node_Apyear.InnerText)) ? "" : " AND B.ACCOUNTYEAR =" + SqlHelper.Parameter("ACCOUNTYEAR", SolvarixDB.Business);
                 sql += (node_Apmonth == null || string.IsNullOrEmpty(node_Apmonth.InnerText)) ? "" : " AND B.ACCOUNTMONTH =" + SqlHelper.Parameter("ACCOUNTMONTH", SolvarixDB.Business);

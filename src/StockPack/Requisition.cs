@@ -14,7 +14,7 @@ using Solvarix.SyncPlant.WorkFlow.Activities;
 
 namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
 {
-    public class Requisition : BillType,IBizForm,IRouteHandle
+    public class Requisition : SysConfig.BillType,IBizForm,IRouteHandle
     {
         /// <summary>
         /// Prefix the base class uses when it numbers new slips of this type.
@@ -677,7 +677,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
                             // Each approval step records the approving user's name in its own
                             // column. Steps with no column mapped only set STATE 1.
                             string approverCol = string.Empty;
-                            if (state == BillSysState.Apply)
+                            if (state == BillSysState.Approve1)
                             {
                                 approverCol = "APPROVER1";
                             }

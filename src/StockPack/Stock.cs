@@ -163,7 +163,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
 
         /// <summary>
         /// Applies one confirmed receipt line to the warehouse totals, then to the location/batch
-        /// row. BillFlag.Normal adds the line and BillFlag.Red subtracts it. If no stock row exists
+        /// row. BillFlag.Normal adds the line and BillFlag.Rubric subtracts it. If no stock row exists
         /// yet, a zero row is created and the current values stay 0.
         /// </summary>
         public static void Enter(BillFlag billFlag, BillMaterial mat, Database db, DbTransaction dbTrans)
@@ -268,7 +268,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
             }
             // Only a red receipt is blocked from making stock negative. A normal receipt adds, so
             // it has no such check here.
-            if (billFlag == BillFlag.Red)
+            if (billFlag == BillFlag.Rubric)
             {
                 if ((newN1 < 0 || newFM < 0))
                 {
@@ -478,7 +478,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
 
             // A normal receipt is not checked at location level, because adding cannot go
             // negative.
-            if (billFlag == BillFlag.Red)
+            if (billFlag == BillFlag.Rubric)
             {
                 if (newN1 < 0)
                 {
@@ -920,7 +920,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
                 }
                 // Only the red case can lower stock when cancelling. It is refused on negative
                 // quantity or money only while DeliveryExceedAllowed is 0.
-                if (billFlag == BillFlag.Red)
+                if (billFlag == BillFlag.Rubric)
                 {
                     if (SysConfig.Parameters.DeliveryExceedAllowed == 0)
                     {

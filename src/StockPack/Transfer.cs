@@ -16,7 +16,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
     /// <summary>
     /// Transfer 的摘要说明
     /// </summary>
-    public class Transfer : BillType
+    public class Transfer : SysConfig.BillType
     {
 
         #region 属性
@@ -761,9 +761,9 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
                         else
                         {
                             string checkCmd = "SELECT STATE FROM WM_TRANSFER WHERE GUID=" + SqlHelper.Parameter("GUID", SolvarixDB.Business);
-                            DbCommand cmd = db.GetSqlStringCommand(checkCmd);
-                            db.AddInParameter(cmd, "GUID", DbType.String, guidNode.InnerText);
-                            object result = db.ExecuteScalar(cmd, dbTran);
+                            DbCommand chkCmd = db.GetSqlStringCommand(checkCmd);
+                            db.AddInParameter(chkCmd, "GUID", DbType.String, guidNode.InnerText);
+                            object result = db.ExecuteScalar(chkCmd, dbTran);
                             // An existing bill already in STATE 1 is rejected before it is saved
                             // or posted again. Update then checks the stamp as well.
                             if (result != null && !string.IsNullOrEmpty(result.ToString()) && Convert.ToInt32(result) == 1)

@@ -2,7 +2,6 @@ using System;
 using System.Xml;
 using Solvarix.Common;
 using Microsoft.Practices.EnterpriseLibrary.Data;
-using Solvarix.SyncPlant.MIS.Bll.WM.BasicData.MaterialSort;
 using Solvarix.SyncPlant.Common;
 using System.Data.Common;
 using System.Data;

@@ -4,8 +4,6 @@ using System.Data.Common;
 using Microsoft.Practices.EnterpriseLibrary.Data;
 using Solvarix.Common;
 using Solvarix.SyncPlant.Common;
-using Solvarix.SyncPlant.HR.ORG.PositionPackage;
-using Solvarix.SyncPlant.Bll.MIS.Security;
 using Solvarix.SyncPlant.WorkFlow;
 using Solvarix.SyncPlant.MIS.Bll.WM.StockPack;
 
@@ -71,7 +69,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack.Delivery
 
                 req.StockOutConfirmCallBack(mat, _db, _dbTransaction);
             }
-            else if (BillFlag == BillFlag.Red)
+            else if (BillFlag == BillFlag.Rubric)
             {
                 if (!string.IsNullOrEmpty(mat.OBDID))
                 {
@@ -132,7 +130,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack.Delivery
 
                         // Reversing an issue lowers the issued quantity on the requisition line
                         // the original slip came from, so that quantity can be issued again.
-                        OutBill ob = new Requisition();
+                        Requisition ob = new Requisition();
                         ob.DecreaseOutStockNumber(_dt.Rows[0]["OBID"].ToString(), _dt.Rows[0]["OBDID"].ToString(), mat.N1.Value, mat.N0, mat.ShowOrder, _db, _dbTransaction);
                     }
                     else
@@ -157,7 +155,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack.Delivery
 
                 req.StockOutUndoConfirmCallBack(mat, _db, _dbTransaction);
             }
-            else if (BillFlag == BillFlag.Red)
+            else if (BillFlag == BillFlag.Rubric)
             {
                 if (!string.IsNullOrEmpty(mat.OBDID))
                 {
@@ -206,7 +204,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack.Delivery
                         _db.AddInParameter(dc, "p4", DbType.String, mat.RubricOBDID);
                         _db.ExecuteNonQuery(dc, _dbTransaction);
 
-                        OutBill ob = new Requisition();
+                        Requisition ob = new Requisition();
                         // This is the inverse of DecreaseOutStockNumber in the confirm path, and
                         // it uses the same OBID and OBDID taken from the original slip line.
                         ob.IncreaseOutStockNumber(_dt.Rows[0]["OBID"].ToString(), _dt.Rows[0]["OBDID"].ToString(), mat.N1.Value, mat.N0, mat.ShowOrder, _db, _dbTransaction);

@@ -4,9 +4,6 @@ using System.Data.Common;
 using Microsoft.Practices.EnterpriseLibrary.Data;
 using Solvarix.Common;
 using Solvarix.SyncPlant.Common;
-using Solvarix.SyncPlant.MIS.Bll.WM.BasicData.Account;
-using Solvarix.SyncPlant.MIS.Bll.WM.BasicData.MaterialSort;
-using Solvarix.SyncPlant.MIS.Bll.WM.BasicData.Price;
 using Solvarix.SyncPlant.WorkFlow;
 
 namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack.Delivery

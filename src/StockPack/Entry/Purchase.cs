@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using Solvarix.Common;
+using Solvarix.SyncPlant.Common;
 using Solvarix.SyncPlant.MIS.Bll.WM.StockPack;
 using Microsoft.Practices.EnterpriseLibrary.Data;
 using System.Data.Common;
@@ -75,7 +76,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack.Entry
 				ArrivalOrder arrOrder = new ArrivalOrder();
 				arrOrder.StockInConfirmCallBack(mat, this._db, this._dbTransaction);
 			}
-			else if (this.BillFlag == BillFlag.Red)
+			else if (this.BillFlag == BillFlag.Rubric)
 			{
 				// A red line that carries OBDID also comes from a purchase return, so the return
 				// is updated first, and the original receipt line is always checked as well.
@@ -163,7 +164,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack.Entry
 				ArrivalOrder arrOrder = new ArrivalOrder();
 				arrOrder.StockInUndoConfirmCallBack(mat, this._db, this._dbTransaction);
 			}
-			else if (this.BillFlag == BillFlag.Red)
+			else if (this.BillFlag == BillFlag.Rubric)
 			{
 				if (!string.IsNullOrEmpty(mat.OBDID))//白单来
 				{
