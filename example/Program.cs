@@ -42,13 +42,14 @@ public static class Program
         }
     }
 
-    /// <summary>Calls CLASS.METHOD (static, or on a new instance) and returns what it printed.</summary>
+    /// <summary>Calls CLASS.METHOD (static, or on a new instance; also an interface member) and returns what it printed.</summary>
     public static string Call(string className, string methodName, params string[] args)
     {
         Type[] types = typeof(Sys).Assembly.GetExportedTypes().Where(t => t.FullName.EndsWith("." + className)).ToArray();
         if (types.Length != 1)
             throw new ArgumentException(types.Length == 0 ? "no class " + className : "say which: " + string.Join(", ", types.Select(t => t.FullName)));
-        foreach (MethodInfo method in types[0].GetMethods().Where(m => m.Name == methodName))
+        // Interface members too: the workflow engine calls IBizForm / IRouteHandle members that a bill may implement explicitly.
+        foreach (MethodInfo method in types[0].GetMethods().Concat(types[0].GetInterfaces().SelectMany(i => i.GetMethods())).Where(m => m.Name == methodName))
         {
             ParameterInfo[] parameters = method.GetParameters();
             if (parameters.Count(p => !p.IsOut) != args.Length) continue;
