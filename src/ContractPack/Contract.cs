@@ -102,7 +102,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.ContractPack
                 // Payment lines are linked to the contract by CONTRACTID, not by GUID. If a
                 // contract number is changed through Update, the payment lines still carrying the
                 // old number stop showing here.
-                string strSql = @"SELECT A.GUID,A.RM,A.CM,B.BILLID,B.PAYDATE,B.PAYDEPT,B.CREATEDATE,B.CREATENAME,B.STATE,C.SNAME 
+                string strSql = @"SELECT A.GUID,A.RM,A.CM,B.BILLID,B.PAYDATE,B.PAYDEPT,B.CREATEDATE,B.CREATORNAME,B.STATE,C.SNAME 
                             FROM WM_PAYMENTDETAIL A 
                             LEFT JOIN WM_PAYMENT B ON A.BILLGUID=B.GUID 
                             LEFT JOIN WM_SUPPLIER C ON B.SGUID=C.GUID 

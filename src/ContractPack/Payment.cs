@@ -312,7 +312,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.ContractPack
 
                 #region 插入主表
 
-                sqlString = "INSERT INTO WM_PAYMENT(GUID,BILLID,STATE,RM,CM,PAYDATE,PAYDEPTID,PAYDEPT,CREATEGUID,CREATEID,CREATENAME,CREATEDATE,UPDATESTAMP,SGUID,REMARK) VALUES("
+                sqlString = "INSERT INTO WM_PAYMENT(GUID,BILLID,STATE,RM,CM,PAYDATE,PAYDEPTID,PAYDEPT,CREATORGUID,CREATORID,CREATORNAME,CREATEDATE,UPDATESTAMP,SGUID,REMARK) VALUES("
                     + SqlHelper.Parameter("BILLGUID", SolvarixDB.Business) + ","
                     + SqlHelper.Parameter("BILLID", SolvarixDB.Business) + ",0,0,0,"
                     + SqlHelper.Parameter("PAYDATE", SolvarixDB.Business) + ","
