@@ -1019,6 +1019,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.ContractPack
                          + ",ADDRES=" + SqlHelper.Parameter("ADDRES", SolvarixDB.Business)
                          + ",CONTRACTDATE=" + SqlHelper.Parameter("CONTRACTDATE", SolvarixDB.Business)
                          + ",HAVESTAT=" + SqlHelper.Parameter("HAVESTAT", SolvarixDB.Business)
+                         + ",JHSJ=" + SqlHelper.Parameter("JHSJ", SolvarixDB.Business)
                          + ",ZLBZ=" + SqlHelper.Parameter("ZLBZ", SolvarixDB.Business)
                          + ",CMRD        =" + SqlHelper.Parameter("CMRD", SolvarixDB.Business)
                          + ",BZBZ        =" + SqlHelper.Parameter("BZBZ", SolvarixDB.Business)
@@ -1077,6 +1078,8 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.ContractPack
                 db.AddInParameter(dbcSql, "CONTRACTDATE", DbType.Date, xmlCONTRACTDATE.InnerText);
                 //是否有库存凭证
                 db.AddInParameter(dbcSql, "HAVESTAT", DbType.String, (xmlHAVESTAT == null || string.IsNullOrEmpty(xmlHAVESTAT.InnerText)) ? null : xmlHAVESTAT.InnerText.Trim());
+                //交货时间
+                db.AddInParameter(dbcSql, "JHSJ", DbType.String, (xmlJHSJ == null || string.IsNullOrEmpty(xmlJHSJ.InnerText)) ? null : xmlJHSJ.InnerText.Trim());
                 //时间戳               
                 db.AddInParameter(dbcSql, "UPDATESTAMP", DbType.Double, dtNow.ToOADate());
                 //质量标准
