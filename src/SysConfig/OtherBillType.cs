@@ -76,9 +76,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.SysConfig
                         myDb.AddInParameter(myCmd, "p1", DbType.String, guid);
 
                         myDb.ExecuteNonQuery(myCmd);
-                        // The log table name is passed exactly as written here, and it is not the
-                        // same as the table the delete is run on.
-                        Log.Write("WM_OHTERBILLTYPE", "物资其它出入库类型", Log.LogType.Delete, "删除其它出入库类型" + guid);
+                        Log.Write("WM_OTHERBILLTYPE", "物资其它出入库类型", Log.LogType.Delete, "删除其它出入库类型" + guid);
                     }
                     else
                     {

@@ -471,7 +471,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.SysConfig
                 }
                 // The log entry is written only when no key failed.
                 if (string.IsNullOrEmpty(or.ERROR))
-                    Log.Write("WM_SYSPAREMETER", "物资系统参数", Log.LogType.BillModify, "更新物资系统参数");
+                    Log.Write("WM_SYSPARAMETER", "物资系统参数", Log.LogType.BillModify, "更新物资系统参数");
             }
 
             return or;
