@@ -69,7 +69,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
                 sql += (xnCreator == null || String.IsNullOrEmpty(xnCreator.InnerText)) ? "" : " AND A.CREATORGUID =" + Solvarix.Common.SqlHelper.Parameter("CREATORGUID", SolvarixDB.Business) + " ";
                 sql += (xnState == null || String.IsNullOrEmpty(xnState.InnerText)) ? "" : " AND A.STATE =" + Solvarix.Common.SqlHelper.Parameter("STATE", SolvarixDB.Business);
                 // Filtering by close state also limits the results to bills in state 2.
-                sql += (xnCloseState == null || String.IsNullOrEmpty(xnCloseState.InnerText)) ? "" : " AND A.CLOSESTATE =" + Solvarix.Common.SqlHelper.Parameter("CLOSESTATE", SolvarixDB.Business) + "  AND STATE=2";
+                sql += (xnCloseState == null || String.IsNullOrEmpty(xnCloseState.InnerText)) ? "" : " AND A.CLOSESTATE =" + Solvarix.Common.SqlHelper.Parameter("CLOSESTATE", SolvarixDB.Business) + "  AND A.STATE=2";
 
                 sql += " ORDER BY A.BILLID";
 

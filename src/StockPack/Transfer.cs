@@ -114,7 +114,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
                 sqlCmd += creatorGuidNode == null || string.IsNullOrEmpty(creatorGuidNode.InnerText) ? "" : " AND A.CREATORGUID =" + SqlHelper.Parameter("CREATORGUID", SolvarixDB.Business) + " ";
                 sqlCmd += stateNode == null || string.IsNullOrEmpty(stateNode.InnerText) ? "" : " AND A.STATE =" + SqlHelper.Parameter("STATE", SolvarixDB.Business);
                 // A close-state filter also limits the results to bills with STATE=2.
-                sqlCmd += closeStateNode == null || string.IsNullOrEmpty(closeStateNode.InnerText) ? "" : " AND A.CLOSESTATE =" + SqlHelper.Parameter("CLOSESTATE", SolvarixDB.Business) + "  AND STATE=2";
+                sqlCmd += closeStateNode == null || string.IsNullOrEmpty(closeStateNode.InnerText) ? "" : " AND A.CLOSESTATE =" + SqlHelper.Parameter("CLOSESTATE", SolvarixDB.Business) + "  AND A.STATE=2";
                 sqlCmd += " ORDER BY A.BILLID";
                 DbCommand cmd = db.GetSqlStringCommand(sqlCmd);
                 // Each parameter is added under the same condition that added its clause above, so
