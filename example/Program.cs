@@ -48,7 +48,8 @@ public static class Program
         Type[] types = typeof(Sys).Assembly.GetExportedTypes().Where(t => t.FullName.EndsWith("." + className)).ToArray();
         if (types.Length != 1)
             throw new ArgumentException(types.Length == 0 ? "no class " + className : "say which: " + string.Join(", ", types.Select(t => t.FullName)));
-        foreach (MethodInfo method in types[0].GetMethods().Where(m => m.Name == methodName))
+        // Public methods first, then interface members (the workflow engine calls IBizForm / IRouteHandle, often implemented explicitly).
+        foreach (MethodInfo method in types[0].GetMethods().Concat(types[0].GetInterfaces().SelectMany(i => i.GetMethods())).Where(m => m.Name == methodName))
         {
             ParameterInfo[] parameters = method.GetParameters();
             if (parameters.Count(p => !p.IsOut) != args.Length) continue;
