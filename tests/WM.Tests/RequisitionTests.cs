@@ -133,6 +133,8 @@ namespace WM.Tests
             Fails("参数中未给定保存类型参数(CMDTYPE)。", req.SaveBill(Request("", "<GUID/>", 1, new[] { m, "1" })));
             string guid = Approved(new[] { m, "3" }), line = Line(guid, m);
             Fails("第1行物料累计出库数量不能超出领料单审核数量。", Fetch(1, wh, m, 4, guid, line));
+            Freeze(Warehouse("RQWF"));
+            Fails("仓库状态为禁用或冻结，暂时不能使用。", Fetch(1, "RQWF", m, 1, guid, line));
             Fails("单据已提交，不能删除。", req.Delete(Xml("<Data><GUID>" + guid + "</GUID><BILLFLAG>1</BILLFLAG></Data>")));
 
             string draft = Guid.NewGuid().ToString("N").ToUpper();
