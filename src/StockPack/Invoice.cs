@@ -757,7 +757,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
                     double d = BillFrameWork.Round(Convert.ToDouble(TMoney), 2);
                 }
 
-                double tMoney = string.IsNullOrEmpty(TMoney) ? 0 : BillFrameWork.Round(Convert.ToDouble(tm), 2);
+                double tMoney = string.IsNullOrEmpty(tm) ? 0 : BillFrameWork.Round(Convert.ToDouble(tm), 2);
 
                 sql = "INSERT INTO WM_INVOICE(GUID,BILLID,INVOICEDATE,SGUID,ADDEDTAX,TMONEY,MONEY,TM,FEE,FEEWAY,ACCOUNTDATE,ACCOUNTYEAR,ACCOUNTMONTH)"
                      + "VALUES(" + SqlHelper.Parameter("GUID", SolvarixDB.Business) + "," + SqlHelper.Parameter("BILLID", SolvarixDB.Business) + ","
