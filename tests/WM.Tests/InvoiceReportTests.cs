@@ -110,6 +110,29 @@ namespace WM.Tests
             Assert.Equal("发票编号已不存在。", invoice.UndoBlend(Xml("<Data><INVOICENO></INVOICENO></Data>")).ERROR);
         }
 
+        [Fact]
+        public void MatchAfterRedWashRepricesTheReversalToo()
+        {
+            string line = Receipt("IV-M3", 10, 100);
+            string m = Material("IV-M3", "IV");
+            OperateResult red = new BillProxy().Confirm(Xml(StockBill(11, "", Supplier("IV-S1"), "<R><MGUID>" + m + "</MGUID><UNITFLAG>1</UNITFLAG><N>3</N><P>10</P><M>30</M><RUBRICOBDID>" + line
+                + "</RUBRICOBDID></R>").Replace("<BILLFLAG>1</BILLFLAG>", "<BILLFLAG>0</BILLFLAG>")));
+            Ok(red);
+            string redLine = "SELECT CONCAT(FP1,'|',FM) FROM WM_IOBILLDETAIL WHERE BILLGUID='" + red.GUID + "'";
+            Invoice invoice = new Invoice();
+
+            // The 7 still held are invoiced in full at 11: the line and its reversal take the new price.
+            Ok(invoice.Blend(Xml(Blending("IV-INV5", line, 7, 77, 13.09))));
+            Assert.Equal("11|110|33", Scalar("SELECT CONCAT(FP1,'|',FM,'|',RUBRICMONEY) FROM WM_IOBILLDETAIL WHERE GUID='" + line + "'"));
+            Assert.Equal("11|33", Scalar(redLine));
+            Assert.Equal(77.0, Convert.ToDouble(Scalar("SELECT FM FROM WM_MATSTOCK WHERE MGUID='" + m + "'")));
+
+            Ok(invoice.UndoBlend(Xml("<Data><INVOICENO>IV-INV5</INVOICENO></Data>")));
+            Assert.Equal("10|100|30", Scalar("SELECT CONCAT(FP1,'|',FM,'|',RUBRICMONEY) FROM WM_IOBILLDETAIL WHERE GUID='" + line + "'"));
+            Assert.Equal("10|30", Scalar(redLine));
+            Assert.Equal(70.0, Convert.ToDouble(Scalar("SELECT FM FROM WM_MATSTOCK WHERE MGUID='" + m + "'")));
+        }
+
         /// <summary>An invoice of one receipt line; the total with tax may be left empty.</summary>
         private static string Blending(string no, string line, double n, double money, double tax, string total = "")
         {
