@@ -11,7 +11,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
 {
     public class Database
     {
-        private static readonly Regex DeleteWithoutFrom = new Regex(@"^(\s*DELETE)\s+(?!FROM\b)", RegexOptions.IgnoreCase);
+        private static readonly Regex DeleteWithoutFrom = new Regex(@"^(\s*DELETE)(?!\s+FROM\b)\s+", RegexOptions.IgnoreCase);
         private readonly DbProviderFactory factory = MySqlConnectorFactory.Instance;
         private readonly string connectionString;
 

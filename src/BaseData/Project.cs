@@ -77,10 +77,10 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.BaseData
         /// </summary>
         private static string LikeContains(string value)
         {
-            // The "[" must be escaped first; escaping it after "%" or "_" would turn their
-            // brackets into "[[]%]". Example: "A_1%" becomes "%A[_]1[%]%", so the wildcards are
-            // matched as literal text and the value may appear anywhere in the column.
-            return "%" + value.Replace("[", "[[]").Replace("%", "[%]").Replace("_", "[_]") + "%";
+            // MariaDB escapes LIKE wildcards with "\" (it has no "[..]" classes); "\" goes first.
+            // Example: "A_1%" becomes "%A\_1\%%", so the wildcards are matched as literal text
+            // and the value may appear anywhere in the column.
+            return "%" + value.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_") + "%";
         }
         /// <summary>
         /// 删除项目
