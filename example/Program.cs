@@ -67,7 +67,7 @@ public static class Program
 
     private static object Argument(Type type, string arg)
     {
-        if (type == typeof(XmlDocument))
+        if (type == typeof(XmlDocument) || type == typeof(XmlNode))
         {
             XmlDocument doc = new XmlDocument();
             doc.Load(arg);
@@ -87,13 +87,13 @@ public static class Program
         return Convert.ChangeType(arg, Nullable.GetUnderlyingType(type) ?? type, CultureInfo.InvariantCulture);
     }
 
-    /// <summary>A sheet saved as CSV: the first row names the columns.</summary>
+    /// <summary>A sheet saved as CSV: the first row names the columns; an empty cell reads as DBNull, as from a sheet.</summary>
     private static DataTable ReadCsv(string path)
     {
         DataTable table = new DataTable();
         string[] lines = File.ReadAllLines(path).Where(l => l.Trim() != "").ToArray();
         foreach (string name in SplitCsv(lines[0])) table.Columns.Add(name);
-        foreach (string line in lines.Skip(1)) table.Rows.Add(SplitCsv(line).Cast<object>().ToArray());
+        foreach (string line in lines.Skip(1)) table.Rows.Add(SplitCsv(line).Select(f => f == "" ? DBNull.Value : (object)f).ToArray());
         return table;
     }
 

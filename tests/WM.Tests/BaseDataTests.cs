@@ -167,5 +167,87 @@ namespace WM.Tests
             Ok(s.Delete(Xml("<Data><GUID>" + guid + "</GUID></Data>")));
             Assert.Null(Scalar("SELECT GUID FROM WM_SUPPLIER WHERE GUID='" + guid + "'"));
         }
+
+        private static readonly string[] MatTitles = { "物料编码", "物料名称", "助记码", "规格型号", "材质", "图号", "主设备GUID", "主设备编码", "主设备名称", "主设备型号", "主计量单位",
+            "主计量单位显示精度", "辅助计量单位", "辅助计量单位显示精度", "换算率", "默认仓库/库位", "ABC分类", "物料计价方法", "当前计划价", "单价显示精度", "采购周期", "税率", "备注",
+            "是否控制库存", "库存上限", "库存下限", "安全库存量", "是否采用保质期管理", "保质期天数", "是否采用批次管理", "是否采用库龄管理", "是否通用物料", "是否停用" };
+
+        /// <summary>A sheet as the host reads it: the first row's titles as columns, then the rows, an empty cell as DBNull.</summary>
+        private static System.Data.DataTable Sheet(string[] titles, params string[][] rows)
+        {
+            System.Data.DataTable dt = new System.Data.DataTable();
+            foreach (string title in titles) dt.Columns.Add(title);
+            foreach (string[] row in rows) dt.Rows.Add(Array.ConvertAll(row, f => f == "" ? DBNull.Value : (object)f));
+            return dt;
+        }
+
+        private static string[] MatRow(string code, string name, string abc) =>
+            new[] { code, name, "", "S", "", "", "", "", "", "", "个", "2", "", "", "", "", abc, "1", "", "2", "", "0.17", "", "0", "", "", "", "0", "", "0", "0", "0", "0" };
+
+        [Fact]
+        public void MaterialsAreImportedFromASheet()
+        {
+            Sort("BDI1");
+            string log;
+            Ok(Mat.Import("BDI1", 0, Sheet(MatTitles, MatRow("BDI-1", "BD import 1", "A"), MatRow("BDI-2", "BD import 2", "B")), out log));
+            Assert.True(log.Contains("共2条，导入成功2条，失败0条"), log);
+            Assert.Equal("BD import 2", Scalar("SELECT MNAME FROM WM_MATCODE WHERE MCODE='BDI-2' AND MSID='BDI1'"));
+        }
+
+        [Fact]
+        public void MaterialImportChecksTitlesRowsAndRepeats()
+        {
+            Sort("BDI2");
+            string log;
+            string[] titles = (string[])MatTitles.Clone();
+            titles[3] = "规格";
+            Refused(Mat.Import("BDI2", 0, Sheet(titles, MatRow("BDI-3", "x", "A")), out log), "工作表的第一行标题必须按照");
+            Refused(Mat.Import("BD-NONE", 0, Sheet(MatTitles, MatRow("BDI-3", "x", "A")), out log), "所属分类已不存在。");
+            Ok(Mat.Import("BDI2", 0, Sheet(MatTitles, MatRow("BDI-3", "BD import 3", "A")), out log));
+            Ok(Mat.Import("BDI2", 0, Sheet(MatTitles, MatRow("bdi-3", "BD skipped", "A"), MatRow("BDI-4", "", "A"), MatRow("BDI-5", "BD five", "D")), out log));
+            Assert.Contains("共3条，导入成功0条，失败3条", log);
+            Assert.Contains("第1行[物料编码]列的值已存在，被跳过", log);
+            Assert.Contains("第2行[物料名称]列不能为空", log);
+            Assert.Contains("第3行[ABC分类]列必须输入A/B/C", log);
+            Ok(Mat.Import("BDI2", 1, Sheet(MatTitles, MatRow("bdi-3", "BD overwritten", "B")), out log));
+            Assert.Contains("导入成功1条", log);
+            Assert.Equal("BD overwritten", Scalar("SELECT MNAME FROM WM_MATCODE WHERE MCODE='BDI-3'"));
+        }
+
+        private static readonly string[] SupTitles = { "供应商编码", "供应商名称", "供应商简称", "助记码", "供应商地址", "企业性质", "企业法人", "营业执照", "开户银行", "银行帐号", "税务证号", "联系人", "邮编", "电子邮件", "电话", "移动电话", "传真", "备注" };
+
+        private static string[] SupRow(string sid, string name) => new[] { sid, name, "", "", "", "", "", "", "", "", "", "Wang", "", "", "", "", "", "" };
+
+        [Fact]
+        public void SuppliersAreImportedFromASheetSkippingOrOverwritingRepeats()
+        {
+            if (Scalar("SELECT SKID FROM WM_SUPPLIERKIND WHERE SKID='BDSI'") == null)
+                Ok(new SupplierKind().Add(Xml("<Data><ID>BDSI</ID><NAME>BD imported</NAME><PID>-1</PID><REMARK/></Data>")));
+            string log;
+            Ok(Sup.Import("BDSI", 0, Sheet(SupTitles, SupRow("BDSI-1", "BD imp 1"), SupRow("BDSI-2", "BD imp 2"), SupRow("bdsi-1", "BD again"), SupRow("BDSI-3", "")), out log));
+            Assert.Contains("共4条，导入成功2条，失败2条", log);
+            Assert.Contains("第3行[供应商编码]列的值已存在，被跳过", log);
+            Assert.Contains("第4行[供应商名称]列不能为空", log);
+            Ok(Sup.Import("BDSI", 1, Sheet(SupTitles, SupRow("bdsi-2", "BD imp two")), out log));
+            Assert.Equal("BD imp two", Scalar("SELECT SNAME FROM WM_SUPPLIER WHERE SID='BDSI-2'"));
+            Refused(Sup.Import("BDSI", 0, Sheet(new[] { "供应商名称", "供应商编码" }), out log), "工作表的第一行标题必须按照");
+        }
+
+        [Fact]
+        public void MaterialsAreMergedWithTheirStockAndMovedToAnotherSort()
+        {
+            string kept = Material("BDMG-1", "BDMG"), merged = Material("BDMG-2", "BDMG");
+            Execute("INSERT INTO WM_MATSTOCK(MGUID,WHID,MCODE,N1,FM,FP1) VALUES('" + kept + "','BDW1','BDMG-1',2,20,10),('" + merged + "','BDW1','BDMG-2',3,45,15)");
+            Execute("INSERT INTO WM_MATBARCODE(MGUID,BARCODE) VALUES('" + merged + "','BD-MGBAR')");
+            Ok(new Material().MergeMats(Xml("<Data><MGUID>" + kept + "</MGUID><MERGING>" + merged + "</MERGING></Data>")));
+            Assert.Null(Scalar("SELECT GUID FROM WM_MATCODE WHERE GUID='" + merged + "'"));
+            Assert.Equal("5/65/13", Scalar("SELECT CONCAT(N1,'/',FM,'/',FP1) FROM WM_MATSTOCK WHERE MGUID='" + kept + "' AND WHID='BDW1'"));
+            Assert.Equal(5.0, Convert.ToDouble(Scalar("SELECT CSTORAGE FROM WM_MATCODE WHERE GUID='" + kept + "'")));
+            Assert.Equal(kept, Scalar("SELECT MGUID FROM WM_MATBARCODE WHERE BARCODE='BD-MGBAR'"));
+            Sort("BDMG2");
+            Ok(new Material().MoveMats(Xml("<Data><MSID>BDMG2</MSID><MOVING>" + kept + "</MOVING></Data>")));
+            Assert.Equal("BDMG2", Scalar("SELECT MSID FROM WM_MATCODE WHERE GUID='" + kept + "'"));
+            Refused(new Material().MoveMats(Xml("<Data><MSID>BD-NONE</MSID><MOVING>" + kept + "</MOVING></Data>")), "所属分类已不存在。");
+        }
     }
 }
