@@ -1,4 +1,7 @@
 using System;
+using System.Data.Common;
+using Microsoft.Practices.EnterpriseLibrary.Data;
+using Solvarix.SyncPlant.Common;
 using System.Xml;
 using Solvarix.Common;
 using Solvarix.SyncPlant.MIS.Bll.WM.BaseData;
@@ -123,11 +126,11 @@ namespace WM.Tests
         {
             Sort("BDM1");
             Material m = new Material();
-            OperateResult added = m.Add(Xml(MatXml("", "", "BDM1", barcode: "BD-BAR1", lbound: "5")));
+            OperateResult added = m.Add(Xml(MatXml("", "", "BDM1", "3", "10", "BD-BAR1", "5")));
             Ok(added);
             Assert.Equal("BDM100001", added.CUSTOMERINFO);
             string guid = added.GUID;
-            Ok(m.Update(Xml(MatXml(guid, "BDM100001", "BDM1", barcode: "BD-BAR1,BD-BAR2", lbound: "5").Replace("<SPECS>S1", "<SPECS>S2"))));
+            Ok(m.Update(Xml(MatXml(guid, "BDM100001", "BDM1", "3", "10", "BD-BAR1,BD-BAR2", "5").Replace("<SPECS>S1", "<SPECS>S2"))));
             OperateResult got = m.Get(Xml("<Data><GUID>" + guid + "</GUID></Data>"));
             Assert.Equal("S2", Ok(got).SelectSingleNode("//R/SPECS").InnerText);
             Assert.Equal("BD-BAR1,BD-BAR2", got.CUSTOMERINFO);
@@ -137,7 +140,8 @@ namespace WM.Tests
             XmlDocument query = Xml("<Data><MSID>BDM1</MSID><MCODE>bdm1</MCODE><MNAME/><SPECS>s2</SPECS><IMAGECODE/><MATERIAL/><MNEMONICCODE/><STOPFLAG>0</STOPFLAG><WHID>BDW1</WHID><CSTORAGE/><ZERO>0</ZERO></Data>");
             Assert.Equal(1, Rows(Mat.GetQuerySqlForMng(query)));
             Assert.Equal(1, Rows(Mat.GetQuerySqlForSelect(query)));
-            Assert.Equal(0, Rows(Mat.GetPlanMatQuerySqlForSelect(query)));
+            Assert.Equal(1, Rows(Mat.GetPlanMatQuerySqlForSelect(query)));
+            Assert.Equal(0, Rows(Mat.GetPlanMatQuerySqlForSelect(Xml(query.OuterXml.Replace("<ZERO>0", "<ZERO>1")))));
             Ok(m.Delete(Xml("<Data><GUID>" + guid + "</GUID></Data>")));
             Assert.Null(Scalar("SELECT GUID FROM WM_MATCODE WHERE GUID='" + guid + "'"));
             Assert.Null(Scalar("SELECT MGUID FROM WM_MATBARCODE WHERE MGUID='" + guid + "'"));
@@ -248,6 +252,115 @@ namespace WM.Tests
             Ok(new Material().MoveMats(Xml("<Data><MSID>BDMG2</MSID><MOVING>" + kept + "</MOVING></Data>")));
             Assert.Equal("BDMG2", Scalar("SELECT MSID FROM WM_MATCODE WHERE GUID='" + kept + "'"));
             Refused(new Material().MoveMats(Xml("<Data><MSID>BD-NONE</MSID><MOVING>" + kept + "</MOVING></Data>")), "所属分类已不存在。");
+        }
+
+        /// <summary>A stock bill line that uses the given material, supplier, charge sort, project and warehouse.</summary>
+        private static void UsedByABill(string line, string mguid, string sguid, string csid, string pid, string whid) =>
+            Execute("INSERT INTO WM_IOBILLDETAIL(GUID,MGUID,SGUID,CSID,PID,WHID) VALUES('" + line + "','" + mguid + "','" + sguid + "','" + csid + "','" + pid + "','" + whid + "')");
+
+        private static void SetParameter(string spid, string value) => Execute("UPDATE WM_SYSPARAMETER SET SPVALUE='" + value + "' WHERE SPID='" + spid + "'");
+
+        [Fact]
+        public void PositionsFollowTheirParentsStateAndFreezingBlocksStockWork()
+        {
+            WH wh = new WH();
+            string store = Guid("WM_WAREHOUSE", "WHID='" + Warehouse("BDW5") + "'");
+            string Position(string id, string parent, string stop) => "<Data><ID>" + id + "</ID><NAME>" + id + " pos</NAME><PARENT>" + parent + "</PARENT><REMARK/><STOPFLAG>" + stop + "</STOPFLAG></Data>";
+            Refused(wh.AddPosition(Xml(Position("BDW5-01", store, "0"))), "系统当前设置为不能创建库位，请修改对应的系统参数。");
+            SetParameter("WAREHOUSEPOSITIONUSED", "1");
+            try
+            {
+                Ok(wh.AddPosition(Xml(Position("BDW5-01", store, "0"))));
+                string pos = Guid("WM_WAREHOUSE", "WHID='BDW5-01'");
+                Ok(wh.AddPosition(Xml(Position("BDW5-0101", pos, "0"))));
+                string leaf = Guid("WM_WAREHOUSE", "WHID='BDW5-0101'");
+                Refused(wh.AddPosition(Xml(Position("BDW5-0101", pos, "0"))), "该编号已存在。");
+                Assert.Equal("2", wh.UpdatePosition(Xml(Position("BDW5-01", store, "1").Replace("<Data>", "<Data><GUID>" + pos + "</GUID>"))).CUSTOMERINFO);
+                Assert.Equal(1, Convert.ToInt32(Scalar("SELECT STATE FROM WM_WAREHOUSE WHERE GUID='" + leaf + "'")));
+                Refused(wh.AddPosition(Xml(Position("BDW5-0102", pos, "0"))), "上级仓位已被禁用，禁止创建子库位。");
+                Assert.Equal("1", wh.UpdatePosition(Xml(Position("BDW5-0101", pos, "0").Replace("<Data>", "<Data><GUID>" + leaf + "</GUID>"))).CUSTOMERINFO);
+                Assert.Equal(0, Convert.ToInt32(Scalar("SELECT STATE FROM WM_WAREHOUSE WHERE GUID='" + pos + "'")));
+                Refused(wh.Delete(Xml("<Data><GUID>" + pos + "</GUID></Data>")), "该节点下包含子节点，请先删除。");
+            }
+            finally
+            {
+                SetParameter("WAREHOUSEPOSITIONUSED", "0");
+            }
+            Database db = DatabaseFactory.CreateDatabase(SolvarixDB.Business);
+            void Run(Action<DbTransaction> call)
+            {
+                using (DbConnection conn = db.CreateConnection()) { conn.Open(); DbTransaction tran = conn.BeginTransaction(); call(tran); tran.Commit(); }
+            }
+            Run(tran => WH.CheckStateAndRight("BDW5", true, db, tran));
+            Run(tran => WH.Freeze("BDW5", db, tran));
+            Assert.Equal(2, Convert.ToInt32(Scalar("SELECT STATE FROM WM_WAREHOUSE WHERE WHID='BDW5-0101'")));
+            Assert.Equal("仓库状态为禁用或冻结，暂时不能使用。", Assert.Throws<Exception>(() => Run(tran => WH.CheckStateAndRight("BDW5", false, db, tran))).Message);
+            Refused(wh.Update(Xml(WarehouseXml(store, "BDW5", "BDW5 store", "0"))), "该仓库正在盘点，禁止修改");
+            Run(tran => WH.UnFreeze("BDW5", db, tran));
+            Assert.Equal(0, Convert.ToInt32(Scalar("SELECT STATE FROM WM_WAREHOUSE WHERE WHID='BDW5-0101'")));
+            Ok(wh.Add(Xml(WarehouseXml("", "BDW7", "BD store 7", "0").Replace(User, "SOMEONE"))));
+            Assert.Equal("您没有权限办理此仓库的出入库业务。", Assert.Throws<Exception>(() => Run(tran => WH.CheckStateAndRight("BDW7", true, db, tran))).Message);
+            Assert.Equal("出入库仓库已不存在。", Assert.Throws<Exception>(() => Run(tran => WH.CheckStateAndRight("BD-NONE", true, db, tran))).Message);
+            UsedByABill("BDUSEDW", "", "", "", "", "BDW7");
+            Refused(wh.Delete(Xml("<Data><GUID>" + Guid("WM_WAREHOUSE", "WHID='BDW7'") + "</GUID></Data>")), "该仓库/库位被使用，不能删除。");
+        }
+
+        [Fact]
+        public void SortsRefuseDuplicatesAndDeletesOfUsedNodes()
+        {
+            MaterialSort ms = new MaterialSort();
+            Sort("BDT1");
+            Refused(ms.Add(Xml("<Data><ID>BDT1</ID><NAME>other</NAME><PID>-1</PID><REMARK/></Data>")), "该分类编号已存在。");
+            Refused(ms.Add(Xml("<Data><ID>BDT2</ID><NAME>BDT1 sort</NAME><PID>-1</PID><REMARK/></Data>")), "该分类名称已存在。");
+            Refused(ms.Add(Xml("<Data><ID>BDT2</ID><NAME>BDT2 sort</NAME><PID>BD-NONE</PID><REMARK/></Data>")), "上级分类已不存在。");
+            Ok(ms.Add(Xml("<Data><ID>BDT101</ID><NAME>BDT101 sort</NAME><PID>BDT1</PID><REMARK/></Data>")));
+            Refused(ms.Delete(Xml("<Data><MSID>BDT1</MSID></Data>")), "该分类下包含子分类，请先删除。");
+            Refused(new Material().Add(Xml(MatXml("", "BDT-X", "BDT1"))), "添加物料时必须选择最末级分类。");
+            Material("BDT-1", "BDT101");
+            Refused(ms.Delete(Xml("<Data><MSID>BDT101</MSID></Data>")), "该分类下存在物料，不能删除。");
+            Refused(ms.Add(Xml("<Data><ID>BDT10101</ID><NAME>BDT10101 sort</NAME><PID>BDT101</PID><REMARK/></Data>")), "此分类下已有物料，不能再创建子分类。");
+
+            SupplierKind sk = new SupplierKind();
+            Ok(sk.Add(Xml("<Data><ID>BDK3</ID><NAME>BD kind 3</NAME><PID>-1</PID><REMARK/></Data>")));
+            Ok(sk.Add(Xml("<Data><ID>BDK301</ID><NAME>BD kind 3.1</NAME><PID>BDK3</PID><REMARK/></Data>")));
+            Refused(sk.Add(Xml("<Data><ID>BDK301</ID><NAME>BD kind x</NAME><PID>BDK3</PID><REMARK/></Data>")), "该分类编号已存在。");
+            Refused(sk.Delete(Xml("<Data><SKID>BDK3</SKID></Data>")), "该分类下包含子分类，请先删除。");
+            Refused(new Supplier().Add(Xml(SupplierXml("", "BDS-X", "BDK3", "BD x"))), "添加供应商时必须选择最末级分类。");
+            Ok(new Supplier().Add(Xml(SupplierXml("", "BDS-3", "BDK301", "BD supplier 3"))));
+            Refused(sk.Delete(Xml("<Data><SKID>BDK301</SKID></Data>")), "该分类下存在供应商，不能删除。");
+
+            ChargeSort cs = new ChargeSort();
+            Ok(cs.Add(Xml("<Data><ID>BDC2</ID><PARENT>-1</PARENT><NAME>BD charge 2</NAME><ISPROJECT>0</ISPROJECT><REMARK/><STOPFLAG>0</STOPFLAG></Data>")));
+            Ok(cs.Add(Xml("<Data><ID>BDC201</ID><PARENT>BDC2</PARENT><NAME>BD charge 2.1</NAME><ISPROJECT>0</ISPROJECT><REMARK/><STOPFLAG>0</STOPFLAG></Data>")));
+            Refused(cs.Delete(Xml("<Data><ID>BDC2</ID></Data>")), "该类型下包含子类型，请先删除。");
+            Assert.Equal("2", cs.Update(Xml("<Data><CSID>BDC2</CSID><PARENT>-1</PARENT><NAME>BD charge 2</NAME><ISPROJECT>0</ISPROJECT><REMARK/><STOPFLAG>1</STOPFLAG></Data>")).CUSTOMERINFO);
+            Assert.Equal(1, Convert.ToInt32(Scalar("SELECT STOPFLAG FROM WM_CHARGESORT WHERE CSID='BDC201'")));
+            UsedByABill("BDUSEDC", "", "", "BDC201", "", "");
+            Refused(cs.Delete(Xml("<Data><ID>BDC201</ID></Data>")), "该数据已被使用，不能删除。");
+            Refused(cs.Add(Xml("<Data><ID>BDC20101</ID><PARENT>BDC201</PARENT><NAME>BD charge x</NAME><ISPROJECT>0</ISPROJECT><REMARK/><STOPFLAG>0</STOPFLAG></Data>")), "上级费用类型已被使用，不能新增子类别。");
+        }
+
+        [Fact]
+        public void UsedMaterialsSuppliersAndProjectsAreKept()
+        {
+            string mguid = Material("BDU-1", "BDU"), sguid = Supplier("BDU-S1");
+            Ok(new Project().Add(Xml("<Data><PID>BDU-P1</PID><PNAME>BD used project</PNAME><STOPFLAG>0</STOPFLAG></Data>")));
+            Refused(new Project().Add(Xml("<Data><PID>bdu-p1</PID><PNAME>again</PNAME><STOPFLAG>0</STOPFLAG></Data>")), "该项目编号已存在。");
+            Refused(new Project().Update(Xml("<Data><PID>BDU-NONE</PID><PNAME>x</PNAME><STOPFLAG>0</STOPFLAG></Data>")), "您更改的记录已不存在。");
+            UsedByABill("BDUSEDM", mguid, sguid, "", "BDU-P1", "");
+            Material m = new Material();
+            Assert.Equal("1", m.Get(Xml("<Data><GUID>" + mguid + "</GUID></Data>")).CUSTOMERINFO1);
+            Refused(m.Update(Xml(MatXml(mguid, "BDU-1", "BDU").Replace("<MAINUNIT>个", "<MAINUNIT>箱"))), "物料已被使用，主计量单位字段不能更新。");
+            Refused(m.Add(Xml(MatXml("", "bdu-1", "BDU"))), "物料编码已存在。");
+            Refused(m.Delete(Xml("<Data><GUID>" + mguid + "</GUID></Data>")), "物料[BDU-1]已被使用，未能删除。");
+            Refused(new Supplier().Delete(Xml("<Data><GUID>" + sguid + "</GUID></Data>")), "记录[BDU-S1 Ltd]已被使用，未能删除。");
+            Refused(new Project().Delete(Xml("<Data><PID>BDU-P1</PID></Data>")), "该数据已被使用，不能删除。");
+            // the same name and specification (any case) is reported, not added, when duplicates are checked
+            Ok(m.Add(Xml(MatXml("", "BDU-3", "BDU"))));
+            OperateResult twin = m.Add(Xml(MatXml("", "BDU-2", "BDU", cf: "0").Replace("BD mat BDU-2", "bd MAT bdu-3")));
+            Ok(twin);
+            Assert.Equal("BDU-3", twin.CUSTOMERINFO1);
+            Assert.Null(Scalar("SELECT GUID FROM WM_MATCODE WHERE MCODE='BDU-2'"));
         }
     }
 }
