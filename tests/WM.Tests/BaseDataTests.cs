@@ -242,12 +242,21 @@ namespace WM.Tests
         {
             string kept = Material("BDMG-1", "BDMG"), merged = Material("BDMG-2", "BDMG");
             Execute("INSERT INTO WM_MATSTOCK(MGUID,WHID,MCODE,N1,FM,FP1) VALUES('" + kept + "','BDW1','BDMG-1',2,20,10),('" + merged + "','BDW1','BDMG-2',3,45,15)");
+            Execute("INSERT INTO WM_MATSTOCKDETAIL(MGUID,WHID,WHPOSID,MATBATCH,N1,N0) VALUES('" + kept + "','BDW1','BDW1','',2,2),('" + merged + "','BDW1','BDW1','',3,3)");
             Execute("INSERT INTO WM_MATBARCODE(MGUID,BARCODE) VALUES('" + merged + "','BD-MGBAR')");
+            UsedByABill("BDMGLINE", merged, "", "", "", "BDW1");
             Ok(new Material().MergeMats(Xml("<Data><MGUID>" + kept + "</MGUID><MERGING>" + merged + "</MERGING></Data>")));
             Assert.Null(Scalar("SELECT GUID FROM WM_MATCODE WHERE GUID='" + merged + "'"));
             Assert.Equal("5/65/13", Scalar("SELECT CONCAT(N1,'/',FM,'/',FP1) FROM WM_MATSTOCK WHERE MGUID='" + kept + "' AND WHID='BDW1'"));
             Assert.Equal(5.0, Convert.ToDouble(Scalar("SELECT CSTORAGE FROM WM_MATCODE WHERE GUID='" + kept + "'")));
+            Assert.Equal(5.0, Convert.ToDouble(Scalar("SELECT SUM(N1) FROM WM_MATSTOCKDETAIL WHERE MGUID='" + kept + "'")));
             Assert.Equal(kept, Scalar("SELECT MGUID FROM WM_MATBARCODE WHERE BARCODE='BD-MGBAR'"));
+            Assert.Equal(kept + " BDMG-1", Scalar("SELECT CONCAT(MGUID,' ',MCODE) FROM WM_IOBILLDETAIL WHERE GUID='BDMGLINE'"));
+            string plan = Material("BDMG-3", "BDMG"), box = Material("BDMG-4", "BDMG");
+            Execute("UPDATE WM_MATCODE SET PRICEPLAN=3 WHERE GUID='" + plan + "'");
+            Execute("UPDATE WM_MATCODE SET MAINUNIT='箱' WHERE GUID='" + box + "'");
+            Refused(new Material().MergeMats(Xml("<Data><MGUID>" + kept + "</MGUID><MERGING>" + plan + "</MERGING></Data>")), "物料[BDMG-3]的计价方式为计划成本法，不能进行合并。");
+            Refused(new Material().MergeMats(Xml("<Data><MGUID>" + kept + "</MGUID><MERGING>" + box + "</MERGING></Data>")), "待合并物料[BDMG-4]的主计量单位必须和合并后的物料一致。");
             Sort("BDMG2");
             Ok(new Material().MoveMats(Xml("<Data><MSID>BDMG2</MSID><MOVING>" + kept + "</MOVING></Data>")));
             Assert.Equal("BDMG2", Scalar("SELECT MSID FROM WM_MATCODE WHERE GUID='" + kept + "'"));
@@ -258,7 +267,13 @@ namespace WM.Tests
         private static void UsedByABill(string line, string mguid, string sguid, string csid, string pid, string whid) =>
             Execute("INSERT INTO WM_IOBILLDETAIL(GUID,MGUID,SGUID,CSID,PID,WHID) VALUES('" + line + "','" + mguid + "','" + sguid + "','" + csid + "','" + pid + "','" + whid + "')");
 
-        private static void SetParameter(string spid, string value) => Execute("UPDATE WM_SYSPARAMETER SET SPVALUE='" + value + "' WHERE SPID='" + spid + "'");
+        /// <summary>Sets a system parameter; returns its old value.</summary>
+        private static string SetParameter(string spid, string value)
+        {
+            string old = Convert.ToString(Scalar("SELECT SPVALUE FROM WM_SYSPARAMETER WHERE SPID='" + spid + "'"));
+            Execute("UPDATE WM_SYSPARAMETER SET SPVALUE='" + value + "' WHERE SPID='" + spid + "'");
+            return old;
+        }
 
         [Fact]
         public void PositionsFollowTheirParentsStateAndFreezingBlocksStockWork()
@@ -266,6 +281,7 @@ namespace WM.Tests
             WH wh = new WH();
             string store = Guid("WM_WAREHOUSE", "WHID='" + Warehouse("BDW5") + "'");
             string Position(string id, string parent, string stop) => "<Data><ID>" + id + "</ID><NAME>" + id + " pos</NAME><PARENT>" + parent + "</PARENT><REMARK/><STOPFLAG>" + stop + "</STOPFLAG></Data>";
+            string used = SetParameter("WAREHOUSEPOSITIONUSED", "0");
             Refused(wh.AddPosition(Xml(Position("BDW5-01", store, "0"))), "系统当前设置为不能创建库位，请修改对应的系统参数。");
             SetParameter("WAREHOUSEPOSITIONUSED", "1");
             try
@@ -284,7 +300,7 @@ namespace WM.Tests
             }
             finally
             {
-                SetParameter("WAREHOUSEPOSITIONUSED", "0");
+                SetParameter("WAREHOUSEPOSITIONUSED", used);
             }
             Database db = DatabaseFactory.CreateDatabase(SolvarixDB.Business);
             void Run(Action<DbTransaction> call)
