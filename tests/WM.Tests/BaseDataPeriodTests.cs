@@ -78,17 +78,20 @@ namespace WM.Tests
                 AccountPeriod ap = new AccountPeriod();
                 Refused(ap.Close(Xml("<Data/>")), "当前期间未关帐，不能结账。");
                 Refused(ap.UndoClosing(Xml("<Data/>")), "当前期间未关账，不能反关帐。");
+                Ok(new PriceAdjustment().SaveBill(Xml(AdjustXml("confirm", null, mguid, "12", new DateTime(2030, 1, 15)))));
                 Ok(ap.Closing(Xml("<Data/>")));
                 Refused(ap.Closing(Xml("<Data/>")), "当前期间已关帐。");
+                Refused(new PriceAdjustment().SaveBill(Xml(AdjustXml("insert", null, mguid, "13", new DateTime(2030, 1, 16)))), "单据日期对应的期间须为未结账状态。");
                 Refused(ap.UndoClose(Xml("<Data/>")), "当前期间已关帐，不能反结账。");
                 Ok(ap.Close(Xml("<Data/>")));
                 Assert.Equal(feb, Scalar("SELECT GUID FROM WM_ACCOUNTPERIOD WHERE ISCURRENT=1"));
                 Assert.Equal(1, Convert.ToInt32(Scalar("SELECT STATE FROM WM_ACCOUNTPERIOD WHERE GUID='" + jan + "'")));
-                Assert.Equal(10.0, Convert.ToDouble(Scalar("SELECT PLANP FROM WM_MATPLANPRICE WHERE APGUID='" + jan + "' AND MGUID='" + mguid + "'")));
+                Assert.Equal(12.0, Convert.ToDouble(Scalar("SELECT PLANP FROM WM_MATPLANPRICE WHERE APGUID='" + jan + "' AND MGUID='" + mguid + "'")));
                 Ok(ap.UndoClose(Xml("<Data/>")));
                 Assert.Equal(jan, Scalar("SELECT GUID FROM WM_ACCOUNTPERIOD WHERE ISCURRENT=1"));
                 Assert.Equal(0, Convert.ToInt32(Scalar("SELECT STATE FROM WM_ACCOUNTPERIOD WHERE GUID='" + jan + "'")));
                 Assert.Null(Scalar("SELECT PLANP FROM WM_MATPLANPRICE WHERE APGUID='" + jan + "'"));
+                Assert.Equal(12.0, Convert.ToDouble(Scalar("SELECT PLANP FROM WM_MATCODE WHERE GUID='" + mguid + "'")));
                 Ok(ap.Closing(Xml("<Data/>")));
                 Ok(ap.UndoClosing(Xml("<Data/>")));
                 Assert.Equal(0, Convert.ToInt32(Scalar("SELECT STATE FROM WM_ACCOUNTPERIOD WHERE GUID='" + jan + "'")));
@@ -116,9 +119,9 @@ namespace WM.Tests
                 Assert.Equal("单据日期对应的期间须为未结账状态。", Assert.Throws<Exception>(() => InTransaction((db, tran) => AccountPeriod.CheckAccountDate(bDate.AddDays(-1), db, tran, out year, out month))).Message);
         }
 
-        private static string AdjustXml(string cmd, OperateResult saved, string mguid, string price) =>
+        private static string AdjustXml(string cmd, OperateResult saved, string mguid, string price, DateTime? date = null) =>
             "<Data><CMDTYPE>" + cmd + "</CMDTYPE><MASTER><GUID>" + saved?.GUID + "</GUID><BILLID>" + saved?.CUSTOMERINFO + "</BILLID><UPDATESTAMP>" + saved?.UPDATESTAMP + "</UPDATESTAMP>"
-            + "<ACCOUNTDATE>" + DateTime.Today.ToString("yyyy-MM-dd") + "</ACCOUNTDATE></MASTER><MATS><R><MGUID>" + mguid + "</MGUID><N>4</N><PREPRICE>10</PREPRICE><CURPRICE>" + price + "</CURPRICE></R></MATS></Data>";
+            + "<ACCOUNTDATE>" + (date ?? DateTime.Today).ToString("yyyy-MM-dd") + "</ACCOUNTDATE></MASTER><MATS><R><MGUID>" + mguid + "</MGUID><N>4</N><PREPRICE>10</PREPRICE><CURPRICE>" + price + "</CURPRICE></R></MATS></Data>";
 
         [Fact]
         public void PriceAdjustmentIsSavedFoundConfirmedAndRepricesStock()
