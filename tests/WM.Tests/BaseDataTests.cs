@@ -12,7 +12,7 @@ using WH = Solvarix.SyncPlant.MIS.Bll.WM.BaseData.Warehouse;
 
 namespace WM.Tests
 {
-    /// <summary>Base data (J9, J10, J14, J17, J18): warehouses, sorts, supplier kinds, charge sorts, projects.</summary>
+    /// <summary>Base data (J9–J18): warehouses, sorts, materials and their import, merge and move, supplier kinds, suppliers, charge sorts, projects.</summary>
     public class BaseDataTests : WorldTest
     {
         private static string Guid(string table, string where) => Convert.ToString(Scalar("SELECT GUID FROM " + table + " WHERE " + where));
