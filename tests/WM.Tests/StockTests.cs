@@ -1,0 +1,114 @@
+using System;
+using System.Xml;
+using Solvarix.Common;
+using Solvarix.SyncPlant.MIS.Bll.WM.StockPack;
+using Xunit;
+
+namespace WM.Tests
+{
+    /// <summary>Stock in/out bills through BillProxy (J31, J32).</summary>
+    public class StockTests : StockTest
+    {
+        [Fact]
+        public void BillIsSavedFoundUpdatedAndDeleted()
+        {
+            Started();
+            string m = Material("ST-SAVE", "ST");
+            Assert.Equal("1", Ok(Proxy.IsAutoCode(Xml("<Data><BILLTYPE>31</BILLTYPE><CHILDTYPE>" + OtherType(0) + "</CHILDTYPE></Data>"))).SelectSingleNode("//AUTOCODE").InnerText);
+            OperateResult added = Proxy.Add(Xml(Bill(31, OtherType(0), Today, 1, Line(m, 10, 5, 50), "")));
+            Ok(added);
+            Assert.StartsWith("QTRKD" + DateTime.Today.ToString("yyyyMMdd") + "-", added.CUSTOMERINFO);
+            Assert.Equal(0, Convert.ToInt32(Scalar("SELECT STATE FROM WM_IOBILL WHERE GUID='" + added.GUID + "' AND BILLID='" + added.CUSTOMERINFO + "' AND SUMMONEY=50")));
+
+            XmlDocument found = Ok(Proxy.Find(Xml("<Data><BILLTYPE>31</BILLTYPE><WHID>" + WH + "</WHID><STATE>0</STATE></Data>")));
+            Assert.NotNull(found.SelectSingleNode("//R[GUID='" + added.GUID + "' and WHNAME='" + WH + " store' and TYPENAME='ST other 0']"));
+            XmlDocument all = Ok(Proxy.GetAll(Xml("<Data><BILLTYPE>31</BILLTYPE><GUID>" + added.GUID + "</GUID></Data>")));
+            Assert.Equal(added.CUSTOMERINFO, all.SelectSingleNode("/Data/MASTER/BILLID").InnerText);
+            Assert.Equal("10", all.SelectSingleNode("/Data/MATS/R[MCODE='ST-SAVE']/N1").InnerText);
+
+            OperateResult updated = Proxy.Update(Xml(Bill(31, OtherType(0), Today, 1, Line(m, 4, 5, 20) + Line(m, 2, 5, 10), "<GUID>" + added.GUID + "</GUID><UPDATESTAMP>" + added.UPDATESTAMP + "</UPDATESTAMP>")));
+            Ok(updated);
+            Assert.Equal(added.CUSTOMERINFO, updated.CUSTOMERINFO);
+            Assert.Equal(30.0, Convert.ToDouble(Scalar("SELECT SUMMONEY FROM WM_IOBILL WHERE GUID='" + added.GUID + "'")));
+            Assert.Equal(2, Convert.ToInt32(Scalar("SELECT COUNT(*) FROM WM_IOBILLDETAIL WHERE BILLGUID='" + added.GUID + "'")));
+            Assert.Contains("已被其他用户处理", Proxy.Update(Xml(Bill(31, OtherType(0), Today, 1, Line(m, 4, 5, 20), "<GUID>" + added.GUID + "</GUID><UPDATESTAMP>" + added.UPDATESTAMP + "</UPDATESTAMP>"))).ERROR);
+
+            Ok(Proxy.Delete(Xml("<Data><BILLTYPE>31</BILLTYPE><GUID>" + added.GUID + "</GUID></Data>")));
+            Assert.Equal(0, Convert.ToInt32(Scalar("SELECT COUNT(*) FROM WM_IOBILLDETAIL WHERE BILLGUID='" + added.GUID + "'")) + Convert.ToInt32(Scalar("SELECT COUNT(*) FROM WM_IOBILL WHERE GUID='" + added.GUID + "'")));
+        }
+
+        [Fact]
+        public void OtherInAndOutMoveStockAndUndo()
+        {
+            Started();
+            string m = Material("ST-IO", "ST");
+            OperateResult inBill = Proxy.Confirm(Xml(Bill(31, OtherType(0), Today, 1, Line(m, 10, 5, 50), "<BILLID>ST-IO-IN</BILLID>")));
+            Ok(inBill);
+            Assert.Equal("ST-IO-IN", inBill.CUSTOMERINFO);
+            Assert.Equal("10|50|5", StockRow(m));
+            Assert.Equal(10.0, Convert.ToDouble(Scalar("SELECT N1 FROM WM_MATSTOCKDETAIL WHERE MGUID='" + m + "' AND WHID='" + WH + "'")));
+
+            OperateResult outBill = Proxy.Confirm(Xml(Bill(30, OtherType(1), Today, 1, Line(m, 4, 5, 20), "<BILLID>ST-IO-OUT</BILLID>")));
+            Ok(outBill);
+            Assert.Equal("6|30|5", StockRow(m));
+            Assert.Equal(1, Convert.ToInt32(Scalar("SELECT STATE FROM WM_IOBILL WHERE GUID='" + outBill.GUID + "' AND SUMMONEY=20 AND IOFLAG=0")));
+
+            Assert.Equal("第1行物料出库数量不能超出库存数量。", Proxy.Confirm(Xml(Bill(30, OtherType(1), Today, 1, Line(m, 7, 5, 35), "<BILLID>ST-IO-OUT2</BILLID>"))).ERROR);
+            Assert.Equal("单据中的物料[ST-IO]取消确认不能引起库存为负。", Undo(31, inBill).ERROR);
+            Assert.Contains("已确认", Proxy.Delete(Xml("<Data><BILLTYPE>30</BILLTYPE><GUID>" + outBill.GUID + "</GUID></Data>")).ERROR);
+
+            Ok(Undo(30, outBill));
+            Assert.Equal("10|50|5", StockRow(m));
+            Ok(Undo(31, inBill));
+            Assert.Equal("0|0|5", StockRow(m));
+            Assert.Equal(0, Convert.ToInt32(Scalar("SELECT COUNT(*) FROM WM_IOBILL WHERE STATE=1 AND GUID IN ('" + inBill.GUID + "','" + outBill.GUID + "')")));
+        }
+    }
+
+    /// <summary>Helpers for stock bill requests, as the host's pages send them.</summary>
+    public abstract class StockTest : WorldTest
+    {
+        protected const string WH = "ST-W1";
+        protected static readonly BillProxy Proxy = new BillProxy();
+        protected static string Today { get { return DateTime.Today.ToString("yyyy-MM-dd"); } }
+
+        /// <summary>An other-bill category (0 in, 1 out) without its own numbering; returns its GUID.</summary>
+        protected static string OtherType(int ioflag)
+        {
+            string name = "ST other " + ioflag;
+            object guid = Scalar("SELECT GUID FROM WM_OTHERBILLTYPE WHERE TYPENAME='" + name + "'");
+            if (guid != null) return guid.ToString();
+            return Ok2(new Solvarix.SyncPlant.MIS.Bll.WM.SysConfig.OtherBillType().Add(Xml("<Data><Name>" + name + "</Name><Remark/><IOFLAG>" + ioflag + "</IOFLAG><AUTOCODE>0</AUTOCODE><PREFIX/><DATEFORMAT/><CONCAT/><RUNNINGNOLEN/></Data>"))).GUID;
+        }
+
+        protected static OperateResult Ok2(OperateResult result)
+        {
+            Ok(result);
+            return result;
+        }
+
+        protected static string Bill(int type, string childType, string date, int flag, string lines, string extra, string whid = WH)
+        {
+            Warehouse(whid);
+            return "<Data><BILLTYPE>" + type + "</BILLTYPE><CHILDTYPE>" + childType + "</CHILDTYPE><ACCOUNTDATE>" + date + "</ACCOUNTDATE><BILLFLAG>" + flag
+                + "</BILLFLAG><WHID>" + whid + "</WHID><SGUID/><REMARK/>" + extra + "<MATS>" + lines + "</MATS></Data>";
+        }
+
+        protected static string Line(string mguid, double n, double? p, double? m, string whid = WH, string pos = "", string batch = "", string extra = "")
+        {
+            return "<R><MGUID>" + mguid + "</MGUID><UNITFLAG>1</UNITFLAG><N>" + n + "</N><P>" + p + "</P><M>" + m + "</M><WHID>" + whid
+                + "</WHID><WHPOSID>" + pos + "</WHPOSID><MATBATCH>" + batch + "</MATBATCH>" + extra + "</R>";
+        }
+
+        protected static OperateResult Undo(int type, OperateResult confirmed)
+        {
+            return Proxy.UndoConfirm(Xml("<Data><GUID>" + confirmed.GUID + "</GUID><BILLTYPE>" + type + "</BILLTYPE><UPDATESTAMP>" + confirmed.UPDATESTAMP + "</UPDATESTAMP></Data>"));
+        }
+
+        /// <summary>N1|FM|FP1 of the material's stock row in the warehouse.</summary>
+        protected static string StockRow(string mguid, string whid = WH)
+        {
+            return string.Join("|", Array.ConvertAll(new[] { "N1", "FM", "FP1" }, c => Math.Round(Convert.ToDouble(Scalar("SELECT " + c + " FROM WM_MATSTOCK WHERE MGUID='" + mguid + "' AND WHID='" + whid + "'")), 6).ToString()));
+        }
+    }
+}
