@@ -55,6 +55,8 @@ namespace WM.Tests
 
             Assert.Equal("第1行物料出库数量不能超出库存数量。", Proxy.Confirm(Xml(Bill(30, OtherType(1), Today, 1, Line(m, 7, 5, 35), "<BILLID>ST-IO-OUT2</BILLID>"))).ERROR);
             Assert.Equal("单据中的物料[ST-IO]取消确认不能引起库存为负。", Undo(31, inBill).ERROR);
+            Assert.NotNull(Ok(Proxy.Query(Xml("<Data><IOFLAG>0</IOFLAG><BILLTYPE>30,20</BILLTYPE><MCODE>ST-IO</MCODE><WHID>" + WH + "</WHID></Data>"))).SelectSingleNode("//R[BILLID='ST-IO-OUT' and WHNAME='" + WH + " store']"));
+            Assert.Equal("4", Ok(Proxy.QueryDetail(Xml("<Data><IOFLAG>0</IOFLAG><MCODE>ST-IO</MCODE><BILLID>ST-IO-OUT</BILLID></Data>"))).SelectSingleNode("//R[BILLID='ST-IO-OUT']/N1").InnerText);
             Assert.Contains("已确认", Proxy.Delete(Xml("<Data><BILLTYPE>30</BILLTYPE><GUID>" + outBill.GUID + "</GUID></Data>")).ERROR);
 
             Ok(Undo(30, outBill));
@@ -62,6 +64,38 @@ namespace WM.Tests
             Ok(Undo(31, inBill));
             Assert.Equal("0|0|5", StockRow(m));
             Assert.Equal(0, Convert.ToInt32(Scalar("SELECT COUNT(*) FROM WM_IOBILL WHERE STATE=1 AND GUID IN ('" + inBill.GUID + "','" + outBill.GUID + "')")));
+        }
+
+        [Fact]
+        public void HarmlessMistakesGetTheCodesErrors()
+        {
+            Started();
+            string m = Material("ST-ERR", "ST");
+            string line = Line(m, 2, 5, 10);
+            Assert.Equal("仓库属性未设置。", Proxy.Add(Xml(Bill(31, OtherType(0), Today, 1, line, "").Replace("<WHID>" + WH + "</WHID><SGUID/>", "<WHID></WHID><SGUID/>"))).ERROR);
+            Assert.Equal("未找到单据日期对应的会计期间。", Proxy.Add(Xml(Bill(31, OtherType(0), DateTime.Today.AddYears(-20).ToString("yyyy-MM-dd"), 1, line, ""))).ERROR);
+            Assert.Equal("请选择单据类别。", Proxy.Add(Xml(Bill(30, "", Today, 1, line, ""))).ERROR);
+            Assert.Equal("物资系统已启用，不能进行期初入库相关操作。", Proxy.Add(Xml(Bill(0, "", Today, 1, line, ""))).ERROR);
+            Assert.Equal("请选择供应商。", Proxy.Add(Xml(Bill(11, "", Today, 1, line, ""))).ERROR);
+            Assert.Equal("传递参数billType错误。", Proxy.Add(Xml(Bill(99, "", Today, 1, line, ""))).ERROR);
+            // Purchase and fetch lines must come from an arrival order or a requisition.
+            Assert.Equal("第1行物料源单号或源单明细号未设置。", Proxy.Confirm(Xml(Bill(11, "", Today, 1, line, "").Replace("<SGUID/>", "<SGUID>" + Supplier("ST-S") + "</SGUID>"))).ERROR);
+            Assert.Equal("第1行物料源单号或源单明细号未设置。", Proxy.Confirm(Xml(Bill(20, "", Today, 1, line, ""))).ERROR);
+            Assert.Equal(0, Convert.ToInt32(Scalar("SELECT COUNT(*) FROM WM_IOBILLDETAIL WHERE MCODE='ST-ERR'")));
+        }
+
+        [Fact]
+        public void TransferAndStocktakeBillTypesAreListedButUndoneOnlyFromTheirSource()
+        {
+            Started();
+            string m = Material("ST-TYPES", "ST");
+            foreach (int type in new[] { 51, 61, 50, 60 })
+            {
+                OperateResult added = Ok2(Proxy.Add(Xml(Bill(type, "", Today, 1, Line(m, 1, 5, 5, batch: "B"), "<BILLID>ST-T" + type + "</BILLID>"))));
+                Assert.NotNull(Ok(Proxy.Find(Xml("<Data><BILLTYPE>" + type + "</BILLTYPE><WHID>" + WH + "</WHID></Data>"))).SelectSingleNode("//R[BILLID='ST-T" + type + "']"));
+                Assert.Equal("ST-T" + type, Ok(Proxy.GetAll(Xml("<Data><BILLTYPE>" + type + "</BILLTYPE><GUID>" + added.GUID + "</GUID></Data>"))).SelectSingleNode("/Data/MATS/R/BILLID").InnerText);
+                Assert.Equal("未设置源单属性。", Undo(type, added).ERROR);
+            }
         }
     }
 
