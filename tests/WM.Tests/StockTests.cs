@@ -99,6 +99,49 @@ namespace WM.Tests
         }
     }
 
+    public class StockRuleTests : StockTest
+    {
+        [Fact]
+        public void StockIsKeptByPositionAndBatch()
+        {
+            Started();
+            string m = Material("ST-POS", "ST");
+            Execute("UPDATE WM_SYSPARAMETER SET SPVALUE='1' WHERE SPID='WAREHOUSEPOSITIONUSED'");
+            try
+            {
+                // Positions go under a warehouse of their own, which must hold no stock yet.
+                if (Scalar("SELECT GUID FROM WM_WAREHOUSE WHERE WHID='ST-P1'") == null)
+                    Ok(new Solvarix.SyncPlant.MIS.Bll.WM.BaseData.Warehouse().AddPosition(Xml("<Data><ID>ST-P1</ID><NAME>ST shelf</NAME><PARENT>" + Scalar("SELECT GUID FROM WM_WAREHOUSE WHERE WHID='" + Warehouse("ST-W2") + "'") + "</PARENT><REMARK/><STOPFLAG>0</STOPFLAG></Data>")));
+                Ok(Proxy.Confirm(Xml(Bill(31, OtherType(0), Today, 1, Line(m, 5, 2, 10, "ST-W2", "ST-P1", "b1") + Line(m, 3, 2, 6, "ST-W2", "ST-P1", "B2"), "<BILLID>ST-POS-IN</BILLID>", "ST-W2"))));
+                Assert.Equal("8|16|2", StockRow(m, "ST-W2"));
+                Assert.Equal(5.0, Convert.ToDouble(Scalar("SELECT N1 FROM WM_MATSTOCKDETAIL WHERE MGUID='" + m + "' AND WHPOSID='ST-P1' AND MATBATCH='b1'")));
+                // The warehouse holds 8, but batch B2 only 3.
+                Assert.Equal("第1行物料出库数量不能超出库存数量。", Proxy.Confirm(Xml(Bill(30, OtherType(1), Today, 1, Line(m, 4, 2, 8, "ST-W2", "ST-P1", "B2"), "<BILLID>ST-POS-OUT1</BILLID>", "ST-W2"))).ERROR);
+                Ok(Proxy.Confirm(Xml(Bill(30, OtherType(1), Today, 1, Line(m, 3, 2, 6, "ST-W2", "ST-P1", "b2"), "<BILLID>ST-POS-OUT2</BILLID>", "ST-W2"))));
+                Assert.Equal("5|10|2", StockRow(m, "ST-W2"));
+                Assert.Equal(0.0, Convert.ToDouble(Scalar("SELECT N1 FROM WM_MATSTOCKDETAIL WHERE MGUID='" + m + "' AND WHPOSID='ST-P1' AND MATBATCH='B2'")));
+                Assert.Equal("第1行物料库位只能选择最小单位的库位。", Proxy.Confirm(Xml(Bill(31, OtherType(0), Today, 1, Line(m, 1, 2, 2, "ST-W2", "ST-W2"), "<BILLID>ST-POS-IN2</BILLID>", "ST-W2"))).ERROR);
+            }
+            finally
+            {
+                Execute("UPDATE WM_SYSPARAMETER SET SPVALUE='0' WHERE SPID='WAREHOUSEPOSITIONUSED'");
+            }
+        }
+
+        [Fact]
+        public void PlanPricedMaterialCarriesPlanAndDifferenceMoney()
+        {
+            Started();
+            string m = Material("ST-PLAN", "ST", 4);
+            Ok(Proxy.Confirm(Xml(Bill(31, OtherType(0), Today, 1, Line(m, 10, 5, 50), "<BILLID>ST-PLAN-IN</BILLID>"))));
+            Assert.Equal("40|10", Convert.ToString(Scalar("SELECT CONCAT(PM,'|',DM) FROM WM_IOBILLDETAIL WHERE BILLID='ST-PLAN-IN'")));
+            Assert.Equal("40|10", Convert.ToString(Scalar("SELECT CONCAT(PM,'|',DM) FROM WM_MATSTOCK WHERE MGUID='" + m + "'")));
+            Ok(Proxy.Confirm(Xml(Bill(30, OtherType(1), Today, 1, Line(m, 4, 5, 20), "<BILLID>ST-PLAN-OUT</BILLID>"))));
+            Assert.Equal("16|4", Convert.ToString(Scalar("SELECT CONCAT(PM,'|',DM) FROM WM_IOBILLDETAIL WHERE BILLID='ST-PLAN-OUT'")));
+            Assert.Equal("24|6", Convert.ToString(Scalar("SELECT CONCAT(PM,'|',DM) FROM WM_MATSTOCK WHERE MGUID='" + m + "'")));
+        }
+    }
+
     /// <summary>Helpers for stock bill requests, as the host's pages send them.</summary>
     public abstract class StockTest : WorldTest
     {

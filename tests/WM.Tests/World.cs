@@ -47,7 +47,7 @@ namespace WM.Tests
             if (guid != null) return guid.ToString();
             Ok(new Material().Add(Xml("<Data><MCODE>" + mcode + "</MCODE><MNAME>" + mcode + " name</MNAME><MNEMONICCODE/><MSID>" + Sort(msid) + "</MSID>"
                 + "<SPECS>S-" + mcode + "</SPECS><MATERIAL/><BARCODE/><IMAGECODE/><EQUIPNAME/><EQUIPMODEL/><MAINUNIT>个</MAINUNIT><ASSUNIT/><AP/><CONV/>"
-                + "<WHGUID/><MABC/><PRICEPLAN>" + (planPrice.HasValue ? 1 : 0) + "</PRICEPLAN><PLANP>" + planPrice + "</PLANP><MP>0</MP><PP>0</PP><SOTCKPERIOD/><ADDEDTAX>0.17</ADDEDTAX>"
+                + "<WHGUID/><MABC/><PRICEPLAN>" + (planPrice.HasValue ? 3 : 0) + "</PRICEPLAN><PLANP>" + planPrice + "</PLANP><MP>0</MP><PP>0</PP><SOTCKPERIOD/><ADDEDTAX>0.17</ADDEDTAX>"
                 + "<REMARK/><UBOUND/><LBOUND/><SBOUND/><CTRLFLAG>0</CTRLFLAG><MASSFLAG>0</MASSFLAG><BATCHFLAG>0</BATCHFLAG><MASSDAYS/><AGEFLAG>0</AGEFLAG>"
                 + "<ISCURRENTMAT>0</ISCURRENTMAT><STOPFLAG>0</STOPFLAG><CF/></Data>")));
             return Scalar("SELECT GUID FROM WM_MATCODE WHERE MCODE='" + mcode + "'").ToString();
