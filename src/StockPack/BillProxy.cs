@@ -1616,7 +1616,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
         /// </summary>
         private void UpdateOutBillSumMoney(DateTime bDate, DateTime eDate,Database db, DbTransaction dbTran)
         {
-            string sql = "UPDATE WM_IOBILL SET SUMMONEY=(SELECT SUM(B.FM) FROM WM_IOBILLDETAIL B WHERE B.BILLGUID=GUID)"+
+            string sql = "UPDATE WM_IOBILL SET SUMMONEY=(SELECT SUM(B.FM) FROM WM_IOBILLDETAIL B WHERE B.BILLGUID=WM_IOBILL.GUID)"+
                 " WHERE  BILLTYPE IN(20,30,60) AND STATE=1 " + " AND ACCOUNTDATE>=" + SqlHelper.Parameter("BDATE", SolvarixDB.Business) + " AND ACCOUNTDATE<" + SqlHelper.Parameter("EDATE",SolvarixDB.Business);
             DbCommand cmd = db.GetSqlStringCommand(sql);
             db.AddInParameter(cmd, "BDATE", DbType.DateTime, bDate);

@@ -1,5 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Data.Common;
 using System.Xml;
+using Microsoft.Practices.EnterpriseLibrary.Data;
+using Solvarix.SyncPlant.Common;
+using Solvarix.SyncPlant.MIS.Bll.WM.BaseData;
 using Solvarix.Common;
 using Solvarix.SyncPlant.MIS.Bll.WM.StockPack;
 using Xunit;
@@ -139,6 +144,54 @@ namespace WM.Tests
             Ok(Proxy.Confirm(Xml(Bill(30, OtherType(1), Today, 1, Line(m, 4, 5, 20), "<BILLID>ST-PLAN-OUT</BILLID>"))));
             Assert.Equal("16|4", Convert.ToString(Scalar("SELECT CONCAT(PM,'|',DM) FROM WM_IOBILLDETAIL WHERE BILLID='ST-PLAN-OUT'")));
             Assert.Equal("24|6", Convert.ToString(Scalar("SELECT CONCAT(PM,'|',DM) FROM WM_MATSTOCK WHERE MGUID='" + m + "'")));
+        }
+    }
+
+    /// <summary>Month-end cost calculation and balances (J34).</summary>
+    public class StockCostTests : StockTest
+    {
+        [Fact]
+        public void CostCalculateRepricesIssuesAtTheMonthAverage()
+        {
+            Started();
+            string m = Material("ST-AVG", "ST");
+            Execute("UPDATE WM_MATCODE SET PRICEPLAN=1 WHERE GUID='" + m + "'");
+            Ok(Proxy.Confirm(Xml(Bill(31, OtherType(0), Today, 1, Line(m, 10, 5, 50, "ST-W3"), "<BILLID>ST-AVG-IN1</BILLID>", "ST-W3"))));
+            OperateResult out1 = Ok2(Proxy.Confirm(Xml(Bill(30, OtherType(1), Today, 1, Line(m, 4, 5, 20, "ST-W3"), "<BILLID>ST-AVG-OUT1</BILLID>", "ST-W3"))));
+            Ok(Proxy.Confirm(Xml(Bill(31, OtherType(0), Today, 1, Line(m, 10, 8, 80, "ST-W3"), "<BILLID>ST-AVG-IN2</BILLID>", "ST-W3"))));
+            Ok(Proxy.Confirm(Xml(Bill(30, OtherType(1), Today, 1, Line(m, 2, 6, 12, "ST-W3"), "<BILLID>ST-AVG-OUT2</BILLID>", "ST-W3"))));
+            XmlDocument bills = Ok(Proxy.GetBillForCostCalculate(Xml("<Data><MSID>ST</MSID><WHID>ST-W3</WHID></Data>")));
+            Assert.Equal(2, bills.SelectNodes("//R[MCODE='ST-AVG']").Count);
+
+            Ok(Proxy.CostCalculate(Xml("<Data><MSID>ST</MSID><WHID>ST-W3</WHID></Data>")));
+            // (50 + 80) / (10 + 10) = 6.5 for every issue of the month.
+            Assert.Equal(26.0, Convert.ToDouble(Scalar("SELECT FM FROM WM_IOBILLDETAIL WHERE BILLID='ST-AVG-OUT1'")));
+            Assert.Equal(6.5, Convert.ToDouble(Scalar("SELECT FP1 FROM WM_IOBILLDETAIL WHERE BILLID='ST-AVG-OUT2'")));
+            Assert.Equal(13.0, Convert.ToDouble(Scalar("SELECT SUMMONEY FROM WM_IOBILL WHERE BILLID='ST-AVG-OUT2'")));
+            Assert.Equal("14|91|6.5", StockRow(m, "ST-W3"));
+            Assert.Equal(14.0, Convert.ToDouble(Scalar("SELECT N1 FROM WM_MATSTOCKDETAIL WHERE MGUID='" + m + "' AND WHID='ST-W3'")));
+
+            Database db = DatabaseFactory.CreateDatabase(SolvarixDB.Business);
+            using (DbConnection conn = db.CreateConnection())
+            {
+                conn.Open();
+                DbTransaction tran = conn.BeginTransaction();
+                DateTime bDate, eDate;
+                AccountPeriod.GetCurrent(db, tran, out bDate, out eDate);
+                List<string> mats = new List<string> { m };
+                Assert.Null(Proxy.GetBalanceBroughtForward(bDate, mats, db, tran).SelectSingleNode("//R[MGUID='" + m + "']"));
+                Assert.Equal("130", Proxy.GetBalanceIn(bDate, eDate, mats, db, tran).SelectSingleNode("//R[WHID='ST-W3']/FM").InnerText);
+                Assert.Equal("39", Proxy.GetBalanceOut(bDate, eDate, mats, db, tran).SelectSingleNode("//R[WHID='ST-W3']/FM").InnerText);
+                Assert.Equal("6", Proxy.GetDayBalance(bDate, eDate, mats, db, tran).SelectSingleNode("//R[WHID='ST-W3' and IOFLAG=0]/N1").InnerText);
+                // Refresh rebuilds stock from the confirmed bills.
+                Execute("UPDATE WM_MATSTOCK SET N1=999, FM=1 WHERE MGUID='" + m + "'");
+                Stock.Refresh(db, tran);
+                tran.Commit();
+            }
+            Assert.Equal("14|91|6.5", StockRow(m, "ST-W3"));
+
+            Ok(Proxy.AddInvoiceNo(Xml("<Data><GUID>" + out1.GUID + "</GUID><INVOICENO>ST-INV-1</INVOICENO></Data>")));
+            Assert.Equal("ST-INV-1", Scalar("SELECT INVOICENO FROM WM_IOBILL WHERE GUID='" + out1.GUID + "'"));
         }
     }
 
