@@ -195,6 +195,37 @@ namespace WM.Tests
         }
     }
 
+    /// <summary>Stock queries (J35).</summary>
+    public class StockQueryTests : StockTest
+    {
+        [Fact]
+        public void StockIsQueriedByWarehouseBatchAndPeriod()
+        {
+            Started();
+            string m = Material("ST-Q", "ST");
+            Ok(Proxy.Confirm(Xml(Bill(31, OtherType(0), Today, 1, Line(m, 10, 5, 50, "ST-W4", batch: "Q1"), "<BILLID>ST-Q-IN</BILLID>", "ST-W4"))));
+            Ok(Proxy.Confirm(Xml(Bill(30, OtherType(1), Today, 1, Line(m, 3, 5, 15, "ST-W4", batch: "Q1"), "<BILLID>ST-Q-OUT</BILLID>", "ST-W4"))));
+            string filter = "<MCODE>ST-Q</MCODE><WHID>ST-W4</WHID>";
+            XmlDocument total = Ok(Proxy.StockQuery(Xml("<Data>" + filter + "<WHPOSIDCHECK>0</WHPOSIDCHECK><MATBATCHCHECK>0</MATBATCHCHECK><GROUP>1</GROUP></Data>")));
+            Assert.Equal("35", total.SelectSingleNode("//R[MCODE='ST-Q' and WHNAME='ST-W4 store' and N1='7']/FM").InnerText);
+            XmlDocument batches = Ok(Proxy.StockQuery(Xml("<Data>" + filter + "<WHPOSIDCHECK>0</WHPOSIDCHECK><MATBATCHCHECK>1</MATBATCHCHECK><MATBATCH>Q</MATBATCH><GROUP>0</GROUP></Data>")));
+            Assert.Equal("7", batches.SelectSingleNode("//R[MATBATCH='Q1']/N1").InnerText);
+
+            Stock stock = new Stock();
+            Assert.Equal("7", Ok(stock.GetStockMaterialsByWhid(Xml("<Data>" + filter + "<MSID>ST</MSID></Data>"))).SelectSingleNode("//R[MCODE='ST-Q']/SN1").InnerText);
+            Assert.Equal("7", Ok(stock.GetDetail(Xml("<Data><WHID>ST-W4</WHID><MGUID>" + m + "</MGUID></Data>"))).SelectSingleNode("//R[MATBATCH='Q1']/N1").InnerText);
+            Assert.Equal("7", Ok(stock.GetMaterialsStockDetail(Xml("<Data><WHID>ST-W4</WHID><MGUIDLIST>" + m + "</MGUIDLIST><MATCH>0</MATCH></Data>"))).SelectSingleNode("//R[MCODE='ST-Q']/N1").InnerText);
+
+            string period = "<Data><BDATE>" + Today + "</BDATE><EDATE>" + Today + "</EDATE>" + filter + "<MNAME/><SPECS/><MSID/><HASTRANSFER>1</HASTRANSFER><HASINOUT>1</HASINOUT><NOINOUTNODIS>1</NOINOUTNODIS><NOENDMONEYNODIS>1</NOENDMONEYNODIS></Data>";
+            XmlDocument balance = Ok(stock.GetBalance(Xml(period)));
+            Assert.NotNull(balance.SelectSingleNode("/Data/MATS/R[MCODE='ST-Q']"));
+            Assert.Equal("50", balance.SelectSingleNode("/Data/IN/R[MGUID='" + m + "']/FM").InnerText);
+            Assert.Equal("15", balance.SelectSingleNode("/Data/OUT/R[MGUID='" + m + "']/FM").InnerText);
+            XmlNode row = Ok(stock.GetBalanceNew(Xml(period))).SelectSingleNode("/Data/MATS/R[MCODE='ST-Q']");
+            Assert.Equal("10|3|7|35", row.SelectSingleNode("IN1").InnerText + "|" + row.SelectSingleNode("ON1").InnerText + "|" + row.SelectSingleNode("EN1").InnerText + "|" + row.SelectSingleNode("EFM").InnerText);
+        }
+    }
+
     /// <summary>Helpers for stock bill requests, as the host's pages send them.</summary>
     public abstract class StockTest : WorldTest
     {
