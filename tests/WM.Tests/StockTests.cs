@@ -195,6 +195,39 @@ namespace WM.Tests
         }
     }
 
+    /// <summary>Fetch bills issued against a requisition at the stock's moving average, and their red bills (J31 Fetch, J33).</summary>
+    public class StockFetchTests : StockTest
+    {
+        [Fact]
+        public void FetchIssuesAtStockPriceAndIsReversedByRedBill()
+        {
+            Started();
+            string m = Material("ST-FETCH", "ST");
+            Ok(Proxy.Confirm(Xml(Bill(31, OtherType(0), Today, 1, Line(m, 10, 5, 50) + Line(m, 10, 8, 80), "<BILLID>ST-FETCH-IN</BILLID>"))));
+            Assert.Equal("20|130|6.5", StockRow(m));
+            string req = System.Guid.NewGuid().ToString("N").ToUpper();
+            Ok(new Requisition().SaveBill(Xml("<Data><CMDTYPE>insert</CMDTYPE><BILLID/><MASTER><GUID>" + req + "</GUID><AGREE/><BILLFLAG>1</BILLFLAG><REQUISITELDATE>" + Today + "</REQUISITELDATE><REMARK/><SPECID/><REQUISITEGUID/><REQUISITEID/><REQUISITENAME>ST dept</REQUISITENAME></MASTER>"
+                + "<MATS><R><OBGUID/><OBMGUID/><REMARK/><MUNIT>个</MUNIT><DEPTGUID/><DEPTNAME/><CSID/><PID/><PURPOSE/><MGUID>" + m + "</MGUID><MCODE>ST-FETCH</MCODE><MNAME/><SPECS/><MATERIAL/><IMAGECODE/><EQUIPGUID/><EQUIPNAME/><EQUIPMODEL/><EQUIPCODE/><MSID>ST</MSID><SPECID/><ISCURRENTMAT>0</ISCURRENTMAT>"
+                + "<MAINUNIT>个</MAINUNIT><ASSUNIT/><ADDEDTAX>0.17</ADDEDTAX><UNITFLAG>1</UNITFLAG><CONV/><RETURNOLD>0</RETURNOLD><RN>6</RN></R></MATS></Data>")));
+            string source = "<OBID>" + req + "</OBID><OBDID>" + Scalar("SELECT GUID FROM WM_REQUISITIONDETAIL WHERE BILLGUID='" + req + "'") + "</OBDID>";
+
+            // No price given: the issue goes out at the stock's average price.
+            OperateResult fetch = Ok2(Proxy.Confirm(Xml(Bill(20, "", Today, 1, Line(m, 4, null, null, extra: source), "<BILLID>ST-FETCH-1</BILLID>"))));
+            Assert.Equal(26.0, Convert.ToDouble(Scalar("SELECT SUMMONEY FROM WM_IOBILL WHERE GUID='" + fetch.GUID + "'")));
+            Assert.Equal("16|104|6.5", StockRow(m));
+            Assert.Equal(4.0, Convert.ToDouble(Scalar("SELECT FN1 FROM WM_REQUISITIONDETAIL WHERE BILLGUID='" + req + "'")));
+            Assert.Equal("第1行物料累计出库数量不能超出领料单审核数量。", Proxy.Confirm(Xml(Bill(20, "", Today, 1, Line(m, 3, null, null, extra: source), "<BILLID>ST-FETCH-2</BILLID>"))).ERROR);
+
+            Assert.NotNull(Ok(Proxy.GetFetchBillForRedWash(Xml("<Data><WHID>" + WH + "</WHID><MCODE>ST-FETCH</MCODE></Data>"))).SelectSingleNode("//R[GUID='" + fetch.GUID + "']"));
+            XmlNode mat = Ok(Proxy.GetFetchBillMatsForRedWash(Xml("<Data><BILLGUID>" + fetch.GUID + "</BILLGUID></Data>"))).SelectSingleNode("//R[RN1='4' and MSNAME='ST sort']");
+            string rubric = "<RUBRICOBDID>" + mat.SelectSingleNode("RUBRICOBDID").InnerText + "</RUBRICOBDID>";
+            Ok(Proxy.Confirm(Xml(Bill(20, "", Today, 0, Line(m, 1, 6.5, 6.5, extra: rubric), "<BILLID>ST-FETCH-RED1</BILLID>"))));
+            Assert.Equal("17|110.5|6.5", StockRow(m));
+            Assert.Equal(3.0, Convert.ToDouble(Scalar("SELECT FN1 FROM WM_REQUISITIONDETAIL WHERE BILLGUID='" + req + "'")));
+            Assert.Equal("第1行物料红冲数量不能超过对应蓝单的可红冲数量。", Proxy.Confirm(Xml(Bill(20, "", Today, 0, Line(m, 4, 6.5, 26, extra: rubric), "<BILLID>ST-FETCH-RED2</BILLID>"))).ERROR);
+        }
+    }
+
     /// <summary>Month-end cost calculation and balances (J34).</summary>
     public class StockCostTests : StockTest
     {
