@@ -47,8 +47,10 @@ namespace WM.Tests
         {
             Started();
             string m = Material("ST-IO", "ST");
-            OperateResult inBill = Proxy.Confirm(Xml(Bill(31, OtherType(0), Today, 1, Line(m, 10, 5, 50), "<BILLID>ST-IO-IN</BILLID>")));
-            Ok(inBill);
+            // A saved bill is confirmed with its GUID and stamp.
+            OperateResult saved = Ok2(Proxy.Add(Xml(Bill(31, OtherType(0), Today, 1, Line(m, 10, 5, 50), "<BILLID>ST-IO-IN</BILLID>"))));
+            OperateResult inBill = Ok2(Proxy.Confirm(Xml(Bill(31, OtherType(0), Today, 1, Line(m, 10, 5, 50), "<GUID>" + saved.GUID + "</GUID><BILLID>ST-IO-IN</BILLID><UPDATESTAMP>" + saved.UPDATESTAMP + "</UPDATESTAMP>"))));
+            Assert.Equal(saved.GUID, inBill.GUID);
             Assert.Equal("ST-IO-IN", inBill.CUSTOMERINFO);
             Assert.Equal("10|50|5", StockRow(m));
             Assert.Equal(10.0, Convert.ToDouble(Scalar("SELECT N1 FROM WM_MATSTOCKDETAIL WHERE MGUID='" + m + "' AND WHID='" + WH + "'")));
@@ -62,6 +64,9 @@ namespace WM.Tests
             Assert.Equal("单据中的物料[ST-IO]取消确认不能引起库存为负。", Undo(31, inBill).ERROR);
             Assert.NotNull(Ok(Proxy.Query(Xml("<Data><IOFLAG>0</IOFLAG><BILLTYPE>30,20</BILLTYPE><MCODE>ST-IO</MCODE><WHID>" + WH + "</WHID></Data>"))).SelectSingleNode("//R[BILLID='ST-IO-OUT' and WHNAME='" + WH + " store']"));
             Assert.Equal("4", Ok(Proxy.QueryDetail(Xml("<Data><IOFLAG>0</IOFLAG><MCODE>ST-IO</MCODE><BILLID>ST-IO-OUT</BILLID></Data>"))).SelectSingleNode("//R[BILLID='ST-IO-OUT']/N1").InnerText);
+            XmlDocument undoable = Ok(Proxy.GetBillForUndoConfirm(Xml("<Data><WHID>" + WH + "</WHID><MCODE>ST-IO</MCODE><MSID>ST</MSID></Data>")));
+            Assert.NotNull(undoable.SelectSingleNode("//R[GUID='" + inBill.GUID + "' and BILLTYPE='31']"));
+            Assert.NotNull(undoable.SelectSingleNode("//R[GUID='" + outBill.GUID + "' and BILLTYPE='30']"));
             Assert.Contains("已确认", Proxy.Delete(Xml("<Data><BILLTYPE>30</BILLTYPE><GUID>" + outBill.GUID + "</GUID></Data>")).ERROR);
 
             Ok(Undo(30, outBill));
@@ -241,6 +246,9 @@ namespace WM.Tests
             OperateResult out1 = Ok2(Proxy.Confirm(Xml(Bill(30, OtherType(1), Today, 1, Line(m, 4, 5, 20, "ST-W3"), "<BILLID>ST-AVG-OUT1</BILLID>", "ST-W3"))));
             Ok(Proxy.Confirm(Xml(Bill(31, OtherType(0), Today, 1, Line(m, 10, 8, 80, "ST-W3"), "<BILLID>ST-AVG-IN2</BILLID>", "ST-W3"))));
             Ok(Proxy.Confirm(Xml(Bill(30, OtherType(1), Today, 1, Line(m, 2, 6, 12, "ST-W3"), "<BILLID>ST-AVG-OUT2</BILLID>", "ST-W3"))));
+            string plan = Material("ST-AVGPLAN", "ST", 4);
+            Ok(Proxy.Confirm(Xml(Bill(31, OtherType(0), Today, 1, Line(plan, 10, 5, 50, "ST-W3"), "<BILLID>ST-AVGPLAN-IN</BILLID>", "ST-W3"))));
+            Ok(Proxy.Confirm(Xml(Bill(30, OtherType(1), Today, 1, Line(plan, 4, 6, 24, "ST-W3"), "<BILLID>ST-AVGPLAN-OUT</BILLID>", "ST-W3"))));
             XmlDocument bills = Ok(Proxy.GetBillForCostCalculate(Xml("<Data><MSID>ST</MSID><WHID>ST-W3</WHID></Data>")));
             Assert.Equal(2, bills.SelectNodes("//R[MCODE='ST-AVG']").Count);
 
@@ -250,6 +258,8 @@ namespace WM.Tests
             Assert.Equal(6.5, Convert.ToDouble(Scalar("SELECT FP1 FROM WM_IOBILLDETAIL WHERE BILLID='ST-AVG-OUT2'")));
             Assert.Equal(13.0, Convert.ToDouble(Scalar("SELECT SUMMONEY FROM WM_IOBILL WHERE BILLID='ST-AVG-OUT2'")));
             Assert.Equal("14|91|6.5", StockRow(m, "ST-W3"));
+            // A plan-priced material's issue goes out at the day's average, its difference money with it.
+            Assert.Equal("20|16|4", Convert.ToString(Scalar("SELECT CONCAT(FM,'|',PM,'|',DM) FROM WM_IOBILLDETAIL WHERE BILLID='ST-AVGPLAN-OUT'")));
             Assert.Equal(14.0, Convert.ToDouble(Scalar("SELECT N1 FROM WM_MATSTOCKDETAIL WHERE MGUID='" + m + "' AND WHID='ST-W3'")));
 
             Database db = DatabaseFactory.CreateDatabase(SolvarixDB.Business);
