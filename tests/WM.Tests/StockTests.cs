@@ -139,6 +139,23 @@ namespace WM.Tests
         }
 
         [Fact]
+        public void AuxiliaryUnitQuantitiesAreKeptInBothUnits()
+        {
+            Started();
+            string m = Material("ST-AUX", "ST");
+            Execute("UPDATE WM_MATCODE SET ASSUNIT='支', CONV=10 WHERE GUID='" + m + "'");
+            string aux = "<R><MGUID>" + m + "</MGUID><UNITFLAG>0</UNITFLAG><N>{0}</N><P>{1}</P><M>{2}</M><WHID>" + WH + "</WHID><WHPOSID/><MATBATCH/></R>";
+            Ok(Proxy.Confirm(Xml(Bill(31, OtherType(0), Today, 1, string.Format(aux, 30, 2, 60), "<BILLID>ST-AUX-IN</BILLID>"))));
+            Assert.Equal("3|60|20", StockRow(m));
+            Assert.Equal(30.0, Convert.ToDouble(Scalar("SELECT N0 FROM WM_MATSTOCK WHERE MGUID='" + m + "'")));
+            OperateResult outBill = Ok2(Proxy.Confirm(Xml(Bill(30, OtherType(1), Today, 1, string.Format(aux, 5, 2, 10), "<BILLID>ST-AUX-OUT</BILLID>"))));
+            Assert.Equal("2.5|50|20", StockRow(m));
+            Assert.Equal(25.0, Convert.ToDouble(Scalar("SELECT N0 FROM WM_MATSTOCKDETAIL WHERE MGUID='" + m + "'")));
+            Ok(Undo(30, outBill));
+            Assert.Equal("3|60|20", StockRow(m));
+        }
+
+        [Fact]
         public void PlanPricedMaterialCarriesPlanAndDifferenceMoney()
         {
             Started();
@@ -191,11 +208,16 @@ namespace WM.Tests
             Assert.Equal("第1行物料红字入库不能引起库存为负。", Proxy.Confirm(Xml(Bill(11, "", Today, 0, Line(m, 7, 6, 42, extra: rubric), "<BILLID>ST-RED-2</BILLID>").Replace("<SGUID/>", sguid))).ERROR);
             Ok(Proxy.Confirm(Xml(Bill(31, OtherType(0), Today, 1, Line(m, 5, 6, 30), "<BILLID>ST-RED-MORE</BILLID>"))));
             Assert.Equal("第1行物料红冲数量不能超过对应蓝单的可红冲数量。", Proxy.Confirm(Xml(Bill(11, "", Today, 0, Line(m, 7, 6, 42, extra: rubric), "<BILLID>ST-RED-2</BILLID>").Replace("<SGUID/>", sguid))).ERROR);
-            Assert.Equal("单据已被引用，不能取消确认。", Undo(11, blue).ERROR);
 
             Ok(Undo(11, red));
             Assert.Equal("0|0", Convert.ToString(Scalar("SELECT CONCAT(RUBRICN1,'|',RUBRICMONEY) FROM WM_IOBILLDETAIL WHERE BILLID='ST-RED-BLUE'")));
             Assert.Equal("15|90|6", StockRow(m));
+            // The blue bill stays referenced until the red bill is deleted.
+            Assert.Equal("单据已被引用，不能取消确认。", Undo(11, blue).ERROR);
+            Ok(Proxy.Delete(Xml("<Data><BILLTYPE>11</BILLTYPE><GUID>" + red.GUID + "</GUID></Data>")));
+            Ok(Undo(11, blue));
+            Assert.Equal("5|30|6", StockRow(m));
+            Assert.Equal(0.0, Convert.ToDouble(Scalar("SELECT FN1 FROM WM_ARRIVALORDERDETAIL WHERE GUID='" + arrival[1] + "'")));
             Assert.Null(Ok(Proxy.GetFetchBillForRedWash(Xml("<Data><WHID>" + WH + "</WHID><MCODE>ST-RED</MCODE></Data>"))).SelectSingleNode("//R"));
         }
     }
@@ -226,10 +248,16 @@ namespace WM.Tests
             Assert.NotNull(Ok(Proxy.GetFetchBillForRedWash(Xml("<Data><WHID>" + WH + "</WHID><MCODE>ST-FETCH</MCODE></Data>"))).SelectSingleNode("//R[GUID='" + fetch.GUID + "']"));
             XmlNode mat = Ok(Proxy.GetFetchBillMatsForRedWash(Xml("<Data><BILLGUID>" + fetch.GUID + "</BILLGUID></Data>"))).SelectSingleNode("//R[RN1='4' and MSNAME='ST sort']");
             string rubric = "<RUBRICOBDID>" + mat.SelectSingleNode("RUBRICOBDID").InnerText + "</RUBRICOBDID>";
-            Ok(Proxy.Confirm(Xml(Bill(20, "", Today, 0, Line(m, 1, 6.5, 6.5, extra: rubric), "<BILLID>ST-FETCH-RED1</BILLID>"))));
+            OperateResult red = Ok2(Proxy.Confirm(Xml(Bill(20, "", Today, 0, Line(m, 1, 6.5, 6.5, extra: rubric), "<BILLID>ST-FETCH-RED1</BILLID>"))));
             Assert.Equal("17|110.5|6.5", StockRow(m));
             Assert.Equal(3.0, Convert.ToDouble(Scalar("SELECT FN1 FROM WM_REQUISITIONDETAIL WHERE BILLGUID='" + req + "'")));
             Assert.Equal("第1行物料红冲数量不能超过对应蓝单的可红冲数量。", Proxy.Confirm(Xml(Bill(20, "", Today, 0, Line(m, 4, 6.5, 26, extra: rubric), "<BILLID>ST-FETCH-RED2</BILLID>"))).ERROR);
+            Assert.Equal("单据已被引用，不能取消确认。", Undo(20, fetch).ERROR);
+            Ok(Undo(20, red));
+            Ok(Proxy.Delete(Xml("<Data><BILLTYPE>20</BILLTYPE><GUID>" + red.GUID + "</GUID></Data>")));
+            Ok(Undo(20, fetch));
+            Assert.Equal("20|130|6.5", StockRow(m));
+            Assert.Equal(0.0, Convert.ToDouble(Scalar("SELECT FN1 FROM WM_REQUISITIONDETAIL WHERE BILLGUID='" + req + "'")));
         }
     }
 
