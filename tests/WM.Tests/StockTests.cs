@@ -43,6 +43,17 @@ namespace WM.Tests
         }
 
         [Fact]
+        public void CategoryWithItsOwnNumberingNumbersItsBills()
+        {
+            Started();
+            string m = Material("ST-NUM", "ST");
+            string type = Ok2(new Solvarix.SyncPlant.MIS.Bll.WM.SysConfig.OtherBillType().Add(Xml("<Data><Name>ST numbered</Name><Remark/><IOFLAG>1</IOFLAG><AUTOCODE>1</AUTOCODE><PREFIX>STN</PREFIX><DATEFORMAT>yyMM</DATEFORMAT><CONCAT>-</CONCAT><RUNNINGNOLEN>3</RUNNINGNOLEN></Data>"))).GUID;
+            string prefix = "STN" + DateTime.Today.ToString("yyMM") + "-";
+            Assert.Equal(prefix + "001", Ok2(Proxy.Add(Xml(Bill(30, type, Today, 1, Line(m, 1, 1, 1), "")))).CUSTOMERINFO);
+            Assert.Equal(prefix + "002", Ok2(Proxy.Add(Xml(Bill(30, type, Today, 1, Line(m, 1, 1, 1), "")))).CUSTOMERINFO);
+        }
+
+        [Fact]
         public void OtherInAndOutMoveStockAndUndo()
         {
             Started();
@@ -130,6 +141,9 @@ namespace WM.Tests
                 Ok(Proxy.Confirm(Xml(Bill(30, OtherType(1), Today, 1, Line(m, 3, 2, 6, "ST-W2", "ST-P1", "b2"), "<BILLID>ST-POS-OUT2</BILLID>", "ST-W2"))));
                 Assert.Equal("5|10|2", StockRow(m, "ST-W2"));
                 Assert.Equal(0.0, Convert.ToDouble(Scalar("SELECT N1 FROM WM_MATSTOCKDETAIL WHERE MGUID='" + m + "' AND WHPOSID='ST-P1' AND MATBATCH='B2'")));
+                XmlDocument byPosition = Ok(Proxy.StockQuery(Xml("<Data><MCODE>ST-POS</MCODE><WHID>ST-W2</WHID><WHPOSIDCHECK>1</WHPOSIDCHECK><MATBATCHCHECK>1</MATBATCHCHECK><WHPOSID>ST shelf</WHPOSID><GROUP>2</GROUP></Data>")));
+                Assert.Equal("5", byPosition.SelectSingleNode("//R[WHPOSNAME='ST shelf' and MATBATCH='b1']/N1").InnerText);
+                Assert.Null(byPosition.SelectSingleNode("//R[MATBATCH='B2']"));
                 Assert.Equal("第1行物料库位只能选择最小单位的库位。", Proxy.Confirm(Xml(Bill(31, OtherType(0), Today, 1, Line(m, 1, 2, 2, "ST-W2", "ST-W2"), "<BILLID>ST-POS-IN2</BILLID>", "ST-W2"))).ERROR);
             }
             finally
