@@ -48,7 +48,8 @@ public static class Program
         Type[] types = typeof(Sys).Assembly.GetExportedTypes().Where(t => t.FullName.EndsWith("." + className)).ToArray();
         if (types.Length != 1)
             throw new ArgumentException(types.Length == 0 ? "no class " + className : "say which: " + string.Join(", ", types.Select(t => t.FullName)));
-        foreach (MethodInfo method in types[0].GetMethods().Where(m => m.Name == methodName))
+        // The workflow engine's calls may be explicit interface members: look on the interfaces too.
+        foreach (MethodInfo method in types[0].GetMethods().Concat(types[0].GetInterfaces().SelectMany(i => i.GetMethods())).Where(m => m.Name == methodName))
         {
             ParameterInfo[] parameters = method.GetParameters();
             if (parameters.Count(p => !p.IsOut) != args.Length) continue;
@@ -84,6 +85,8 @@ public static class Program
             return routeArgs;
         }
         if (type.IsEnum) return Enum.Parse(type, arg);
+        // IBizForm.Save(string) takes the request's XML text.
+        if (type == typeof(string) && arg.EndsWith(".xml") && File.Exists(arg)) return File.ReadAllText(arg);
         return Convert.ChangeType(arg, Nullable.GetUnderlyingType(type) ?? type, CultureInfo.InvariantCulture);
     }
 

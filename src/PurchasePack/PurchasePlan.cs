@@ -731,12 +731,11 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
                     double pn1 = 0;
                     double? pn0 = null;
                     AddBillMaterialPlan(billGuid, guid, planNodes, db, dbTrans, out pn1, out pn0);
-                    // The RN figures are overwritten with the link totals. This UPDATE keys on
-                    // guid2, the client GUID, while the inserted line got the new GUID from
-                    // AddBillMaterial.
+                    // The RN figures are overwritten with the link totals, on the inserted line's
+                    // new GUID.
                     cmdText = "UPDATE WM_PURCHASEPLANDETAIL SET RN1=" + SqlHelper.Parameter("RN1", SolvarixDB.Business) + ",RN0=" + SqlHelper.Parameter("RN0", SolvarixDB.Business) + " WHERE GUID=" + SqlHelper.Parameter("GUID", SolvarixDB.Business);
                     dbc = db.GetSqlStringCommand(cmdText);
-                    db.AddInParameter(dbc, "GUID", System.Data.DbType.String, guid2);
+                    db.AddInParameter(dbc, "GUID", System.Data.DbType.String, guid);
                     db.AddInParameter(dbc, "RN1", System.Data.DbType.Double, pn1);
                     db.AddInParameter(dbc, "RN0", System.Data.DbType.Double, pn0.HasValue ? pn0.Value.ToString() : null);
                     db.ExecuteNonQuery(dbc, dbTrans);
@@ -806,11 +805,10 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
                     double pn1 = 0;
                     double? pn0 = null;
                     AddBillMaterialPlan(billGuid, guid, planNodes, db, dbTrans, out pn1, out pn0);
-                    // As in Add, the totals are written with the client GUID, not the newly
-                    // generated line GUID.
+                    // As in Add, the totals are written on the newly generated line GUID.
                     cmdText = "UPDATE WM_PURCHASEPLANDETAIL SET RN1=" + SqlHelper.Parameter("RN1", SolvarixDB.Business) + ",RN0=" + SqlHelper.Parameter("RN0", SolvarixDB.Business) + " WHERE GUID=" + SqlHelper.Parameter("GUID", SolvarixDB.Business);
                     dbc = db.GetSqlStringCommand(cmdText);
-                    db.AddInParameter(dbc, "GUID", System.Data.DbType.String, matGuid);
+                    db.AddInParameter(dbc, "GUID", System.Data.DbType.String, guid);
                     db.AddInParameter(dbc, "RN1", System.Data.DbType.Double, pn1);
                     db.AddInParameter(dbc, "RN0", System.Data.DbType.Double, pn0.HasValue ? pn0.Value.ToString() : null);
                     db.ExecuteNonQuery(dbc, dbTrans);
