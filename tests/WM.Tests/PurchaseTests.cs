@@ -89,6 +89,51 @@ namespace WM.Tests
             return guid;
         }
 
+        /// <summary>An order of qty from the plan line at the price, audited (lines confirmed at cn, default qty) as agreed and ended; returns its GUID.</summary>
+        protected static string ApprovedOrder(string planLine, string sguid, double qty, double price, double cn = -1)
+        {
+            PurchaseOrder order = new PurchaseOrder();
+            string guid = NewGuid(), client = NewGuid();
+            string mguid = Convert.ToString(Scalar("SELECT MGUID FROM WM_PURCHASEPLANDETAIL WHERE GUID='" + planLine + "'"));
+            Ok(order.SaveBill(Xml("<Data><CMDTYPE>insert</CMDTYPE><MASTER><GUID>" + guid + "</GUID><SGUID>" + sguid + "</SGUID><BUYERGUID>" + User + "</BUYERGUID><BUYERNAME>管理员</BUYERNAME><ORDERDATE>"
+                + DateTime.Today.ToString("yyyy-MM-dd") + "</ORDERDATE><REMARK/></MASTER><MATS><R><GUID>" + client + "</GUID>" + Mat(mguid) + "<ADDEDTAX>0.1</ADDEDTAX><RN>" + qty + "</RN><P>" + price + "</P></R></MATS>"
+                + "<PLANORDER><R><POMGUID>" + client + "</POMGUID><PMGUID>" + planLine + "</PMGUID><PN1>" + qty + "</PN1><PN0/><UNITFLAG>1</UNITFLAG><CONV/><ON>" + qty + "</ON></R></PLANORDER></Data>")));
+            string line = Line("WM_PURCHASEORDERDETAIL", guid);
+            string link = Convert.ToString(Scalar("SELECT GUID FROM WM_PURCHASEPLANORDERED WHERE POGUID='" + guid + "'"));
+            if (cn < 0) cn = qty;
+            Ok(order.SaveBill(Xml("<Data><CMDTYPE>audit</CMDTYPE><MASTER><GUID>" + guid + "</GUID><BILLID>x</BILLID><UPDATESTAMP>" + Stamp("WM_PURCHASEORDER", guid) + "</UPDATESTAMP><AGREE>1</AGREE><SGUID>" + sguid
+                + "</SGUID><BUYERGUID>" + User + "</BUYERGUID><ORDERDATE>" + DateTime.Today.ToString("yyyy-MM-dd") + "</ORDERDATE></MASTER><MATS><R><GUID>" + line + "</GUID><UNITFLAG>1</UNITFLAG><CONV/><ADDEDTAX>0.1</ADDEDTAX><CN>" + qty + "</CN><P>" + price + "</P></R></MATS>"
+                + "<PLANORDER><R><GUID>" + link + "</GUID><POMGUID>" + line + "</POMGUID><UNITFLAG>1</UNITFLAG><CONV/><CN>" + cn + "</CN></R></PLANORDER></Data>")));
+            End(order, guid);
+            return guid;
+        }
+
+        /// <summary>An arrival (or, with a ReturnedPurchaseInvoice, a return: BILLFLAG 0) of qty against the source line, audited as agreed and ended; returns its GUID.</summary>
+        protected static string ApprovedArrival(ArrivalOrder bill, string table, string srcLine, string sguid, double qty, double money)
+        {
+            string guid = NewGuid();
+            string flag = bill is ReturnedPurchaseInvoice ? "0" : "1";
+            string src = Convert.ToString(Scalar("SELECT BILLGUID FROM " + table + " WHERE GUID='" + srcLine + "'"));
+            string mguid = Convert.ToString(Scalar("SELECT MGUID FROM " + table + " WHERE GUID='" + srcLine + "'"));
+            string master = "<GUID>" + guid + "</GUID><SGUID>" + sguid + "</SGUID><BILLFLAG>" + flag + "</BILLFLAG><ARRIVALDATE>" + DateTime.Today.ToString("yyyy-MM-dd") + "</ARRIVALDATE>";
+            string line = "<OBGUID>" + src + "</OBGUID><OBMGUID>" + srcLine + "</OBMGUID><ADDEDTAX>0.1</ADDEDTAX><MONEY>" + money + "</MONEY><TMONEY>" + money * 1.1 + "</TMONEY>";
+            Ok(bill.SaveBill(Xml("<Data><CMDTYPE>insert</CMDTYPE><MASTER>" + master + "</MASTER><MATS><R>" + Mat(mguid) + line + "<RN>" + qty + "</RN></R></MATS></Data>")));
+            Ok(bill.SaveBill(Xml("<Data><CMDTYPE>audit</CMDTYPE><MASTER>" + master + "<BILLID>x</BILLID><UPDATESTAMP>" + Stamp("WM_ARRIVALORDER", guid) + "</UPDATESTAMP><AGREE>1</AGREE></MASTER>"
+                + "<MATS><R><GUID>" + Line("WM_ARRIVALORDERDETAIL", guid) + "</GUID><UNITFLAG>1</UNITFLAG><CONV/>" + line + "<CN>" + qty + "</CN></R></MATS></Data>")));
+            End(bill, guid);
+            return guid;
+        }
+
+        /// <summary>A confirmed Purchase stock bill (BILLTYPE 11; BILLFLAG 0 for a return) taking qty from the arrival line; returns the XML to confirm it with.</summary>
+        protected static string StockIn(string arrivalLine, string whid, double qty, int billFlag = 1)
+        {
+            string arrival = Convert.ToString(Scalar("SELECT BILLGUID FROM WM_ARRIVALORDERDETAIL WHERE GUID='" + arrivalLine + "'"));
+            string sguid = Convert.ToString(Scalar("SELECT SGUID FROM WM_ARRIVALORDER WHERE GUID='" + arrival + "'"));
+            string mguid = Convert.ToString(Scalar("SELECT MGUID FROM WM_ARRIVALORDERDETAIL WHERE GUID='" + arrivalLine + "'"));
+            return "<Data><BILLTYPE>11</BILLTYPE><ACCOUNTDATE>" + DateTime.Today.ToString("yyyy-MM-dd") + "</ACCOUNTDATE><BILLFLAG>" + billFlag + "</BILLFLAG><WHID>" + whid + "</WHID><SGUID>" + sguid + "</SGUID><REMARK/>"
+                + "<MATS><R><MGUID>" + mguid + "</MGUID><UNITFLAG>1</UNITFLAG><N>" + qty + "</N><P>10</P><M>" + qty * 10 + "</M><WHID>" + whid + "</WHID><OBID>" + arrival + "</OBID><OBDID>" + arrivalLine + "</OBDID></R></MATS></Data>";
+        }
+
         protected static string Line(string table, string billGuid)
         {
             return Convert.ToString(Scalar("SELECT GUID FROM " + table + " WHERE BILLGUID='" + billGuid + "' ORDER BY SHOWORDER LIMIT 1"));
@@ -154,6 +199,61 @@ namespace WM.Tests
             XmlDocument bill = Ok(new PriceSheet().GetAll(Xml("<Data><GUID>" + guid + "</GUID></Data>")));
             Assert.Equal(sguid, bill.SelectSingleNode("/Data/QUOTATION/R/SGUID").InnerText);
             Assert.Equal("1", bill.SelectSingleNode("/Data/QUOTEMATS/R/SELECTED").InnerText);
+        }
+            [Fact]
+        public void OrderTakesPlanQuantityAndIsOfferedForArrival()
+        {
+            string reqLine = Line("WM_REQUIREMENTDETAIL", ApprovedRequirement(Material("PU-O1", "PU"), 8));
+            string planLine = Line("WM_PURCHASEPLANDETAIL", ApprovedPlan(reqLine, 8));
+            string sguid = Supplier("PU-S3");
+            string order = ApprovedOrder(planLine, sguid, 5, 20);
+            Assert.Equal(5.0, Convert.ToDouble(Scalar("SELECT ON1 FROM WM_PURCHASEPLANDETAIL WHERE GUID='" + planLine + "'")));
+            XmlDocument bill = Ok(new PurchaseOrder().GetAll(Xml("<Data><GUID>" + order + "</GUID></Data>")));
+            Assert.Equal("2", bill.SelectSingleNode("/Data/MASTER/STATE").InnerText);
+            Assert.Equal("110", bill.SelectSingleNode("/Data/MASTER/TMONEY").InnerText);
+            Assert.NotNull(Ok(new PurchaseOrder().GetBillForArrive(Xml("<Data><SGUID>" + sguid + "</SGUID></Data>"))).SelectSingleNode("//R[GUID='" + order + "']"));
+            XmlDocument mats = Ok(new PurchaseOrder().GetBillMaterialsForArrive(Xml("<Data><BILLGUID>" + order + "</BILLGUID></Data>")));
+            Assert.Equal("5", mats.SelectSingleNode("//R/RN1").InnerText);
+        }
+            [Fact]
+        public void ArrivalTakesOrderQuantityAndStockInConsumesIt()
+        {
+            Started();
+            string reqLine = Line("WM_REQUIREMENTDETAIL", ApprovedRequirement(Material("PU-A1", "PU"), 8));
+            string planLine = Line("WM_PURCHASEPLANDETAIL", ApprovedPlan(reqLine, 8));
+            string sguid = Supplier("PU-S4");
+            string orderLine = Line("WM_PURCHASEORDERDETAIL", ApprovedOrder(planLine, sguid, 8, 10));
+            string arrival = ApprovedArrival(new ArrivalOrder(), "WM_PURCHASEORDERDETAIL", orderLine, sguid, 5, 50);
+            Assert.Equal(5.0, Convert.ToDouble(Scalar("SELECT AN1 FROM WM_PURCHASEORDERDETAIL WHERE GUID='" + orderLine + "'")));
+            Assert.NotNull(Ok(new ArrivalOrder().GetBillForStockIn(Xml("<Data><SGUID>" + sguid + "</SGUID></Data>"))).SelectSingleNode("//R[GUID='" + arrival + "']"));
+            string arrivalLine = Line("WM_ARRIVALORDERDETAIL", arrival);
+            XmlDocument mats = Ok(new ArrivalOrder().GetBillMaterialsForStockIn(Xml("<Data><BILLGUID>" + arrival + "</BILLGUID></Data>")));
+            Assert.Equal("5", mats.SelectSingleNode("//R[OBDID='" + arrivalLine + "']/N1").InnerText);
+            Ok(new Solvarix.SyncPlant.MIS.Bll.WM.StockPack.BillProxy().Confirm(Xml(StockIn(arrivalLine, Warehouse("PU-W1"), 5))));
+            Assert.Equal(5.0, Convert.ToDouble(Scalar("SELECT FN1 FROM WM_ARRIVALORDERDETAIL WHERE GUID='" + arrivalLine + "'")));
+            Assert.Equal("1", Convert.ToString(Scalar("SELECT CLOSESTATE FROM WM_ARRIVALORDER WHERE GUID='" + arrival + "'")));
+        }
+            [Fact]
+        public void ReturnTakesReceiptQuantityAndRedStockBillReversesIt()
+        {
+            Started();
+            string reqLine = Line("WM_REQUIREMENTDETAIL", ApprovedRequirement(Material("PU-T1", "PU"), 6));
+            string sguid = Supplier("PU-S5");
+            string orderLine = Line("WM_PURCHASEORDERDETAIL", ApprovedOrder(Line("WM_PURCHASEPLANDETAIL", ApprovedPlan(reqLine, 6)), sguid, 6, 10));
+            string arrivalLine = Line("WM_ARRIVALORDERDETAIL", ApprovedArrival(new ArrivalOrder(), "WM_PURCHASEORDERDETAIL", orderLine, sguid, 6, 60));
+            Ok(new Solvarix.SyncPlant.MIS.Bll.WM.StockPack.BillProxy().Confirm(Xml(StockIn(arrivalLine, Warehouse("PU-W1"), 6))));
+            string receipt = Convert.ToString(Scalar("SELECT BILLGUID FROM WM_IOBILLDETAIL WHERE OBDID='" + arrivalLine + "'"));
+            Assert.NotNull(Ok(new ReturnedPurchaseInvoice().GetBillForReturn(Xml("<Data><SGUID>" + sguid + "</SGUID></Data>"))).SelectSingleNode("//R[GUID='" + receipt + "']"));
+            XmlDocument mats = Ok(new ReturnedPurchaseInvoice().GetBillMaterialsForReturn(Xml("<Data><BILLGUID>" + receipt + "</BILLGUID></Data>")));
+            string receiptLine = mats.SelectSingleNode("//R/OBMGUID").InnerText;
+            string ret = ApprovedArrival(new ReturnedPurchaseInvoice(), "WM_IOBILLDETAIL", receiptLine, sguid, 2, 20);
+            Assert.Equal("2", Convert.ToString(Scalar("SELECT STATE FROM WM_ARRIVALORDER WHERE GUID='" + ret + "'")));
+            string retLine = Line("WM_ARRIVALORDERDETAIL", ret);
+            string red = StockIn(retLine, "PU-W1", 2, 0).Replace("</OBDID>", "</OBDID><RUBRICOBDID>" + receiptLine + "</RUBRICOBDID>");
+            Ok(new Solvarix.SyncPlant.MIS.Bll.WM.StockPack.BillProxy().Confirm(Xml(red)));
+            Assert.Equal(2.0, Convert.ToDouble(Scalar("SELECT FN1 FROM WM_ARRIVALORDERDETAIL WHERE GUID='" + retLine + "'")));
+            Assert.Equal(2.0, Convert.ToDouble(Scalar("SELECT RUBRICN1 FROM WM_IOBILLDETAIL WHERE GUID='" + receiptLine + "'")));
+            Assert.Equal(4.0, Convert.ToDouble(Scalar("SELECT FN1 FROM WM_ARRIVALORDERDETAIL WHERE GUID='" + arrivalLine + "'")));
         }
     }
 }
