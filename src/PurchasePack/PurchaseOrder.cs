@@ -1077,9 +1077,8 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
 
                         strSql = @"UPDATE WM_PURCHASEORDERDETAIL SET CN1=" + SqlHelper.Parameter("CN1", SolvarixDB.Business) + ",CN0=" + SqlHelper.Parameter("CN0", SolvarixDB.Business) + ",TMONEY=" + SqlHelper.Parameter("TMONEY", SolvarixDB.Business) + ",MONEY=" + SqlHelper.Parameter("MONEY", SolvarixDB.Business) + " WHERE GUID=" + SqlHelper.Parameter("GUID", SolvarixDB.Business);
                         cmd = db.GetSqlStringCommand(strSql);
-                        // guidTemp stays "" in this loop, so this update matches no row unless a
-                        // line has an empty GUID.
-                        db.AddInParameter(cmd, "GUID", DbType.String, guidTemp);
+                        // Audit keeps the line GUIDs, so the line is the one sent (billGuid).
+                        db.AddInParameter(cmd, "GUID", DbType.String, billGuid);
                         db.AddInParameter(cmd, "CN1", DbType.Double, n1);
                         db.AddInParameter(cmd, "CN0", DbType.Double, n0);
                         db.AddInParameter(cmd, "TMONEY", DbType.Double, BillFrameWork.Round(n1 * tempPrice, 2));

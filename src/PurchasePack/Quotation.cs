@@ -395,10 +395,11 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
                     }
                     strSql += " ) ";
                 }
-                // This keeps only the latest send date of each material from each supplier.
-                strSql += " AND B.SENDDATE = (SELECT MAX(SENDDATE) FROM";
-                strSql += " (SELECT B1.SENDDATE FROM WM_QUOTATIONDETAIL A1 LEFT JOIN WM_QUOTATION  B1 ON A1.BILLGUID=B1.GUID";
-                strSql += " WHERE A1.MGUID=A.MGUID AND B1.SGUID=B.SGUID) TMP1)";
+                // This keeps only the latest send date of each material from each supplier. No
+                // derived table here: MariaDB does not see the outer A and B inside one.
+                strSql += " AND B.SENDDATE = (SELECT MAX(B1.SENDDATE)";
+                strSql += " FROM WM_QUOTATIONDETAIL A1 LEFT JOIN WM_QUOTATION  B1 ON A1.BILLGUID=B1.GUID";
+                strSql += " WHERE A1.MGUID=A.MGUID AND B1.SGUID=B.SGUID)";
                 // Grouping with MAX(UPDATESTAMP) collapses several bills sent on that latest date
                 // into one row.
                 strSql += " GROUP BY A.MGUID,B.SGUID,C.MCODE,C.MNAME,C.SPECS,C.MATERIAL,C.MAINUNIT,C.PP,D.SNAME,B.SENDDATE) TMP";

@@ -156,6 +156,39 @@ namespace WM.Tests
             Assert.NotNull(found.SelectSingleNode("//R[GUID='" + guid + "']"));
         }
         [Fact]
+        public void RequirementIsOfferedToLaterBillsAndReports()
+        {
+            string mguid = Material("PU-R4", "PU");
+            string guid = ApprovedRequirement(mguid, 7);
+            string line = Line("WM_REQUIREMENTDETAIL", guid);
+            Requirement req = new Requirement();
+            string ym = "<YEAR>" + DateTime.Today.Year + "</YEAR><MONTH>" + DateTime.Today.Month + "</MONTH><MCODE>PU-R4</MCODE>";
+            Assert.NotNull(Ok(req.Query(Xml("<Data>" + ym + "</Data>"))).SelectSingleNode("//R[GUID='" + guid + "']"));
+            Assert.Equal("7", Ok(req.QueryMaterials(Xml("<Data>" + ym + "</Data>"))).SelectSingleNode("//R[GUID='" + line + "']/CN1").InnerText);
+            Assert.Equal("7", Ok(req.GetMaterialsForOrder(Xml("<Data><PGGUID/><SGUID/><REQUIREYEAR>" + DateTime.Today.Year + "</REQUIREYEAR><REQUIREMONTH>" + DateTime.Today.Month + "</REQUIREMONTH></Data>"))).SelectSingleNode("//R[PMGUID='" + line + "']/PN1").InnerText);
+            Assert.NotNull(Ok(req.GetMaterialsForQuote(Xml("<Data><MCODE>PU-R4</MCODE></Data>"))).SelectSingleNode("//R[GUID='" + line + "']"));
+            Assert.NotNull(Ok(req.GetBillForRequsite(Xml("<Data/>"))).SelectSingleNode("//R[GUID='" + guid + "']"));
+            Assert.Equal("7", Ok(req.GetBillMaterialsForRequsite(Xml("<Data><BILLGUID>" + guid + "</BILLGUID></Data>"))).SelectSingleNode("//R[OBMGUID='" + line + "']/RN1").InnerText);
+            Ok(req.UpdateBIllDetail(Xml("<Data><GUID>" + line + "</GUID><ORDERDESC>ordered</ORDERDESC><ARRIVEDESC>due</ARRIVEDESC></Data>")));
+            Assert.Equal("due", Convert.ToString(Scalar("SELECT ARRIVEDESC FROM WM_REQUIREMENTDETAIL WHERE GUID='" + line + "'")));
+        }
+
+        [Fact]
+        public void ExtendedRequirementGoesThroughTheWorkflowAndIsSummed()
+        {
+            RequirementExtender ext = new RequirementExtender();
+            string guid = NewGuid();
+            Ok(ext.SaveBill(Xml("<Data><CMDTYPE>insert</CMDTYPE><MASTER><GUID>" + guid + "</GUID><REQUIREYEAR>" + DateTime.Today.Year + "</REQUIREYEAR><REQUIREMONTH>" + DateTime.Today.Month
+                + "</REQUIREMONTH><DEPTNAME>PU ext</DEPTNAME></MASTER><MATS><R>" + Mat(Material("PU-X1", "PU")) + "<RN>3</RN><UP>4</UP></R></MATS></Data>")));
+            Assert.Equal("Approve1", Convert.ToString(Scalar("SELECT WFSTATEID FROM WM_REQUIREMENT WHERE GUID='" + guid + "'")));
+            Assert.Equal(12.0, Convert.ToDouble(Scalar("SELECT REQUIREMONEY FROM WM_REQUIREMENT WHERE GUID='" + guid + "'")));
+            End(ext, guid);
+            Assert.NotNull(Ok(ext.Find(Xml("<Data><STATE>End</STATE></Data>"))).SelectSingleNode("//R[GUID='" + guid + "']"));
+            Assert.NotNull(Ok(ext.Query(Xml("<Data><MCODE>PU-X1</MCODE><STATE>End</STATE></Data>"))).SelectSingleNode("//R[GUID='" + guid + "']"));
+            Assert.NotNull(Ok(ext.QueryMaterials(Xml("<Data/>"))).SelectSingleNode("/Data/DEPT/R[DEPTNAME='PU ext']"));
+        }
+
+        [Fact]
         public void PlanTakesRequirementQuantityAndWritesItBack()
         {
             string req = ApprovedRequirement(Material("PU-P1", "PU"), 10);
@@ -182,6 +215,7 @@ namespace WM.Tests
             XmlDocument quotes = Ok(new Quotation().GetPlanMaterialQuotation(Xml("<Data><MGUID>" + mguid + "</MGUID><PMGUID>" + planLine + "</PMGUID><ISHISTORY>0</ISHISTORY></Data>")));
             Assert.Equal("PU-S1 Ltd", quotes.SelectSingleNode("//R/SNAME").InnerText);
             Assert.Equal("此单据已确认。", new Quotation().Confirm(Xml("<Data><GUID>" + quote + "</GUID></Data>")).ERROR);
+            Assert.Equal("11", Ok(new Quotation().QueryMaterials(Xml("<Data><MCODE>PU-Q1</MCODE></Data>"))).SelectSingleNode("//R[MGUID='" + mguid + "']/TP1").InnerText);
         }
 
         [Fact]
