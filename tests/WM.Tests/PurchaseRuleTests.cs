@@ -130,6 +130,10 @@ namespace WM.Tests
             string sguid = Supplier("PU-S6");
             Assert.Contains("下订单数量不能超出计划数量", Error(() => ApprovedOrder(planLine, sguid, 9, 10)));
             Assert.Equal(0.0, Convert.ToDouble(Scalar("SELECT ON1 FROM WM_PURCHASEPLANDETAIL WHERE GUID='" + planLine + "'")));
+            string reqLine = Line("WM_REQUIREMENTDETAIL", ApprovedRequirement(Material("PU-O2", "PU"), 5));
+            Assert.Contains("下订单数量不能超出需求数量", Error(() => ApprovedOrder(reqLine, sguid, 6, 10, -1, "req")));
+            ApprovedOrder(reqLine, sguid, 5, 10, -1, "req");
+            Assert.Equal(5.0, Convert.ToDouble(Scalar("SELECT ORDN1 FROM WM_REQUIREMENTDETAIL WHERE GUID='" + reqLine + "'")));
             string order = ApprovedOrder(planLine, sguid, 8, 10, 6);
             Assert.Equal(6.0, Convert.ToDouble(Scalar("SELECT CN1 FROM WM_PURCHASEORDERDETAIL WHERE BILLGUID='" + order + "'")));
             Assert.Equal(66.0, Convert.ToDouble(Scalar("SELECT TMONEY FROM WM_PURCHASEORDER WHERE GUID='" + order + "'")));
@@ -147,6 +151,15 @@ namespace WM.Tests
             Assert.Contains("到货价已超出订单价格", Error(() => ApprovedArrival(new ArrivalOrder(), "WM_PURCHASEORDERDETAIL", orderLine, sguid, 2, 30)));
             string arrival = ApprovedArrival(new ArrivalOrder(), "WM_PURCHASEORDERDETAIL", orderLine, sguid, 5, 50);
             string arrivalLine = Line("WM_ARRIVALORDERDETAIL", arrival);
+            ArrivalOrder bill = new ArrivalOrder();
+            string arrivalXml = "<Data><GUID>" + arrival + "</GUID><BILLFLAG>1</BILLFLAG><SGUID>" + sguid + "</SGUID></Data>";
+            Assert.Equal("单据已提交，不能删除。", bill.Delete(Xml(arrivalXml)).ERROR);
+            Ok(bill.Close(Xml(arrivalXml)));
+            Assert.Null(Ok(bill.GetBillForStockIn(Xml("<Data><SGUID>" + sguid + "</SGUID></Data>"))).SelectSingleNode("//R[GUID='" + arrival + "']"));
+            Ok(bill.Disclose(Xml(arrivalXml)));
+            Assert.NotNull(Ok(bill.GetBillForStockIn(Xml("<Data><SGUID>" + sguid + "</SGUID></Data>"))).SelectSingleNode("//R[GUID='" + arrival + "']"));
+            Execute("INSERT INTO WM_MATBARCODE(MGUID,BARCODE) VALUES('" + Material("PU-A2", "PU") + "','PU-A2-BAR')");
+            Assert.Equal("5", Ok(bill.GetMatsByBarCodeForStockIn(Xml("<Data><BARCODE>PU-A2-BAR</BARCODE></Data>"))).SelectSingleNode("//R[OBDID='" + arrivalLine + "']/N1").InnerText);
             BillProxy proxy = new BillProxy();
             Assert.Equal("第1行物料入库数量不能超出系统允许范围。", proxy.Confirm(Xml(StockIn(arrivalLine, Warehouse("PU-W1"), 6))).ERROR);
             OperateResult stockIn = proxy.Confirm(Xml(StockIn(arrivalLine, "PU-W1", 5)));

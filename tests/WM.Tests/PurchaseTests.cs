@@ -89,14 +89,14 @@ namespace WM.Tests
             return guid;
         }
 
-        /// <summary>An order of qty from the plan line at the price, audited (lines confirmed at cn, default qty) as agreed and ended; returns its GUID.</summary>
-        protected static string ApprovedOrder(string planLine, string sguid, double qty, double price, double cn = -1)
+        /// <summary>An order of qty from the plan line (or, with source "req", the requirement line) at the price, audited (links confirmed at cn, default qty) as agreed and ended; returns its GUID.</summary>
+        protected static string ApprovedOrder(string planLine, string sguid, double qty, double price, double cn = -1, string source = "")
         {
             PurchaseOrder order = new PurchaseOrder();
             string guid = NewGuid(), client = NewGuid();
-            string mguid = Convert.ToString(Scalar("SELECT MGUID FROM WM_PURCHASEPLANDETAIL WHERE GUID='" + planLine + "'"));
+            string mguid = Convert.ToString(Scalar("SELECT MGUID FROM WM_PURCHASEPLANDETAIL WHERE GUID='" + planLine + "' UNION SELECT MGUID FROM WM_REQUIREMENTDETAIL WHERE GUID='" + planLine + "'"));
             Ok(order.SaveBill(Xml("<Data><CMDTYPE>insert</CMDTYPE><MASTER><GUID>" + guid + "</GUID><SGUID>" + sguid + "</SGUID><BUYERGUID>" + User + "</BUYERGUID><BUYERNAME>管理员</BUYERNAME><ORDERDATE>"
-                + DateTime.Today.ToString("yyyy-MM-dd") + "</ORDERDATE><REMARK/></MASTER><MATS><R><GUID>" + client + "</GUID>" + Mat(mguid) + "<ADDEDTAX>0.1</ADDEDTAX><RN>" + qty + "</RN><P>" + price + "</P></R></MATS>"
+                + DateTime.Today.ToString("yyyy-MM-dd") + "</ORDERDATE><ORDERSOURCE>" + source + "</ORDERSOURCE></MASTER><MATS><R><GUID>" + client + "</GUID>" + Mat(mguid) + "<ADDEDTAX>0.1</ADDEDTAX><RN>" + qty + "</RN><P>" + price + "</P></R></MATS>"
                 + "<PLANORDER><R><POMGUID>" + client + "</POMGUID><PMGUID>" + planLine + "</PMGUID><PN1>" + qty + "</PN1><PN0/><UNITFLAG>1</UNITFLAG><CONV/><ON>" + qty + "</ON></R></PLANORDER></Data>")));
             string line = Line("WM_PURCHASEORDERDETAIL", guid);
             string link = Convert.ToString(Scalar("SELECT GUID FROM WM_PURCHASEPLANORDERED WHERE POGUID='" + guid + "'"));
@@ -284,10 +284,14 @@ namespace WM.Tests
             Assert.Equal("2", Convert.ToString(Scalar("SELECT STATE FROM WM_ARRIVALORDER WHERE GUID='" + ret + "'")));
             string retLine = Line("WM_ARRIVALORDERDETAIL", ret);
             string red = StockIn(retLine, "PU-W1", 2, 0).Replace("</OBDID>", "</OBDID><RUBRICOBDID>" + receiptLine + "</RUBRICOBDID>");
-            Ok(new Solvarix.SyncPlant.MIS.Bll.WM.StockPack.BillProxy().Confirm(Xml(red)));
+            Solvarix.Common.OperateResult redBill = new Solvarix.SyncPlant.MIS.Bll.WM.StockPack.BillProxy().Confirm(Xml(red));
+            Ok(redBill);
             Assert.Equal(2.0, Convert.ToDouble(Scalar("SELECT FN1 FROM WM_ARRIVALORDERDETAIL WHERE GUID='" + retLine + "'")));
             Assert.Equal(2.0, Convert.ToDouble(Scalar("SELECT RUBRICN1 FROM WM_IOBILLDETAIL WHERE GUID='" + receiptLine + "'")));
             Assert.Equal(4.0, Convert.ToDouble(Scalar("SELECT FN1 FROM WM_ARRIVALORDERDETAIL WHERE GUID='" + arrivalLine + "'")));
+            Ok(new Solvarix.SyncPlant.MIS.Bll.WM.StockPack.BillProxy().UndoConfirm(Xml("<Data><GUID>" + redBill.GUID + "</GUID><BILLTYPE>11</BILLTYPE><UPDATESTAMP>" + redBill.UPDATESTAMP + "</UPDATESTAMP></Data>")));
+            Assert.Equal(0.0, Convert.ToDouble(Scalar("SELECT FN1 FROM WM_ARRIVALORDERDETAIL WHERE GUID='" + retLine + "'")));
+            Assert.Equal(6.0, Convert.ToDouble(Scalar("SELECT FN1 FROM WM_ARRIVALORDERDETAIL WHERE GUID='" + arrivalLine + "'")));
         }
     }
 }
