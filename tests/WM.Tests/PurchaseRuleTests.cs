@@ -96,6 +96,9 @@ namespace WM.Tests
             Ok(new PurchasePlan().SaveBill(Xml("<Data><CMDTYPE>insert</CMDTYPE><MASTER><GUID>" + plan + "</GUID></MASTER><MATS><R><GUID>" + client + "</GUID>" + Mat(Material("PU-P3", "PU")) + "<RN>9</RN></R></MATS>"
                 + "<MATPLAN><R><PMGUID>" + client + "</PMGUID><RMGUID>" + line + "</RMGUID><UNITFLAG>1</UNITFLAG><PN>6</PN><RN1>10</RN1></R></MATPLAN></Data>")));
             Assert.Equal(6.0, Convert.ToDouble(Scalar("SELECT RN1 FROM WM_PURCHASEPLANDETAIL WHERE BILLGUID='" + plan + "'")));
+            Ok(new PurchasePlan().SaveBill(Xml("<Data><CMDTYPE>update</CMDTYPE><MASTER><GUID>" + plan + "</GUID><BILLID>x</BILLID><UPDATESTAMP>" + Stamp("WM_PURCHASEPLAN", plan) + "</UPDATESTAMP></MASTER><MATS><R><GUID>" + client + "</GUID>"
+                + Mat(Material("PU-P3", "PU")) + "<RN>9</RN></R></MATS><MATPLAN><R><PMGUID>" + client + "</PMGUID><RMGUID>" + line + "</RMGUID><UNITFLAG>1</UNITFLAG><PN>5</PN><RN1>10</RN1></R></MATPLAN></Data>")));
+            Assert.Equal(5.0, Convert.ToDouble(Scalar("SELECT RN1 FROM WM_PURCHASEPLANDETAIL WHERE BILLGUID='" + plan + "'")));
         }
 
         [Fact]
