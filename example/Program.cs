@@ -85,6 +85,8 @@ public static class Program
             return routeArgs;
         }
         if (type.IsEnum) return Enum.Parse(type, arg);
+        // IBizForm.Save(string) takes the request's XML text.
+        if (type == typeof(string) && arg.EndsWith(".xml") && File.Exists(arg)) return File.ReadAllText(arg);
         return Convert.ChangeType(arg, Nullable.GetUnderlyingType(type) ?? type, CultureInfo.InvariantCulture);
     }
 
