@@ -27,7 +27,7 @@ namespace WM.Tests
         public void ContractIsSavedUpdatedAndFound()
         {
             // Only ISSTAT 0 lines count: 3 x 12.345 = 37.035 -> 37.04; the freight line keeps its own money.
-            OperateResult saved = Ok2(new Contract().SaveBill(Xml(ContractXml("insert", Guid.NewGuid().ToString("N").ToUpper(), "CT-HT01", "",
+            OperateResult saved = Passed(new Contract().SaveBill(Xml(ContractXml("insert", Guid.NewGuid().ToString("N").ToUpper(), "CT-HT01", "",
                 Line("CT-螺栓", "3", "12.345", "", 0) + Line("CT-运费", "", "", "50", 1)))));
             XmlDocument all = Ok(new Contract().GetAll(Xml("<Data><GUID>" + saved.GUID + "</GUID></Data>")));
             Assert.Equal("37.04", all.SelectSingleNode("//MASTER/TOTALMONEY").InnerText);
@@ -122,12 +122,6 @@ namespace WM.Tests
             Assert.Equal(0L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM WM_PAYMENTDETAIL WHERE BILLGUID='" + draft + "'")));
         }
 
-        private static OperateResult Ok2(OperateResult result)
-        {
-            Ok(result);
-            return result;
-        }
-
         private static string ContractXml(string cmd, string guid, string id, string extra, string lines)
         {
             return "<Data><CMDTYPE>" + cmd + "</CMDTYPE><MASTER><GUID>" + guid + "</GUID><CONTRACTID>" + id + "</CONTRACTID><CONTRACTTYPE>CT-钢材</CONTRACTTYPE>"
@@ -142,7 +136,7 @@ namespace WM.Tests
 
         private static string NewContract(string id, string lines)
         {
-            return Ok2(new Contract().SaveBill(Xml(ContractXml("insert", Guid.NewGuid().ToString("N").ToUpper(), id, "", lines)))).GUID;
+            return Passed(new Contract().SaveBill(Xml(ContractXml("insert", Guid.NewGuid().ToString("N").ToUpper(), id, "", lines)))).GUID;
         }
 
         /// <summary>A contract of 1000 through to the workflow's end.</summary>
@@ -155,7 +149,7 @@ namespace WM.Tests
 
         private static string NewPayment(string contractId, string rm)
         {
-            return Ok2(new Payment().SaveBill(Xml("<Data><CMDTYPE>insert</CMDTYPE><MASTER><GUID>" + Guid.NewGuid().ToString("N").ToUpper() + "</GUID><BILLID/>"
+            return Passed(new Payment().SaveBill(Xml("<Data><CMDTYPE>insert</CMDTYPE><MASTER><GUID>" + Guid.NewGuid().ToString("N").ToUpper() + "</GUID><BILLID/>"
                 + "<SGUID>" + Supplier("CT-S1") + "</SGUID><PAYDEPTID>CT-D1</PAYDEPTID><PAYDEPT>CT-财务</PAYDEPT><PAYDATE>" + DateTime.Today.ToString("yyyy-MM-dd") + "</PAYDATE><REMARK/></MASTER>"
                 + "<MATS><R><CONTRACTID>" + contractId + "</CONTRACTID><RM>" + rm + "</RM><REMARK/></R></MATS></Data>"))).GUID;
         }

@@ -58,6 +58,13 @@ namespace WM.Tests
             return result.XML == null ? null : Xml(result.XML);
         }
 
+        /// <summary>The result itself (GUID, CUSTOMERINFO, UPDATESTAMP), failing the test with the code's ERROR.</summary>
+        protected static OperateResult Passed(OperateResult result)
+        {
+            Ok(result);
+            return result;
+        }
+
         protected static object Scalar(string sql)
         {
             Database db = DatabaseFactory.CreateDatabase(SolvarixDB.Business);

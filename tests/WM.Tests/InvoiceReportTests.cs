@@ -13,7 +13,6 @@ namespace WM.Tests
     /// <summary>Purchase invoices matched to purchase receipts (J40) and the monthly reports (J41).</summary>
     public class InvoiceReportTests : WorldTest
     {
-        private static readonly string Today = DateTime.Today.ToString("yyyy-MM-dd");
 
         [Fact]
         public void InsertRecordWritesTestRow()

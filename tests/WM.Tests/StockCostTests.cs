@@ -21,7 +21,7 @@ namespace WM.Tests
             string m = Material("ST-AVG", "ST");
             Execute("UPDATE WM_MATCODE SET PRICEPLAN=1 WHERE GUID='" + m + "'");
             Ok(Proxy.Confirm(Xml(Bill(31, OtherType(0), Today, 1, Line(m, 10, 5, 50, "ST-W3"), "<BILLID>ST-AVG-IN1</BILLID>", "ST-W3"))));
-            OperateResult out1 = Ok2(Proxy.Confirm(Xml(Bill(30, OtherType(1), Today, 1, Line(m, 4, 5, 20, "ST-W3"), "<BILLID>ST-AVG-OUT1</BILLID>", "ST-W3"))));
+            OperateResult out1 = Passed(Proxy.Confirm(Xml(Bill(30, OtherType(1), Today, 1, Line(m, 4, 5, 20, "ST-W3"), "<BILLID>ST-AVG-OUT1</BILLID>", "ST-W3"))));
             Ok(Proxy.Confirm(Xml(Bill(31, OtherType(0), Today, 1, Line(m, 10, 8, 80, "ST-W3"), "<BILLID>ST-AVG-IN2</BILLID>", "ST-W3"))));
             Ok(Proxy.Confirm(Xml(Bill(30, OtherType(1), Today, 1, Line(m, 2, 6, 12, "ST-W3"), "<BILLID>ST-AVG-OUT2</BILLID>", "ST-W3"))));
             string plan = Material("ST-AVGPLAN", "ST", 4);

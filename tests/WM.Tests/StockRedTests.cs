@@ -16,7 +16,7 @@ namespace WM.Tests
             string guid = System.Guid.NewGuid().ToString("N").ToUpper();
             string master = "<GUID>" + guid + "</GUID><SGUID>" + supplier + "</SGUID><BILLFLAG>1</BILLFLAG><RETURNREASON/><ARRIVALDATE>" + Today + "</ARRIVALDATE><REMARK/>";
             string line = "<OBGUID/><OBMGUID/><REMARK/><MUNIT>个</MUNIT><UNITFLAG>1</UNITFLAG><CONV/><ADDEDTAX>0.17</ADDEDTAX><P>" + p + "</P><MONEY>" + n * p + "</MONEY><TMONEY>" + n * p * 1.17 + "</TMONEY>";
-            OperateResult added = Ok2(arrival.SaveBill(Xml("<Data><CMDTYPE>insert</CMDTYPE><BILLID/><MASTER>" + master + "</MASTER><MATS><R><MGUID>" + mguid + "</MGUID><MCODE/><MNAME/><SPECS/><MATERIAL/><IMAGECODE/><EQUIPGUID/><EQUIPNAME/><EQUIPMODEL/><EQUIPCODE/><MSID>ST</MSID><ISCURRENTMAT>0</ISCURRENTMAT><MAINUNIT>个</MAINUNIT><ASSUNIT/><RN>" + n + "</RN>" + line + "</R></MATS></Data>")));
+            OperateResult added = Passed(arrival.SaveBill(Xml("<Data><CMDTYPE>insert</CMDTYPE><BILLID/><MASTER>" + master + "</MASTER><MATS><R><MGUID>" + mguid + "</MGUID><MCODE/><MNAME/><SPECS/><MATERIAL/><IMAGECODE/><EQUIPGUID/><EQUIPNAME/><EQUIPMODEL/><EQUIPCODE/><MSID>ST</MSID><ISCURRENTMAT>0</ISCURRENTMAT><MAINUNIT>个</MAINUNIT><ASSUNIT/><RN>" + n + "</RN>" + line + "</R></MATS></Data>")));
             string lineGuid = Convert.ToString(Scalar("SELECT GUID FROM WM_ARRIVALORDERDETAIL WHERE BILLGUID='" + guid + "'"));
             Ok(arrival.SaveBill(Xml("<Data><CMDTYPE>audit</CMDTYPE><MASTER>" + master + "<BILLID>" + added.CUSTOMERINFO + "</BILLID><UPDATESTAMP>" + added.UPDATESTAMP + "</UPDATESTAMP><AGREE>1</AGREE></MASTER><MATS><R><GUID>" + lineGuid + "</GUID><CN>" + n + "</CN>" + line + "</R></MATS></Data>")));
             return new[] { guid, lineGuid };
@@ -29,14 +29,14 @@ namespace WM.Tests
             string m = Material("ST-RED", "ST"), s = Supplier("ST-S");
             string[] arrival = ArrivalOrder(m, s, 10, 6);
             string sguid = "<SGUID>" + s + "</SGUID>";
-            OperateResult blue = Ok2(Proxy.Confirm(Xml(Bill(11, "", Today, 1, Line(m, 10, 6, 60, extra: "<OBID>" + arrival[0] + "</OBID><OBDID>" + arrival[1] + "</OBDID>"), "<BILLID>ST-RED-BLUE</BILLID>").Replace("<SGUID/>", sguid))));
+            OperateResult blue = Passed(Proxy.Confirm(Xml(Bill(11, "", Today, 1, Line(m, 10, 6, 60, extra: "<OBID>" + arrival[0] + "</OBID><OBDID>" + arrival[1] + "</OBDID>"), "<BILLID>ST-RED-BLUE</BILLID>").Replace("<SGUID/>", sguid))));
             Assert.Equal("10|60|6", StockRow(m));
             Assert.Equal(10.0, Convert.ToDouble(Scalar("SELECT FN1 FROM WM_ARRIVALORDERDETAIL WHERE GUID='" + arrival[1] + "'")));
 
             Assert.NotNull(Ok(Proxy.GetPurchaseBillForRedWash(Xml("<Data><SGUID>" + s + "</SGUID><WHID>" + WH + "</WHID><MCODE>ST-RED</MCODE></Data>"))).SelectSingleNode("//R[GUID='" + blue.GUID + "' and SNAME='ST-S Ltd']"));
             XmlNode mat = Ok(Proxy.GetPurchaseBillMatsForRedWash(Xml("<Data><BILLGUID>" + blue.GUID + "</BILLGUID></Data>"))).SelectSingleNode("//R[MCODE='ST-RED' and RN1='10']");
             string rubric = "<RUBRICOBDID>" + mat.SelectSingleNode("RUBRICOBDID").InnerText + "</RUBRICOBDID>";
-            OperateResult red = Ok2(Proxy.Confirm(Xml(Bill(11, "", Today, 0, Line(m, 4, 6, 24, extra: rubric), "<BILLID>ST-RED-1</BILLID>").Replace("<SGUID/>", sguid))));
+            OperateResult red = Passed(Proxy.Confirm(Xml(Bill(11, "", Today, 0, Line(m, 4, 6, 24, extra: rubric), "<BILLID>ST-RED-1</BILLID>").Replace("<SGUID/>", sguid))));
             Assert.Equal("6|36|6", StockRow(m));
             Assert.Equal("4|24", Convert.ToString(Scalar("SELECT CONCAT(RUBRICN1,'|',RUBRICMONEY) FROM WM_IOBILLDETAIL WHERE BILLID='ST-RED-BLUE'")));
             Assert.Equal(6.0, Convert.ToDouble(Scalar("SELECT FN1 FROM WM_ARRIVALORDERDETAIL WHERE GUID='" + arrival[1] + "'")));
@@ -76,7 +76,7 @@ namespace WM.Tests
             string source = "<OBID>" + req + "</OBID><OBDID>" + Scalar("SELECT GUID FROM WM_REQUISITIONDETAIL WHERE BILLGUID='" + req + "'") + "</OBDID>";
 
             // No price given: the issue goes out at the stock's average price.
-            OperateResult fetch = Ok2(Proxy.Confirm(Xml(Bill(20, "", Today, 1, Line(m, 4, null, null, extra: source), "<BILLID>ST-FETCH-1</BILLID>"))));
+            OperateResult fetch = Passed(Proxy.Confirm(Xml(Bill(20, "", Today, 1, Line(m, 4, null, null, extra: source), "<BILLID>ST-FETCH-1</BILLID>"))));
             Assert.Equal(26.0, Convert.ToDouble(Scalar("SELECT SUMMONEY FROM WM_IOBILL WHERE GUID='" + fetch.GUID + "'")));
             Assert.Equal("16|104|6.5", StockRow(m));
             Assert.Equal(4.0, Convert.ToDouble(Scalar("SELECT FN1 FROM WM_REQUISITIONDETAIL WHERE BILLGUID='" + req + "'")));
@@ -85,7 +85,7 @@ namespace WM.Tests
             Assert.NotNull(Ok(Proxy.GetFetchBillForRedWash(Xml("<Data><WHID>" + WH + "</WHID><MCODE>ST-FETCH</MCODE></Data>"))).SelectSingleNode("//R[GUID='" + fetch.GUID + "']"));
             XmlNode mat = Ok(Proxy.GetFetchBillMatsForRedWash(Xml("<Data><BILLGUID>" + fetch.GUID + "</BILLGUID></Data>"))).SelectSingleNode("//R[RN1='4' and MSNAME='ST sort']");
             string rubric = "<RUBRICOBDID>" + mat.SelectSingleNode("RUBRICOBDID").InnerText + "</RUBRICOBDID>";
-            OperateResult red = Ok2(Proxy.Confirm(Xml(Bill(20, "", Today, 0, Line(m, 1, 6.5, 6.5, extra: rubric), "<BILLID>ST-FETCH-RED1</BILLID>"))));
+            OperateResult red = Passed(Proxy.Confirm(Xml(Bill(20, "", Today, 0, Line(m, 1, 6.5, 6.5, extra: rubric), "<BILLID>ST-FETCH-RED1</BILLID>"))));
             Assert.Equal("17|110.5|6.5", StockRow(m));
             Assert.Equal(3.0, Convert.ToDouble(Scalar("SELECT FN1 FROM WM_REQUISITIONDETAIL WHERE BILLGUID='" + req + "'")));
             Assert.Equal("第1行物料红冲数量不能超过对应蓝单的可红冲数量。", Proxy.Confirm(Xml(Bill(20, "", Today, 0, Line(m, 4, 6.5, 26, extra: rubric), "<BILLID>ST-FETCH-RED2</BILLID>"))).ERROR);

@@ -49,7 +49,7 @@ namespace WM.Tests
             Ok(Proxy.Confirm(Xml(Bill(31, OtherType(0), Today, 1, string.Format(aux, 30, 2, 60), "<BILLID>ST-AUX-IN</BILLID>"))));
             Assert.Equal("3|60|20", StockRow(m));
             Assert.Equal(30.0, Convert.ToDouble(Scalar("SELECT N0 FROM WM_MATSTOCK WHERE MGUID='" + m + "'")));
-            OperateResult outBill = Ok2(Proxy.Confirm(Xml(Bill(30, OtherType(1), Today, 1, string.Format(aux, 5, 2, 10), "<BILLID>ST-AUX-OUT</BILLID>"))));
+            OperateResult outBill = Passed(Proxy.Confirm(Xml(Bill(30, OtherType(1), Today, 1, string.Format(aux, 5, 2, 10), "<BILLID>ST-AUX-OUT</BILLID>"))));
             Assert.Equal("2.5|50|20", StockRow(m));
             Assert.Equal(25.0, Convert.ToDouble(Scalar("SELECT N0 FROM WM_MATSTOCKDETAIL WHERE MGUID='" + m + "'")));
             Ok(Undo(30, outBill));

@@ -12,8 +12,6 @@ namespace WM.Tests
     /// <summary>Stock put in the way a user does it: a confirmed other-in bill (BILLTYPE 31).</summary>
     public abstract class StockedTest : WorldTest
     {
-        protected static readonly string Today = DateTime.Today.ToString("yyyy-MM-dd");
-
         protected static void StockIn(string whid, string mguid, double n, double price)
         {
             object type = Scalar("SELECT GUID FROM WM_OTHERBILLTYPE WHERE TYPENAME='TK other in'");
@@ -33,13 +31,6 @@ namespace WM.Tests
         protected static double Stock(string whid, string mguid)
         {
             return Convert.ToDouble(Scalar("SELECT N1 FROM WM_MATSTOCK WHERE WHID='" + whid + "' AND MGUID='" + mguid + "'"));
-        }
-
-        /// <summary>The result itself (GUID, CUSTOMERINFO, UPDATESTAMP), failing the test with the code's ERROR.</summary>
-        protected static OperateResult Passed(OperateResult result)
-        {
-            Ok(result);
-            return result;
         }
 
         protected static void Fails(string error, OperateResult result)

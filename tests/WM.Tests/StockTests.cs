@@ -42,10 +42,10 @@ namespace WM.Tests
         {
             Started();
             string m = Material("ST-NUM", "ST");
-            string type = Ok2(new Solvarix.SyncPlant.MIS.Bll.WM.SysConfig.OtherBillType().Add(Xml("<Data><Name>ST numbered</Name><Remark/><IOFLAG>1</IOFLAG><AUTOCODE>1</AUTOCODE><PREFIX>STN</PREFIX><DATEFORMAT>yyMM</DATEFORMAT><CONCAT>-</CONCAT><RUNNINGNOLEN>3</RUNNINGNOLEN></Data>"))).GUID;
+            string type = Passed(new Solvarix.SyncPlant.MIS.Bll.WM.SysConfig.OtherBillType().Add(Xml("<Data><Name>ST numbered</Name><Remark/><IOFLAG>1</IOFLAG><AUTOCODE>1</AUTOCODE><PREFIX>STN</PREFIX><DATEFORMAT>yyMM</DATEFORMAT><CONCAT>-</CONCAT><RUNNINGNOLEN>3</RUNNINGNOLEN></Data>"))).GUID;
             string prefix = "STN" + DateTime.Today.ToString("yyMM") + "-";
-            Assert.Equal(prefix + "001", Ok2(Proxy.Add(Xml(Bill(30, type, Today, 1, Line(m, 1, 1, 1), "")))).CUSTOMERINFO);
-            Assert.Equal(prefix + "002", Ok2(Proxy.Add(Xml(Bill(30, type, Today, 1, Line(m, 1, 1, 1), "")))).CUSTOMERINFO);
+            Assert.Equal(prefix + "001", Passed(Proxy.Add(Xml(Bill(30, type, Today, 1, Line(m, 1, 1, 1), "")))).CUSTOMERINFO);
+            Assert.Equal(prefix + "002", Passed(Proxy.Add(Xml(Bill(30, type, Today, 1, Line(m, 1, 1, 1), "")))).CUSTOMERINFO);
         }
 
         [Fact]
@@ -54,8 +54,8 @@ namespace WM.Tests
             Started();
             string m = Material("ST-IO", "ST");
             // A saved bill is confirmed with its GUID and stamp.
-            OperateResult saved = Ok2(Proxy.Add(Xml(Bill(31, OtherType(0), Today, 1, Line(m, 10, 5, 50), "<BILLID>ST-IO-IN</BILLID>"))));
-            OperateResult inBill = Ok2(Proxy.Confirm(Xml(Bill(31, OtherType(0), Today, 1, Line(m, 10, 5, 50), "<GUID>" + saved.GUID + "</GUID><BILLID>ST-IO-IN</BILLID><UPDATESTAMP>" + saved.UPDATESTAMP + "</UPDATESTAMP>"))));
+            OperateResult saved = Passed(Proxy.Add(Xml(Bill(31, OtherType(0), Today, 1, Line(m, 10, 5, 50), "<BILLID>ST-IO-IN</BILLID>"))));
+            OperateResult inBill = Passed(Proxy.Confirm(Xml(Bill(31, OtherType(0), Today, 1, Line(m, 10, 5, 50), "<GUID>" + saved.GUID + "</GUID><BILLID>ST-IO-IN</BILLID><UPDATESTAMP>" + saved.UPDATESTAMP + "</UPDATESTAMP>"))));
             Assert.Equal(saved.GUID, inBill.GUID);
             Assert.Equal("ST-IO-IN", inBill.CUSTOMERINFO);
             Assert.Equal("10|50|5", StockRow(m));
@@ -107,7 +107,7 @@ namespace WM.Tests
             string m = Material("ST-TYPES", "ST");
             foreach (int type in new[] { 51, 61, 50, 60 })
             {
-                OperateResult added = Ok2(Proxy.Add(Xml(Bill(type, "", Today, 1, Line(m, 1, 5, 5, batch: "B"), "<BILLID>ST-T" + type + "</BILLID>"))));
+                OperateResult added = Passed(Proxy.Add(Xml(Bill(type, "", Today, 1, Line(m, 1, 5, 5, batch: "B"), "<BILLID>ST-T" + type + "</BILLID>"))));
                 Assert.NotNull(Ok(Proxy.Find(Xml("<Data><BILLTYPE>" + type + "</BILLTYPE><WHID>" + WH + "</WHID></Data>"))).SelectSingleNode("//R[BILLID='ST-T" + type + "']"));
                 Assert.Equal("ST-T" + type, Ok(Proxy.GetAll(Xml("<Data><BILLTYPE>" + type + "</BILLTYPE><GUID>" + added.GUID + "</GUID></Data>"))).SelectSingleNode("/Data/MATS/R/BILLID").InnerText);
                 Assert.Equal("未设置源单属性。", Undo(type, added).ERROR);
@@ -120,7 +120,6 @@ namespace WM.Tests
     {
         protected const string WH = "ST-W1";
         protected static readonly BillProxy Proxy = new BillProxy();
-        protected static string Today { get { return DateTime.Today.ToString("yyyy-MM-dd"); } }
 
         /// <summary>An other-bill category (0 in, 1 out) without its own numbering; returns its GUID.</summary>
         protected static string OtherType(int ioflag)
@@ -128,13 +127,7 @@ namespace WM.Tests
             string name = "ST other " + ioflag;
             object guid = Scalar("SELECT GUID FROM WM_OTHERBILLTYPE WHERE TYPENAME='" + name + "'");
             if (guid != null) return guid.ToString();
-            return Ok2(new Solvarix.SyncPlant.MIS.Bll.WM.SysConfig.OtherBillType().Add(Xml("<Data><Name>" + name + "</Name><Remark/><IOFLAG>" + ioflag + "</IOFLAG><AUTOCODE>0</AUTOCODE><PREFIX/><DATEFORMAT/><CONCAT/><RUNNINGNOLEN/></Data>"))).GUID;
-        }
-
-        protected static OperateResult Ok2(OperateResult result)
-        {
-            Ok(result);
-            return result;
+            return Passed(new Solvarix.SyncPlant.MIS.Bll.WM.SysConfig.OtherBillType().Add(Xml("<Data><Name>" + name + "</Name><Remark/><IOFLAG>" + ioflag + "</IOFLAG><AUTOCODE>0</AUTOCODE><PREFIX/><DATEFORMAT/><CONCAT/><RUNNINGNOLEN/></Data>"))).GUID;
         }
 
         protected static string Bill(int type, string childType, string date, int flag, string lines, string extra, string whid = WH)

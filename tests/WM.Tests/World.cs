@@ -13,6 +13,7 @@ namespace WM.Tests
     public abstract class WorldTest : DbTest
     {
         public const string User = "USER0000000000000000000000000001";
+        protected static readonly string Today = DateTime.Today.ToString("yyyy-MM-dd");
 
         /// <summary>Creates this year's months and starts the system on the current month, once.</summary>
         protected static void Started()
