@@ -16,11 +16,10 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM
     public static class Sys
     {
         /// <summary>
-        /// 系统状态：未启动、正帐（启动后）。
+        /// 系统状态：启动后为正帐状态。
         /// </summary>
         public enum StateEnum
         {
-            未启动 = 0,
             正帐状态 = 1
         }
 
