@@ -1,4 +1,4 @@
--- Schema for the WM business layer on MariaDB 10.11 (generated from shared/SCHEMA.md).
+-- Schema for the WM business layer on MariaDB 10.11: every table and column the code reads or writes.
 SET NAMES utf8mb4;
 DROP DATABASE IF EXISTS wm;
 CREATE DATABASE wm CHARACTER SET utf8mb4 COLLATE utf8mb4_general_ci;
