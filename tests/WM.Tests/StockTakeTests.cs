@@ -3,7 +3,6 @@ using System.Xml;
 using Solvarix.Common;
 using Solvarix.SyncPlant.MIS.Bll.WM.BaseData;
 using Solvarix.SyncPlant.MIS.Bll.WM.StockPack;
-using Solvarix.SyncPlant.MIS.Bll.WM.SysConfig;
 using Xunit;
 using StockCheck = Solvarix.SyncPlant.MIS.Bll.WM.StockPack.Check;
 
@@ -14,10 +13,7 @@ namespace WM.Tests
     {
         protected static void StockIn(string whid, string mguid, double n, double price)
         {
-            object type = Scalar("SELECT GUID FROM WM_OTHERBILLTYPE WHERE TYPENAME='TK other in'");
-            if (type == null)
-                type = new OtherBillType().Add(Xml("<Data><Name>TK other in</Name><Remark/><IOFLAG>0</IOFLAG><AUTOCODE>0</AUTOCODE><PREFIX/><DATEFORMAT/><CONCAT/><RUNNINGNOLEN/></Data>")).GUID;
-            Ok(new BillProxy().Confirm(Xml("<Data><BILLTYPE>31</BILLTYPE><CHILDTYPE>" + type + "</CHILDTYPE><ACCOUNTDATE>" + Today + "</ACCOUNTDATE><BILLFLAG>1</BILLFLAG><WHID>" + whid
+            Ok(new BillProxy().Confirm(Xml("<Data><BILLTYPE>31</BILLTYPE><CHILDTYPE>" + OtherType(0) + "</CHILDTYPE><ACCOUNTDATE>" + Today + "</ACCOUNTDATE><BILLFLAG>1</BILLFLAG><WHID>" + whid
                 + "</WHID><MATS><R><MGUID>" + mguid + "</MGUID><UNITFLAG>1</UNITFLAG><N>" + n + "</N><P>" + price + "</P><M>" + n * price + "</M><WHID>" + whid + "</WHID></R></MATS></Data>")));
         }
 

@@ -121,15 +121,6 @@ namespace WM.Tests
         protected const string WH = "ST-W1";
         protected static readonly BillProxy Proxy = new BillProxy();
 
-        /// <summary>An other-bill category (0 in, 1 out) without its own numbering; returns its GUID.</summary>
-        protected static string OtherType(int ioflag)
-        {
-            string name = "ST other " + ioflag;
-            object guid = Scalar("SELECT GUID FROM WM_OTHERBILLTYPE WHERE TYPENAME='" + name + "'");
-            if (guid != null) return guid.ToString();
-            return Passed(new Solvarix.SyncPlant.MIS.Bll.WM.SysConfig.OtherBillType().Add(Xml("<Data><Name>" + name + "</Name><Remark/><IOFLAG>" + ioflag + "</IOFLAG><AUTOCODE>0</AUTOCODE><PREFIX/><DATEFORMAT/><CONCAT/><RUNNINGNOLEN/></Data>"))).GUID;
-        }
-
         protected static string Bill(int type, string childType, string date, int flag, string lines, string extra, string whid = WH)
         {
             Warehouse(whid);

@@ -55,6 +55,15 @@ namespace WM.Tests
         }
     
 
+        /// <summary>An other-bill category (0 in, 1 out) without its own numbering; returns its GUID.</summary>
+        protected static string OtherType(int ioflag)
+        {
+            string name = "ST other " + ioflag;
+            object guid = Scalar("SELECT GUID FROM WM_OTHERBILLTYPE WHERE TYPENAME='" + name + "'");
+            if (guid != null) return guid.ToString();
+            return Passed(new Solvarix.SyncPlant.MIS.Bll.WM.SysConfig.OtherBillType().Add(Xml("<Data><Name>" + name + "</Name><Remark/><IOFLAG>" + ioflag + "</IOFLAG><AUTOCODE>0</AUTOCODE><PREFIX/><DATEFORMAT/><CONCAT/><RUNNINGNOLEN/></Data>"))).GUID;
+        }
+
         /// <summary>A supplier in a top-level supplier kind; returns its GUID.</summary>
         protected static string Supplier(string sid)
         {
