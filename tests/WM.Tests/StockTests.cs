@@ -61,15 +61,16 @@ namespace WM.Tests
             Assert.Equal("10|50|5", StockRow(m));
             Assert.Equal(10.0, Convert.ToDouble(Scalar("SELECT N1 FROM WM_MATSTOCKDETAIL WHERE MGUID='" + m + "' AND WHID='" + WH + "'")));
 
-            OperateResult outBill = Proxy.Confirm(Xml(Bill(30, OtherType(1), Today, 1, Line(m, 4, 5, 20), "<BILLID>ST-IO-OUT</BILLID>")));
+            // Lines without money: quantity x the entered price, else x the stock's average price.
+            OperateResult outBill = Proxy.Confirm(Xml(Bill(30, OtherType(1), Today, 1, Line(m, 4, 4.5, null) + Line(m, 1, null, null), "<BILLID>ST-IO-OUT</BILLID>")));
             Ok(outBill);
-            Assert.Equal("6|30|5", StockRow(m));
-            Assert.Equal(1, Convert.ToInt32(Scalar("SELECT STATE FROM WM_IOBILL WHERE GUID='" + outBill.GUID + "' AND SUMMONEY=20 AND IOFLAG=0")));
+            Assert.Equal("5|27|5.4", StockRow(m));
+            Assert.Equal(1, Convert.ToInt32(Scalar("SELECT STATE FROM WM_IOBILL WHERE GUID='" + outBill.GUID + "' AND SUMMONEY=23 AND IOFLAG=0")));
 
             Assert.Equal("第1行物料出库数量不能超出库存数量。", Proxy.Confirm(Xml(Bill(30, OtherType(1), Today, 1, Line(m, 7, 5, 35), "<BILLID>ST-IO-OUT2</BILLID>"))).ERROR);
             Assert.Equal("单据中的物料[ST-IO]取消确认不能引起库存为负。", Undo(31, inBill).ERROR);
             Assert.NotNull(Ok(Proxy.Query(Xml("<Data><IOFLAG>0</IOFLAG><BILLTYPE>30,20</BILLTYPE><MCODE>ST-IO</MCODE><WHID>" + WH + "</WHID></Data>"))).SelectSingleNode("//R[BILLID='ST-IO-OUT' and WHNAME='" + WH + " store']"));
-            Assert.Equal("4", Ok(Proxy.QueryDetail(Xml("<Data><IOFLAG>0</IOFLAG><MCODE>ST-IO</MCODE><BILLID>ST-IO-OUT</BILLID></Data>"))).SelectSingleNode("//R[BILLID='ST-IO-OUT']/N1").InnerText);
+            Assert.NotNull(Ok(Proxy.QueryDetail(Xml("<Data><IOFLAG>0</IOFLAG><MCODE>ST-IO</MCODE><BILLID>ST-IO-OUT</BILLID></Data>"))).SelectSingleNode("//R[BILLID='ST-IO-OUT' and N1='4']"));
             XmlDocument undoable = Ok(Proxy.GetBillForUndoConfirm(Xml("<Data><WHID>" + WH + "</WHID><MCODE>ST-IO</MCODE><MSID>ST</MSID></Data>")));
             Assert.NotNull(undoable.SelectSingleNode("//R[GUID='" + inBill.GUID + "' and BILLTYPE='31']"));
             Assert.NotNull(undoable.SelectSingleNode("//R[GUID='" + outBill.GUID + "' and BILLTYPE='30']"));

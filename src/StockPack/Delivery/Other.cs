@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using Microsoft.Practices.EnterpriseLibrary.Data;
@@ -77,8 +78,8 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack.Delivery
 
             mat.AddedTax = Convert.ToDouble(dr["ADDEDTAX"]);
 
-            // The return value is discarded, so the call does not set any price on mat here.
-            Stock.GetMaterialRealPrice(mat.MGuid, mat.WHID, _db, _dbTransaction);
+            // The stock's real average price, used when neither an amount nor a price is entered.
+            List<double?> realPrice = Stock.GetMaterialRealPrice(mat.MGuid, mat.WHID, _db, _dbTransaction);
 
             // UnitFlag 1 means the entered quantity N and price P are in the main unit; otherwise
             // they are in the auxiliary unit. Both sides are then derived through Conv, where N0 =
@@ -88,11 +89,14 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack.Delivery
             {
                 mat.MUnit = dr["MAINUNIT"].ToString();
                 mat.N1 = mat.N;
-                mat.FP1 = mat.P;
+                mat.FP1 = mat.P ?? realPrice[0];
 
-                // When a nonzero amount FM is known, or FM is null, the unit price is recomputed
-                // as FM / N1. This keeps price times quantity equal to the amount.
-                if (mat.N1.Value != 0 && (mat.FM != 0 || mat.FM == null))
+                // When a nonzero amount FM is entered, the unit price is recomputed as FM / N1,
+                // which keeps price times quantity equal to the amount; without an amount, FM is
+                // quantity times price rounded to 2 places.
+                if (mat.FM == null)
+                    mat.FM = BillFrameWork.Round(mat.N1.Value * mat.FP1.Value, 2);
+                else if (mat.N1.Value != 0 && mat.FM != 0)
                     mat.FP1 = mat.FM / mat.N1;
 
                 if (hasAssUnit)
@@ -105,9 +109,11 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack.Delivery
             {
                 mat.MUnit = dr["ASSUNIT"].ToString();
                 mat.N0 = mat.N;
-                mat.FP0 = mat.P;
+                mat.FP0 = mat.P ?? realPrice[1];
 
-                if (mat.N0.Value != 0 && (mat.FM != 0 || mat.FM == null))
+                if (mat.FM == null)
+                    mat.FM = BillFrameWork.Round(mat.N0.Value * mat.FP0.Value, 2);
+                else if (mat.N0.Value != 0 && mat.FM != 0)
                     mat.FP0 = mat.FM / mat.N0;
 
                 // The auxiliary-unit path divides by Conv, so zero is rejected with the row
