@@ -762,7 +762,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
                         }
                         mat.WHID = whidMatNode == null || string.IsNullOrEmpty(whidMatNode.InnerText)?null:whidMatNode.InnerText;
                         mat.WHPosID = whposidNode == null || string.IsNullOrEmpty(whposidNode.InnerText)?null:whposidNode.InnerText;
-                        mat.MatBatch = matbatchNode == null || string.IsNullOrEmpty(matbatchNode.InnerText)?null:matbatchNode.InnerText;
+                        mat.MatBatch = matbatchNode == null || string.IsNullOrEmpty(matbatchNode.InnerText)?string.Empty:matbatchNode.InnerText;
                         mat.Remark = remarkMatNode == null || string.IsNullOrEmpty(remarkMatNode.InnerText) ? null : remarkMatNode.InnerText;
                         mat.InvoiceNO = invoiceNo == null || string.IsNullOrEmpty(invoiceNo.InnerText) ? null : invoiceNo.InnerText;
                         mat.SGuid = sguidNode == null || string.IsNullOrEmpty(sguidNode.InnerText) ? null : sguidNode.InnerText;
@@ -893,7 +893,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
                         }
                         mat.WHID = whidMatNode == null || string.IsNullOrEmpty(whidMatNode.InnerText) ? null : whidMatNode.InnerText;
                         mat.WHPosID = whposidNode == null || string.IsNullOrEmpty(whposidNode.InnerText) ? null : whposidNode.InnerText;
-                        mat.MatBatch = matbatchNode == null || string.IsNullOrEmpty(matbatchNode.InnerText) ? null : matbatchNode.InnerText;
+                        mat.MatBatch = matbatchNode == null || string.IsNullOrEmpty(matbatchNode.InnerText) ? string.Empty : matbatchNode.InnerText;
                         mat.Remark = remarkMatNode == null || string.IsNullOrEmpty(remarkMatNode.InnerText) ? null : remarkMatNode.InnerText;
                         mat.InvoiceNO = invoiceNo == null || string.IsNullOrEmpty(invoiceNo.InnerText) ? null : invoiceNo.InnerText;
                         mat.SGuid = sguidNode == null || string.IsNullOrEmpty(sguidNode.InnerText) ? null : sguidNode.InnerText;

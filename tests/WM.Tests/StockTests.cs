@@ -113,6 +113,13 @@ namespace WM.Tests
                 Assert.Equal("ST-T" + type, Ok(Proxy.GetAll(Xml("<Data><BILLTYPE>" + type + "</BILLTYPE><GUID>" + added.GUID + "</GUID></Data>"))).SelectSingleNode("/Data/MATS/R/BILLID").InnerText);
                 Assert.Equal("未设置源单属性。", Undo(type, added).ERROR);
             }
+            // A loss bill without batch saves, updates and confirms; its confirm makes the confirmed copy.
+            Passed(Proxy.Confirm(Xml(Bill(31, OtherType(0), Today, 1, Line(m, 3, 5, 15), ""))));
+            OperateResult loss = Passed(Proxy.Add(Xml(Bill(60, "", Today, 1, Line(m, 1, null, null), "<BILLID>ST-LOSS</BILLID>"))));
+            string head = "<GUID>" + loss.GUID + "</GUID><BILLID>ST-LOSS</BILLID><UPDATESTAMP>";
+            OperateResult updated = Passed(Proxy.Update(Xml(Bill(60, "", Today, 1, Line(m, 2, null, null), head + loss.UPDATESTAMP + "</UPDATESTAMP>"))));
+            Assert.NotEqual(loss.GUID, Passed(Proxy.Confirm(Xml(Bill(60, "", Today, 1, Line(m, 2, null, null), head + updated.UPDATESTAMP + "</UPDATESTAMP>")))).GUID);
+            Assert.Equal("1|5|5", StockRow(m));
         }
     }
 
