@@ -21,6 +21,7 @@ public static class Program
 {
     public static int Main(string[] args)
     {
+        Console.OutputEncoding = new System.Text.UTF8Encoding(false);
         if (args.Length < 2)
         {
             Console.Error.WriteLine("usage: wm CLASS METHOD [ARG...]  (ARG: a .xml request, a .csv sheet, a RouteArgs .xml, or a value)");
