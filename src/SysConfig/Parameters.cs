@@ -437,10 +437,9 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.SysConfig
                             dbCommand = db.GetSqlStringCommand(sql);
                             db.AddInParameter(dbCommand, "SPID", DbType.String, spid);
                             object result = db.ExecuteScalar(dbCommand, trans);
-                            // This is an upsert: insert the row when no value is stored, otherwise
-                            // update it. An existing row whose value is empty also takes the
-                            // insert path.
-                            if (result == null || result.ToString() == "")
+                            // This is an upsert: insert the row when none is stored, otherwise
+                            // update it, whatever its value.
+                            if (result == null)
                             {
                                 sql = "INSERT INTO WM_SYSPARAMETER(SPID,SPVALUE)" +
                                       "VALUES(" + SqlHelper.Parameter("SPID", SolvarixDB.Business) + "," + SqlHelper.Parameter("SPVALUE", SolvarixDB.Business) + ")";
