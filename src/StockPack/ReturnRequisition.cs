@@ -76,9 +76,9 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
 
                 //可入库的允许误差，先设置为立刻关闭
                 int closeState = 1;
-                // When CloseArrivalOrderAlways is 1 the detail row is closed on every confirm,
+                // When CloseRequisitionAlways is 1 the detail row is closed on every confirm,
                 // whatever quantity remains.
-                if (Solvarix.SyncPlant.MIS.Bll.WM.SysConfig.Parameters.CloseArrivalOrderAlways != 1)
+                if (Solvarix.SyncPlant.MIS.Bll.WM.SysConfig.Parameters.CloseRequisitionAlways != 1)
                 {
                     bool isClose = true;
                     // Reaching the approved main quantity closes the row. Below it, the row still

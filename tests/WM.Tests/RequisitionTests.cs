@@ -176,6 +176,21 @@ namespace WM.Tests
             Assert.Equal("0", Detail(back, "FN1"));
             Assert.Equal("4", Detail(issued, "FN1"));
             Assert.Equal(6, Stock(wh, m));
+
+            // a part take-back closes the return line by CLOSEREQUISITIONALWAYS, not by the arrival order's setting
+            try
+            {
+                Execute("UPDATE WM_SYSPARAMETER SET SPVALUE='1' WHERE SPID='CLOSEARRIVALORDERALWAYS'");
+                Passed(Fetch(0, wh, m, 1, guid, back));
+                Assert.Equal("0", Detail(back, "CLOSESTATE"));
+                Execute("UPDATE WM_SYSPARAMETER SET SPVALUE='1' WHERE SPID='CLOSEREQUISITIONALWAYS'");
+                Passed(Fetch(0, wh, m, 1, guid, back));
+                Assert.Equal("1", Detail(back, "CLOSESTATE"));
+            }
+            finally
+            {
+                Execute("UPDATE WM_SYSPARAMETER SET SPVALUE='0' WHERE SPID IN ('CLOSEARRIVALORDERALWAYS','CLOSEREQUISITIONALWAYS')");
+            }
         }
     }
 }
