@@ -2045,9 +2045,9 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
             }
             if (eleHasTransFer != null && !string.IsNullOrEmpty(eleHasTransFer.InnerText) && eleHasTransFer.InnerText.Trim() == "0")
             {
-                // Excluding transfers here uses BILLTYPE 50, matching the filter in the out query;
-                // the in query filters on 51 instead.
-                sql += " AND E.BILLTYPE<>50 ";
+                // Excluding transfers here leaves out both BILLTYPE 50 and 51, as the out and in
+                // queries do.
+                sql += " AND E.BILLTYPE NOT IN (50,51) ";
             }
             sql += @" GROUP BY AA.MGUID,AA.WHID) A 
                             INNER JOIN WM_MATCODE B ON A.MGUID=B.GUID 
@@ -2132,7 +2132,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
             }
             if (eleHasTransFer != null && !string.IsNullOrEmpty(eleHasTransFer.InnerText) && eleHasTransFer.InnerText.Trim() == "0")
             {
-                sql += " AND E.BILLTYPE<>50 ";
+                sql += " AND E.BILLTYPE NOT IN (50,51) ";
             }
             sql += @" GROUP BY AA.MGUID,AA.WHID) A 
                             INNER JOIN WM_MATCODE B ON A.MGUID=B.GUID 

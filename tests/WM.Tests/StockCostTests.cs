@@ -92,6 +92,14 @@ namespace WM.Tests
             Assert.Equal("15", balance.SelectSingleNode("/Data/OUT/R[MGUID='" + m + "']/FM").InnerText);
             XmlNode row = Ok(stock.GetBalanceNew(Xml(period))).SelectSingleNode("/Data/MATS/R[MCODE='ST-Q']");
             Assert.Equal("10|3|7|35", row.SelectSingleNode("IN1").InnerText + "|" + row.SelectSingleNode("ON1").InnerText + "|" + row.SelectSingleNode("EN1").InnerText + "|" + row.SelectSingleNode("EFM").InnerText);
+
+            // a warehouse that only took a transfer in has no row when transfers are left out
+            Ok(new Transfer().Confirm(Xml("<Data><ACCOUNTDATE>" + Today + "</ACCOUNTDATE><WHID_OUT>ST-W4</WHID_OUT><WHID_IN>" + Warehouse("ST-W5") + "</WHID_IN><REMARK/><MATS><R><MGUID>" + m
+                + "</MGUID><MAINUNIT>个</MAINUNIT><UNITFLAG>1</UNITFLAG><N>2</N><M>10</M><WHID_OUT>ST-W4</WHID_OUT><MATBATCH_OUT>Q1</MATBATCH_OUT><WHID_IN>ST-W5</WHID_IN></R></MATS></Data>")));
+            string moved = "<Data><BDATE>" + Today + "</BDATE><EDATE>" + Today + "</EDATE><MCODE>ST-Q</MCODE><WHID>ST-W5</WHID><HASINOUT>1</HASINOUT><NOINOUTNODIS>0</NOINOUTNODIS><NOENDMONEYNODIS>0</NOENDMONEYNODIS><HASTRANSFER>";
+            Assert.Null(Ok(stock.GetBalance(Xml(moved + "0</HASTRANSFER></Data>"))).SelectSingleNode("/Data/MATS/R"));
+            Assert.Null(Ok(stock.GetBalanceNew(Xml(moved + "0</HASTRANSFER></Data>"))).SelectSingleNode("/Data/MATS/R"));
+            Assert.Equal("2", Ok(stock.GetBalanceNew(Xml(moved + "1</HASTRANSFER></Data>"))).SelectSingleNode("/Data/MATS/R[WHID='ST-W5']/EN1").InnerText);
         }
     }
 }
