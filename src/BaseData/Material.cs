@@ -2066,10 +2066,14 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.BaseData
                     dtSMRSD2 = db.ExecuteDataSet(cmdSD2, dbTran).Tables[0];
                     foreach (DataRow dr in dtSMRSD2.Rows)
                     {
-                        strSD2_2 = " DELETE  FROM  WM_MATSTOCKDETAIL WHERE MGUID IN ('" + mergingIn + "','" + mGuidIn + "') AND WHID ='" + dr["WHID"].ToString().Replace("'", "''") + "' AND WHPOSID='" + dr["WHPOSID"].ToString().Replace("'", "''") + "'";
-                        // An empty batch in the grouped result stands for both empty and NULL
-                        // MATBATCH. The delete has to match both forms, or rows with a NULL batch
-                        // would survive next to the new row.
+                        strSD2_2 = " DELETE  FROM  WM_MATSTOCKDETAIL WHERE MGUID IN ('" + mergingIn + "','" + mGuidIn + "') AND WHID ='" + dr["WHID"].ToString().Replace("'", "''") + "'";
+                        // An empty position or batch in the grouped result stands for both empty
+                        // and NULL. The delete has to match both forms, or rows with a NULL
+                        // position or batch would survive next to the new row.
+                        if (dr["WHPOSID"].ToString() != "")
+                            strSD2_2 += " AND WHPOSID= '" + dr["WHPOSID"].ToString().Replace("'", "''") + "'";
+                        else
+                            strSD2_2 += " AND (WHPOSID='' OR WHPOSID IS NULL )";
                         if (dr["MATBATCH"].ToString() != "")
                             strSD2_2 += " AND MATBATCH= '" + dr["MATBATCH"].ToString().Replace("'", "''") + "'";
                         else

@@ -242,7 +242,7 @@ namespace WM.Tests
         {
             string kept = Material("BDMG-1", "BDMG"), merged = Material("BDMG-2", "BDMG");
             Execute("INSERT INTO WM_MATSTOCK(MGUID,WHID,MCODE,N1,FM,FP1) VALUES('" + kept + "','BDW1','BDMG-1',2,20,10),('" + merged + "','BDW1','BDMG-2',3,45,15)");
-            Execute("INSERT INTO WM_MATSTOCKDETAIL(MGUID,WHID,WHPOSID,MATBATCH,N1,N0) VALUES('" + kept + "','BDW1','BDW1','',2,2),('" + merged + "','BDW1','BDW1','',3,3)");
+            Execute("INSERT INTO WM_MATSTOCKDETAIL(MGUID,WHID,WHPOSID,MATBATCH,N1,N0) VALUES('" + kept + "','BDW1',NULL,'',2,2),('" + merged + "','BDW1',NULL,'',3,3)");
             Execute("INSERT INTO WM_MATBARCODE(MGUID,BARCODE) VALUES('" + merged + "','BD-MGBAR')");
             UsedByABill("BDMGLINE", merged, "", "", "", "BDW1");
             Ok(new Material().MergeMats(Xml("<Data><MGUID>" + kept + "</MGUID><MERGING>" + merged + "</MERGING></Data>")));
@@ -250,6 +250,7 @@ namespace WM.Tests
             Assert.Equal("5/65/13", Scalar("SELECT CONCAT(N1,'/',FM,'/',FP1) FROM WM_MATSTOCK WHERE MGUID='" + kept + "' AND WHID='BDW1'"));
             Assert.Equal(5.0, Convert.ToDouble(Scalar("SELECT CSTORAGE FROM WM_MATCODE WHERE GUID='" + kept + "'")));
             Assert.Equal(5.0, Convert.ToDouble(Scalar("SELECT SUM(N1) FROM WM_MATSTOCKDETAIL WHERE MGUID='" + kept + "'")));
+            Assert.Equal(1, Convert.ToInt32(Scalar("SELECT COUNT(*) FROM WM_MATSTOCKDETAIL WHERE MGUID IN ('" + kept + "','" + merged + "')")));
             Assert.Equal(kept, Scalar("SELECT MGUID FROM WM_MATBARCODE WHERE BARCODE='BD-MGBAR'"));
             Assert.Equal(kept + " BDMG-1", Scalar("SELECT CONCAT(MGUID,' ',MCODE) FROM WM_IOBILLDETAIL WHERE GUID='BDMGLINE'"));
             string plan = Material("BDMG-3", "BDMG"), box = Material("BDMG-4", "BDMG");
