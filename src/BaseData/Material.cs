@@ -1057,7 +1057,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.BaseData
                     strSql += " AND(1<>1 ";
                     for (int i = 0; i < msidList.Length; i++)
                     {
-                        strSql += msidList[i] == "" ? "" : " OR " + SqlHelper.SqlLike("MSID", msidList[i], true, true);
+                        strSql += msidList[i] == "" ? "" : " OR " + SqlHelper.SqlLike("MSID", msidList[i], false, true);
                     }
                     strSql += " ) ";
                 }

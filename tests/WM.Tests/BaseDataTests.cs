@@ -137,6 +137,8 @@ namespace WM.Tests
             Assert.Equal("0", got.CUSTOMERINFO1);
             Assert.NotNull(Ok(m.GetByBarCode(Xml("<Data><BARCODE>BD-BAR2</BARCODE><WHID/></Data>"))).SelectSingleNode("//R[MCODE='BDM100001']"));
             Assert.NotNull(Ok(m.GetLowStock(Xml("<Data><MSID>BDM1</MSID><MCODE/></Data>"))).SelectSingleNode("//R[MCODE='BDM100001' and RN=5]"));
+            Ok(m.Add(Xml(MatXml("", "", Sort("XBDM1"), "3", "10", "", "5"))));
+            Assert.Null(Ok(m.GetLowStock(Xml("<Data><MSID>BDM1</MSID><MCODE/></Data>"))).SelectSingleNode("//R[MSID='XBDM1']"));
             XmlDocument query = Xml("<Data><MSID>BDM1</MSID><MCODE>bdm1</MCODE><MNAME/><SPECS>s2</SPECS><IMAGECODE/><MATERIAL/><MNEMONICCODE/><STOPFLAG>0</STOPFLAG><WHID>BDW1</WHID><CSTORAGE/><ZERO>0</ZERO></Data>");
             Assert.Equal(1, Rows(Mat.GetQuerySqlForMng(query)));
             Assert.Equal(1, Rows(Mat.GetQuerySqlForSelect(query)));
