@@ -529,6 +529,10 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.BaseData
                         {
                             result = Update(xmlDoc, db, dbTrans);
                         }
+                        if (!string.IsNullOrEmpty(result.ERROR))
+                        {
+                            throw new Exception(result.ERROR);
+                        }
                         DateTime dStartDate = DateTime.Now;
                         DateTime dEndDate = DateTime.Now;
                         if (Sys.CurrentState == (int)Sys.StateEnum.正帐状态)

@@ -138,6 +138,8 @@ namespace WM.Tests
             Assert.NotNull(Ok(pa.GetAll(Xml("<Data><GUID>" + added.GUID + "</GUID></Data>"))).SelectSingleNode("/Data[MASTER/BILLID='" + added.CUSTOMERINFO + "']/MATS/R[CURPRICE=12 and DIFMONEY=8]"));
             string find = "<Data><YEAR>" + DateTime.Today.Year + "</YEAR><BMONTH>" + DateTime.Today.Month + "</BMONTH><EMONTH>" + DateTime.Today.Month + "</EMONTH><STATE>{0}</STATE></Data>";
             Assert.NotNull(Ok(PriceAdjustment.Find(Xml(string.Format(find, 0)))).SelectSingleNode("//R[GUID='" + added.GUID + "']"));
+            Refused(pa.SaveBill(Xml(AdjustXml("confirm", updated, mguid, "12").Replace("</R>", "</R><R><MGUID>" + mguid + "</MGUID><N>x</N><CURPRICE>12</CURPRICE></R>"))), "Input string was not in a correct format.");
+            Assert.Equal("0 10", Scalar("SELECT CONCAT(A.STATE,' ',M.PLANP) FROM WM_PRICEADJUSTMENT A, WM_MATCODE M WHERE A.GUID='" + added.GUID + "' AND M.GUID='" + mguid + "'"));
             Ok(pa.SaveBill(Xml(AdjustXml("confirm", updated, mguid, "12"))));
             Assert.NotNull(Ok(PriceAdjustment.Find(Xml(string.Format(find, 1)))).SelectSingleNode("//R[GUID='" + added.GUID + "']"));
             Assert.Equal(12.0, Convert.ToDouble(Scalar("SELECT PLANP FROM WM_MATCODE WHERE GUID='" + mguid + "'")));
