@@ -961,15 +961,19 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
                 // refused with an error.
                 if (db.ExecuteScalar(dbCmd).ToString() == "0")
                 {
-                    // The header and its lines are removed as separate statements outside any
-                    // transaction. Plan link rows in WM_PURCHASEPLANQUOTATION are not touched
-                    // here.
+                    // The header, its lines and its plan link rows in WM_PURCHASEPLANQUOTATION
+                    // are removed as separate statements outside any transaction.
                     strSql = "DELETE FROM WM_QUOTATION  WHERE GUID=" + SqlHelper.Parameter("GUID", SolvarixDB.Business);
                     dbCmd = db.GetSqlStringCommand(strSql);
                     db.AddInParameter(dbCmd, "GUID", DbType.String, billGuid);
                     db.ExecuteNonQuery(dbCmd);
 
                     strSql = "DELETE FROM WM_QUOTATIONDETAIL  WHERE BILLGUID=" + SqlHelper.Parameter("GUID", SolvarixDB.Business);
+                    dbCmd = db.GetSqlStringCommand(strSql);
+                    db.AddInParameter(dbCmd, "GUID", DbType.String, billGuid);
+                    db.ExecuteNonQuery(dbCmd);
+
+                    strSql = "DELETE FROM WM_PURCHASEPLANQUOTATION  WHERE QGUID=" + SqlHelper.Parameter("GUID", SolvarixDB.Business);
                     dbCmd = db.GetSqlStringCommand(strSql);
                     db.AddInParameter(dbCmd, "GUID", DbType.String, billGuid);
                     db.ExecuteNonQuery(dbCmd);

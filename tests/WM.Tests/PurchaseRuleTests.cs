@@ -190,11 +190,13 @@ namespace WM.Tests
         {
             string planLine = Line("WM_PURCHASEPLANDETAIL", ApprovedPlan(Line("WM_REQUIREMENTDETAIL", ApprovedRequirement(Material("PU-Q2", "PU"), 6)), 6));
             Quotation quotation = new Quotation();
-            OperateResult unpriced = quotation.SaveBill(Xml("<Data><CMDTYPE>insert</CMDTYPE><MASTER><SGUID>" + Supplier("PU-S9") + "</SGUID></MASTER><MATS><R><GUID>X</GUID>" + Mat(Material("PU-Q2", "PU")) + "<RN1>6</RN1></R></MATS></Data>"));
+            OperateResult unpriced = quotation.SaveBill(Xml("<Data><CMDTYPE>insert</CMDTYPE><MASTER><SGUID>" + Supplier("PU-S9") + "</SGUID></MASTER><MATS><R><GUID>X</GUID>" + Mat(Material("PU-Q2", "PU")) + "<RN1>6</RN1></R></MATS>"
+                + "<QUOTEPLAN><R><QMGUID>X</QMGUID><PMGUID>" + planLine + "</PMGUID></R></QUOTEPLAN></Data>"));
             Ok(unpriced);
             Assert.Equal("询价物料的单价或金额栏位未填写完整，不能确认。", quotation.Confirm(Xml("<Data><GUID>" + unpriced.GUID + "</GUID></Data>")).ERROR);
             Ok(quotation.Delete(Xml("<Data><GUID>" + unpriced.GUID + "</GUID></Data>")));
             Assert.Equal(0L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM WM_QUOTATIONDETAIL WHERE BILLGUID='" + unpriced.GUID + "'")));
+            Assert.Equal(0L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM WM_PURCHASEPLANQUOTATION WHERE QGUID='" + unpriced.GUID + "'")));
             string quote = ConfirmedQuotation(planLine, Supplier("PU-S9"), 5);
             Assert.Equal("此单据已确认，不能删除。", quotation.Delete(Xml("<Data><GUID>" + quote + "</GUID></Data>")).ERROR);
             PriceSheet sheet = new PriceSheet();
