@@ -836,7 +836,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
                 db.AddInParameter(cmd, "SHIPWAY", DbType.String, (nodeShipWay == null || string.IsNullOrEmpty(nodeShipWay.InnerText)) ? null : nodeShipWay.InnerText.Trim());
                 db.AddInParameter(cmd, "PAYMENTTERMS", DbType.String, (nodePaymentTerms == null || string.IsNullOrEmpty(nodePaymentTerms.InnerText)) ? null : nodePaymentTerms.InnerText.Trim());
                 db.AddInParameter(cmd, "REMARK", DbType.String, (nodeRemark == null || string.IsNullOrEmpty(nodeRemark.InnerText)) ? null : nodeRemark.InnerText.Trim());
-                db.AddInParameter(cmd, "PGGUID", DbType.String, pgGuid);
+                db.AddInParameter(cmd, "PGGUID", DbType.String, string.IsNullOrEmpty(pgGuid) ? null : pgGuid);
                 db.AddInParameter(cmd, "ORDERSOURCE", DbType.String, orderSource);
                 db.ExecuteNonQuery(cmd,dbTrans);
 
@@ -941,7 +941,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
                 db.AddInParameter(cmd, "SHIPWAY", DbType.String, (nodeShipWay == null || string.IsNullOrEmpty(nodeShipWay.InnerText)) ? null : nodeShipWay.InnerText.Trim());
                 db.AddInParameter(cmd, "PAYMENTTERMS", DbType.String, (nodePaymentTerms == null || string.IsNullOrEmpty(nodePaymentTerms.InnerText)) ? null : nodePaymentTerms.InnerText.Trim());
                 db.AddInParameter(cmd, "REMARK", DbType.String, (nodeRemark == null || string.IsNullOrEmpty(nodeRemark.InnerText)) ? null : nodeRemark.InnerText.Trim());
-                db.AddInParameter(cmd, "PGGUID", DbType.String, pgGuid);
+                db.AddInParameter(cmd, "PGGUID", DbType.String, string.IsNullOrEmpty(pgGuid) ? null : pgGuid);
                 db.ExecuteNonQuery(cmd,dbTrans);
 
 
@@ -1050,7 +1050,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
                 db.AddInParameter(cmd, "SHIPWAY", DbType.String, (nodeShipWay == null || string.IsNullOrEmpty(nodeShipWay.InnerText)) ? null : nodeShipWay.InnerText.Trim());
                 db.AddInParameter(cmd, "PAYMENTTERMS", DbType.String, (nodePaymentTerms == null || string.IsNullOrEmpty(nodePaymentTerms.InnerText)) ? null : nodePaymentTerms.InnerText.Trim());
                 db.AddInParameter(cmd, "REMARK", DbType.String, (nodeRemark == null || string.IsNullOrEmpty(nodeRemark.InnerText)) ? null : nodeRemark.InnerText.Trim());
-                db.AddInParameter(cmd, "PGGUID", DbType.String, pgGuid);
+                db.AddInParameter(cmd, "PGGUID", DbType.String, string.IsNullOrEmpty(pgGuid) ? null : pgGuid);
                 db.ExecuteNonQuery(cmd,dbTrans);
 
 

@@ -245,7 +245,7 @@ namespace WM.Tests
             XmlDocument bill = Ok(new PurchaseOrder().GetAll(Xml("<Data><GUID>" + order + "</GUID></Data>")));
             Assert.Equal("2", bill.SelectSingleNode("/Data/MASTER/STATE").InnerText);
             Assert.Equal("110", bill.SelectSingleNode("/Data/MASTER/TMONEY").InnerText);
-            Assert.NotNull(Ok(new PurchaseOrder().GetBillForArrive(Xml("<Data><SGUID>" + sguid + "</SGUID></Data>"))).SelectSingleNode("//R[GUID='" + order + "']"));
+            Assert.NotNull(Ok(new PurchaseOrder().GetBillForArrive(Xml("<Data><SGUID>" + sguid + "</SGUID><PGGUID>PU-G1</PGGUID></Data>"))).SelectSingleNode("//R[GUID='" + order + "']"));
             XmlDocument mats = Ok(new PurchaseOrder().GetBillMaterialsForArrive(Xml("<Data><BILLGUID>" + order + "</BILLGUID></Data>")));
             Assert.Equal("5", mats.SelectSingleNode("//R/RN1").InnerText);
         }
