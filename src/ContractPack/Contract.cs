@@ -1222,11 +1222,11 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.ContractPack
                 or.UPDATESTAMP = dtNow.ToOADate().ToString();
                 or.CUSTOMERINFO = strContractID;
 
-                // This branch writes to WM_ARRIVALORDER and WM_ARRIVALORDERDETAIL, keyed by the
+                // This branch writes the review to WM_CONTRACT and WM_CONTRACTDETAIL, keyed by the
                 // same GUID that was stamp-checked above.
                 string strSql;
                 DbCommand dbcSql;
-                strSql = @"UPDATE WM_ARRIVALORDER SET AGREE=" + SqlHelper.Parameter("AGREE", SolvarixDB.Business)
+                strSql = @"UPDATE WM_CONTRACT SET AGREE=" + SqlHelper.Parameter("AGREE", SolvarixDB.Business)
                          + ",SGUID=" + SqlHelper.Parameter("SGUID", SolvarixDB.Business)
                          + ",BILLFLAG=" + SqlHelper.Parameter("BILLFLAG", SolvarixDB.Business)
                          + ",RETURNREASON=" + SqlHelper.Parameter("RETURNREASON", SolvarixDB.Business)
@@ -1268,7 +1268,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.ContractPack
                     TOTALMONEY += dMatMoney;
                 }
                 //更新单据金额
-                strSql = "UPDATE WM_ARRIVALORDER SET  MONEY=" + SqlHelper.Parameter("MONEY", SolvarixDB.Business) + " WHERE GUID=" + SqlHelper.Parameter("GUID", SolvarixDB.Business);
+                strSql = "UPDATE WM_CONTRACT SET  MONEY=" + SqlHelper.Parameter("MONEY", SolvarixDB.Business) + " WHERE GUID=" + SqlHelper.Parameter("GUID", SolvarixDB.Business);
 
                 dbcSql = db.GetSqlStringCommand(strSql);
                 db.AddInParameter(dbcSql, "GUID", DbType.String, strGUID);
@@ -1462,7 +1462,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.ContractPack
                 }
             }
             string strSql = "";
-            strSql = @"UPDATE WM_ARRIVALORDERDETAIL SET CN1=" + SqlHelper.Parameter("CN1", SolvarixDB.Business)
+            strSql = @"UPDATE WM_CONTRACTDETAIL SET CN1=" + SqlHelper.Parameter("CN1", SolvarixDB.Business)
                     + ",CN0="    + SqlHelper.Parameter("CN0", SolvarixDB.Business)
                     + ",TP1="    + SqlHelper.Parameter("TP1", SolvarixDB.Business)
                     + ",TP0="    + SqlHelper.Parameter("TP0", SolvarixDB.Business)

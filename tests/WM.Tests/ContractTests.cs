@@ -33,7 +33,11 @@ namespace WM.Tests
             Assert.Equal("37.04", all.SelectSingleNode("//MASTER/TOTALMONEY").InnerText);
             Assert.Equal("50", all.SelectSingleNode("//MATS/R[MNAME='CT-运费']/MMONEY").InnerText);
 
-            Ok(new Contract().SaveBill(Xml(ContractXml("update", saved.GUID, "CT-HT01", "<UPDATESTAMP>" + saved.UPDATESTAMP + "</UPDATESTAMP><JHSJ>CT-一月底</JHSJ>",
+            string line = Convert.ToString(Scalar("SELECT GUID FROM WM_CONTRACTDETAIL WHERE BILLGUID='" + saved.GUID + "' AND ISSTAT=0"));
+            OperateResult audited = Passed(new Contract().SaveBill(Xml(ContractXml("audit", saved.GUID, "CT-HT01", "<BILLID>CT-HT01</BILLID><UPDATESTAMP>" + saved.UPDATESTAMP + "</UPDATESTAMP><AGREE>CT-同意</AGREE>",
+                "<R><GUID>" + line + "</GUID><UNITFLAG>1</UNITFLAG><CN>3</CN><P>12</P><ADDEDTAX>0.1</ADDEDTAX></R>"))));
+            Assert.Equal(36.0, Convert.ToDouble(Scalar("SELECT MONEY FROM WM_CONTRACT WHERE AGREE='CT-同意' AND GUID='" + saved.GUID + "'")));
+            Ok(new Contract().SaveBill(Xml(ContractXml("update", saved.GUID, "CT-HT01", "<UPDATESTAMP>" + audited.UPDATESTAMP + "</UPDATESTAMP><JHSJ>CT-一月底</JHSJ>",
                 Line("CT-螺栓", "10", "100", "", 0)))));
             all = Ok(new Contract().GetAll(Xml("<Data><GUID>" + saved.GUID + "</GUID></Data>")));
             Assert.Equal("1000", all.SelectSingleNode("//MASTER/TOTALMONEY").InnerText);
