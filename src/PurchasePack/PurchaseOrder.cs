@@ -1892,7 +1892,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
             db.ExecuteNonQuery(cmd);
 
             //读取允许订购参数
-            if (Parameters.RequirementTimesPlanAllowed == 0)
+            if (Parameters.RequirementTimesOrderAllowed == 0)
             {
                 // This closes only the line; the order's close state is not re-evaluated here.
                 CloseMaterial(guid);

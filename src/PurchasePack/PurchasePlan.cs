@@ -1577,7 +1577,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
 
             // When repeated ordering is not allowed, a line closes after its first order whatever
             // the quantity. Otherwise it closes once either unit reaches the required amount.
-            if (Parameters.RequirementTimesPlanAllowed == 0)
+            if (Parameters.RequirementTimesOrderAllowed == 0)
                 CloseMaterial(guid);
             else
             {

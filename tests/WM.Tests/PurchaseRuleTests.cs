@@ -141,6 +141,19 @@ namespace WM.Tests
             Assert.Equal(6.0, Convert.ToDouble(Scalar("SELECT CN1 FROM WM_PURCHASEORDERDETAIL WHERE BILLGUID='" + order + "'")));
             Assert.Equal(66.0, Convert.ToDouble(Scalar("SELECT TMONEY FROM WM_PURCHASEORDER WHERE GUID='" + order + "'")));
             Assert.Equal(6.0, Convert.ToDouble(Scalar("SELECT ON1 FROM WM_PURCHASEPLANDETAIL WHERE GUID='" + planLine + "'")));
+            Execute("UPDATE WM_SYSPARAMETER SET SPVALUE='1' WHERE SPID='REQUIREMENTTIMESORDERALLOWED'");
+            try
+            {
+                string line = Line("WM_PURCHASEPLANDETAIL", ApprovedPlan(Line("WM_REQUIREMENTDETAIL", ApprovedRequirement(Material("PU-O2", "PU"), 7)), 7));
+                string orderLine = Line("WM_PURCHASEORDERDETAIL", ApprovedOrder(line, sguid, 5, 10));
+                ApprovedOrder(line, sguid, 2, 10);
+                ApprovedArrival(new ArrivalOrder(), "WM_PURCHASEORDERDETAIL", orderLine, sguid, 3, 30);
+                ApprovedArrival(new ArrivalOrder(), "WM_PURCHASEORDERDETAIL", orderLine, sguid, 2, 20);
+            }
+            finally
+            {
+                Execute("UPDATE WM_SYSPARAMETER SET SPVALUE='0' WHERE SPID='REQUIREMENTTIMESORDERALLOWED'");
+            }
         }
 
         [Fact]
