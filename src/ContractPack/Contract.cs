@@ -826,8 +826,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.ContractPack
                 for (int i = 0; i < xnlMats.Count; i++)
                 {
                     double dMatMoney = 0;
-                    // i + 1 is passed as the show order. The stored SHOWORDER, however, is taken
-                    // from each line's own SHOWORDER node.
+                    // i + 1 is passed as the show order and stored as the line's SHOWORDER.
                     AddBillMaterial(strGUID, strCONTRACTID, i + 1, xnlMats.Item(i), db, dbTrans, out dMatMoney);
                     // Only lines with ISSTAT "0" add to the total, because AddBillMaterial reports
                     // 0 for every other line.
@@ -1308,8 +1307,6 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.ContractPack
             XmlNode xnLogo = matNode.SelectSingleNode("LOGO");
             //产地
             XmlNode xnPostion = matNode.SelectSingleNode("PPOSTION");
-            //顺序
-            XmlNode xnShowOrder = matNode.SelectSingleNode("SHOWORDER");
             //单位
             XmlNode xnMUnit = matNode.SelectSingleNode("MAINUNIT");
             //数量
@@ -1362,7 +1359,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.ContractPack
             DbCommand dbcSql = db.GetSqlStringCommand(strSql);
             db.AddInParameter(dbcSql, "GUID", DbType.String, strBGUID);
             db.AddInParameter(dbcSql, "BILLGUID", DbType.String, billGuid);
-            db.AddInParameter(dbcSql, "SHOWORDER", DbType.String, xnShowOrder == null || string.IsNullOrEmpty(xnShowOrder.InnerText) ? null : xnShowOrder.InnerText.Trim());
+            db.AddInParameter(dbcSql, "SHOWORDER", DbType.String, showOrder);
             db.AddInParameter(dbcSql, "RN1", DbType.Double, dN1);
             db.AddInParameter(dbcSql, "P1", DbType.Double, dPrice);
             db.AddInParameter(dbcSql, "MMONEY", DbType.Double, dMoney);

@@ -32,6 +32,7 @@ namespace WM.Tests
             XmlDocument all = Ok(new Contract().GetAll(Xml("<Data><GUID>" + saved.GUID + "</GUID></Data>")));
             Assert.Equal("37.04", all.SelectSingleNode("//MASTER/TOTALMONEY").InnerText);
             Assert.Equal("50", all.SelectSingleNode("//MATS/R[MNAME='CT-运费']/MMONEY").InnerText);
+            Assert.Equal("CT-运费", all.SelectSingleNode("//MATS/R[SHOWORDER='2']/MNAME").InnerText);
 
             string line = Convert.ToString(Scalar("SELECT GUID FROM WM_CONTRACTDETAIL WHERE BILLGUID='" + saved.GUID + "' AND ISSTAT=0"));
             OperateResult audited = Passed(new Contract().SaveBill(Xml(ContractXml("audit", saved.GUID, "CT-HT01", "<BILLID>CT-HT01</BILLID><UPDATESTAMP>" + saved.UPDATESTAMP + "</UPDATESTAMP><AGREE>CT-同意</AGREE>",
