@@ -1964,12 +1964,10 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
 
 
                 DataSet dsPO = this.GetBillInfo(guid);
-                // This row is read before the Rows.Count check below, so a missing order throws
-                // IndexOutOfRangeException, not the message at the end.
-                string orderSource = dsPO.Tables[0].Rows[0]["ORDERSOURCE"].ToString();
                 DataTable dtMain = dsPO.Tables[0];
                 if (dtMain.Rows.Count > 0)
                 {
+                    string orderSource = dsPO.Tables[0].Rows[0]["ORDERSOURCE"].ToString();
                     string[] wfstatelist = Enum.GetNames(typeof(BillSysState));
                     // CustomString names a BillSysState value at end, void or reject steps; any
                     // other step counts as in-progress.

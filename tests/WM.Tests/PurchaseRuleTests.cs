@@ -141,6 +141,7 @@ namespace WM.Tests
             Assert.Equal(6.0, Convert.ToDouble(Scalar("SELECT CN1 FROM WM_PURCHASEORDERDETAIL WHERE BILLGUID='" + order + "'")));
             Assert.Equal(66.0, Convert.ToDouble(Scalar("SELECT TMONEY FROM WM_PURCHASEORDER WHERE GUID='" + order + "'")));
             Assert.Equal(6.0, Convert.ToDouble(Scalar("SELECT ON1 FROM WM_PURCHASEPLANDETAIL WHERE GUID='" + planLine + "'")));
+            Assert.Equal("提交的单据已不存在。", Error(() => new PurchaseOrder().Forwards(new RouteArgs { DataGuid = NewGuid(), CustomString = "End" })));
             Execute("UPDATE WM_SYSPARAMETER SET SPVALUE='1' WHERE SPID='REQUIREMENTTIMESORDERALLOWED'");
             try
             {
