@@ -1147,12 +1147,12 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
                         p1 = p0.Value * Convert.ToDouble(convNode.InnerText);
                         tp1 = p1 * (1 + addedTax);
                     }
-                    // This test is on p1 but the amount uses p0 and RN0. Without CONV, p1 stays 0,
-                    // so MONEY and TMONEY stay 0. Confirm will later refuse such a line because it
-                    // rejects a P1 or MONEY of 0. With RN0=12 and P0=2.5, MONEY=30.
-                    if (p1 != 0)
+                    // The amounts are RN0 times the auxiliary prices, with or without CONV. With
+                    // RN0=12, P0=2.5 and a 0.13 rate, MONEY=30 and TMONEY=33.9. A zero price
+                    // leaves the amount at 0.
+                    if (p0 != 0)
                         rMoney = Convert.ToDouble(rN0Node.InnerText.Trim()) * p0.Value;
-                    if (tp1 != 0)
+                    if (tp0 != 0)
                         tRMoney = Convert.ToDouble(rN0Node.InnerText.Trim()) * tp0.Value;
                 }
 

@@ -211,6 +211,9 @@ namespace WM.Tests
             Ok(quotation.Delete(Xml("<Data><GUID>" + unpriced.GUID + "</GUID></Data>")));
             Assert.Equal(0L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM WM_QUOTATIONDETAIL WHERE BILLGUID='" + unpriced.GUID + "'")));
             Assert.Equal(0L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM WM_PURCHASEPLANQUOTATION WHERE QGUID='" + unpriced.GUID + "'")));
+            string aux = Passed(quotation.SaveBill(Xml("<Data><CMDTYPE>insert</CMDTYPE><MASTER><SGUID>" + Supplier("PU-S9") + "</SGUID></MASTER><MATS><R><GUID>A</GUID>"
+                + Mat(Material("PU-Q2", "PU")).Replace("<UNITFLAG>1</UNITFLAG>", "<UNITFLAG>0</UNITFLAG>") + "<P>2.5</P><RN1>3</RN1><RN0>12</RN0><ADDEDTAX>0.13</ADDEDTAX></R></MATS></Data>"))).GUID;
+            Assert.Equal("30/33.9", Convert.ToString(Scalar("SELECT CONCAT(MONEY,'/',TMONEY) FROM WM_QUOTATIONDETAIL WHERE BILLGUID='" + aux + "'")));
             string quote = ConfirmedQuotation(planLine, Supplier("PU-S9"), 5);
             Assert.Equal("此单据已确认，不能删除。", quotation.Delete(Xml("<Data><GUID>" + quote + "</GUID></Data>")).ERROR);
             PriceSheet sheet = new PriceSheet();
