@@ -826,8 +826,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.ContractPack
                 for (int i = 0; i < xnlMats.Count; i++)
                 {
                     double dMatMoney = 0;
-                    // i + 1 is passed as the show order. The stored SHOWORDER, however, is taken
-                    // from each line's own SHOWORDER node.
+                    // i + 1 is passed as the show order and stored as the line's SHOWORDER.
                     AddBillMaterial(strGUID, strCONTRACTID, i + 1, xnlMats.Item(i), db, dbTrans, out dMatMoney);
                     // Only lines with ISSTAT "0" add to the total, because AddBillMaterial reports
                     // 0 for every other line.
@@ -1222,11 +1221,11 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.ContractPack
                 or.UPDATESTAMP = dtNow.ToOADate().ToString();
                 or.CUSTOMERINFO = strContractID;
 
-                // This branch writes to WM_ARRIVALORDER and WM_ARRIVALORDERDETAIL, keyed by the
+                // This branch writes the review to WM_CONTRACT and WM_CONTRACTDETAIL, keyed by the
                 // same GUID that was stamp-checked above.
                 string strSql;
                 DbCommand dbcSql;
-                strSql = @"UPDATE WM_ARRIVALORDER SET AGREE=" + SqlHelper.Parameter("AGREE", SolvarixDB.Business)
+                strSql = @"UPDATE WM_CONTRACT SET AGREE=" + SqlHelper.Parameter("AGREE", SolvarixDB.Business)
                          + ",SGUID=" + SqlHelper.Parameter("SGUID", SolvarixDB.Business)
                          + ",BILLFLAG=" + SqlHelper.Parameter("BILLFLAG", SolvarixDB.Business)
                          + ",RETURNREASON=" + SqlHelper.Parameter("RETURNREASON", SolvarixDB.Business)
@@ -1268,7 +1267,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.ContractPack
                     TOTALMONEY += dMatMoney;
                 }
                 //更新单据金额
-                strSql = "UPDATE WM_ARRIVALORDER SET  MONEY=" + SqlHelper.Parameter("MONEY", SolvarixDB.Business) + " WHERE GUID=" + SqlHelper.Parameter("GUID", SolvarixDB.Business);
+                strSql = "UPDATE WM_CONTRACT SET  MONEY=" + SqlHelper.Parameter("MONEY", SolvarixDB.Business) + " WHERE GUID=" + SqlHelper.Parameter("GUID", SolvarixDB.Business);
 
                 dbcSql = db.GetSqlStringCommand(strSql);
                 db.AddInParameter(dbcSql, "GUID", DbType.String, strGUID);
@@ -1308,8 +1307,6 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.ContractPack
             XmlNode xnLogo = matNode.SelectSingleNode("LOGO");
             //产地
             XmlNode xnPostion = matNode.SelectSingleNode("PPOSTION");
-            //顺序
-            XmlNode xnShowOrder = matNode.SelectSingleNode("SHOWORDER");
             //单位
             XmlNode xnMUnit = matNode.SelectSingleNode("MAINUNIT");
             //数量
@@ -1362,7 +1359,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.ContractPack
             DbCommand dbcSql = db.GetSqlStringCommand(strSql);
             db.AddInParameter(dbcSql, "GUID", DbType.String, strBGUID);
             db.AddInParameter(dbcSql, "BILLGUID", DbType.String, billGuid);
-            db.AddInParameter(dbcSql, "SHOWORDER", DbType.String, xnShowOrder == null || string.IsNullOrEmpty(xnShowOrder.InnerText) ? null : xnShowOrder.InnerText.Trim());
+            db.AddInParameter(dbcSql, "SHOWORDER", DbType.String, showOrder);
             db.AddInParameter(dbcSql, "RN1", DbType.Double, dN1);
             db.AddInParameter(dbcSql, "P1", DbType.Double, dPrice);
             db.AddInParameter(dbcSql, "MMONEY", DbType.Double, dMoney);
@@ -1462,7 +1459,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.ContractPack
                 }
             }
             string strSql = "";
-            strSql = @"UPDATE WM_ARRIVALORDERDETAIL SET CN1=" + SqlHelper.Parameter("CN1", SolvarixDB.Business)
+            strSql = @"UPDATE WM_CONTRACTDETAIL SET CN1=" + SqlHelper.Parameter("CN1", SolvarixDB.Business)
                     + ",CN0="    + SqlHelper.Parameter("CN0", SolvarixDB.Business)
                     + ",TP1="    + SqlHelper.Parameter("TP1", SolvarixDB.Business)
                     + ",TP0="    + SqlHelper.Parameter("TP0", SolvarixDB.Business)

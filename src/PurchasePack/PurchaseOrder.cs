@@ -836,7 +836,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
                 db.AddInParameter(cmd, "SHIPWAY", DbType.String, (nodeShipWay == null || string.IsNullOrEmpty(nodeShipWay.InnerText)) ? null : nodeShipWay.InnerText.Trim());
                 db.AddInParameter(cmd, "PAYMENTTERMS", DbType.String, (nodePaymentTerms == null || string.IsNullOrEmpty(nodePaymentTerms.InnerText)) ? null : nodePaymentTerms.InnerText.Trim());
                 db.AddInParameter(cmd, "REMARK", DbType.String, (nodeRemark == null || string.IsNullOrEmpty(nodeRemark.InnerText)) ? null : nodeRemark.InnerText.Trim());
-                db.AddInParameter(cmd, "PGGUID", DbType.String, pgGuid);
+                db.AddInParameter(cmd, "PGGUID", DbType.String, string.IsNullOrEmpty(pgGuid) ? null : pgGuid);
                 db.AddInParameter(cmd, "ORDERSOURCE", DbType.String, orderSource);
                 db.ExecuteNonQuery(cmd,dbTrans);
 
@@ -941,7 +941,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
                 db.AddInParameter(cmd, "SHIPWAY", DbType.String, (nodeShipWay == null || string.IsNullOrEmpty(nodeShipWay.InnerText)) ? null : nodeShipWay.InnerText.Trim());
                 db.AddInParameter(cmd, "PAYMENTTERMS", DbType.String, (nodePaymentTerms == null || string.IsNullOrEmpty(nodePaymentTerms.InnerText)) ? null : nodePaymentTerms.InnerText.Trim());
                 db.AddInParameter(cmd, "REMARK", DbType.String, (nodeRemark == null || string.IsNullOrEmpty(nodeRemark.InnerText)) ? null : nodeRemark.InnerText.Trim());
-                db.AddInParameter(cmd, "PGGUID", DbType.String, pgGuid);
+                db.AddInParameter(cmd, "PGGUID", DbType.String, string.IsNullOrEmpty(pgGuid) ? null : pgGuid);
                 db.ExecuteNonQuery(cmd,dbTrans);
 
 
@@ -1050,7 +1050,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
                 db.AddInParameter(cmd, "SHIPWAY", DbType.String, (nodeShipWay == null || string.IsNullOrEmpty(nodeShipWay.InnerText)) ? null : nodeShipWay.InnerText.Trim());
                 db.AddInParameter(cmd, "PAYMENTTERMS", DbType.String, (nodePaymentTerms == null || string.IsNullOrEmpty(nodePaymentTerms.InnerText)) ? null : nodePaymentTerms.InnerText.Trim());
                 db.AddInParameter(cmd, "REMARK", DbType.String, (nodeRemark == null || string.IsNullOrEmpty(nodeRemark.InnerText)) ? null : nodeRemark.InnerText.Trim());
-                db.AddInParameter(cmd, "PGGUID", DbType.String, pgGuid);
+                db.AddInParameter(cmd, "PGGUID", DbType.String, string.IsNullOrEmpty(pgGuid) ? null : pgGuid);
                 db.ExecuteNonQuery(cmd,dbTrans);
 
 
@@ -1892,7 +1892,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
             db.ExecuteNonQuery(cmd);
 
             //读取允许订购参数
-            if (Parameters.RequirementTimesPlanAllowed == 0)
+            if (Parameters.RequirementTimesOrderAllowed == 0)
             {
                 // This closes only the line; the order's close state is not re-evaluated here.
                 CloseMaterial(guid);
@@ -1964,12 +1964,10 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
 
 
                 DataSet dsPO = this.GetBillInfo(guid);
-                // This row is read before the Rows.Count check below, so a missing order throws
-                // IndexOutOfRangeException, not the message at the end.
-                string orderSource = dsPO.Tables[0].Rows[0]["ORDERSOURCE"].ToString();
                 DataTable dtMain = dsPO.Tables[0];
                 if (dtMain.Rows.Count > 0)
                 {
+                    string orderSource = dsPO.Tables[0].Rows[0]["ORDERSOURCE"].ToString();
                     string[] wfstatelist = Enum.GetNames(typeof(BillSysState));
                     // CustomString names a BillSysState value at end, void or reject steps; any
                     // other step counts as in-progress.

@@ -141,6 +141,20 @@ namespace WM.Tests
             Assert.Equal(6.0, Convert.ToDouble(Scalar("SELECT CN1 FROM WM_PURCHASEORDERDETAIL WHERE BILLGUID='" + order + "'")));
             Assert.Equal(66.0, Convert.ToDouble(Scalar("SELECT TMONEY FROM WM_PURCHASEORDER WHERE GUID='" + order + "'")));
             Assert.Equal(6.0, Convert.ToDouble(Scalar("SELECT ON1 FROM WM_PURCHASEPLANDETAIL WHERE GUID='" + planLine + "'")));
+            Assert.Equal("提交的单据已不存在。", Error(() => new PurchaseOrder().Forwards(new RouteArgs { DataGuid = NewGuid(), CustomString = "End" })));
+            Execute("UPDATE WM_SYSPARAMETER SET SPVALUE='1' WHERE SPID='REQUIREMENTTIMESORDERALLOWED'");
+            try
+            {
+                string line = Line("WM_PURCHASEPLANDETAIL", ApprovedPlan(Line("WM_REQUIREMENTDETAIL", ApprovedRequirement(Material("PU-O2", "PU"), 7)), 7));
+                string orderLine = Line("WM_PURCHASEORDERDETAIL", ApprovedOrder(line, sguid, 5, 10));
+                ApprovedOrder(line, sguid, 2, 10);
+                ApprovedArrival(new ArrivalOrder(), "WM_PURCHASEORDERDETAIL", orderLine, sguid, 3, 30);
+                ApprovedArrival(new ArrivalOrder(), "WM_PURCHASEORDERDETAIL", orderLine, sguid, 2, 20);
+            }
+            finally
+            {
+                Execute("UPDATE WM_SYSPARAMETER SET SPVALUE='0' WHERE SPID='REQUIREMENTTIMESORDERALLOWED'");
+            }
         }
 
         [Fact]
@@ -190,11 +204,16 @@ namespace WM.Tests
         {
             string planLine = Line("WM_PURCHASEPLANDETAIL", ApprovedPlan(Line("WM_REQUIREMENTDETAIL", ApprovedRequirement(Material("PU-Q2", "PU"), 6)), 6));
             Quotation quotation = new Quotation();
-            OperateResult unpriced = quotation.SaveBill(Xml("<Data><CMDTYPE>insert</CMDTYPE><MASTER><SGUID>" + Supplier("PU-S9") + "</SGUID></MASTER><MATS><R><GUID>X</GUID>" + Mat(Material("PU-Q2", "PU")) + "<RN1>6</RN1></R></MATS></Data>"));
+            OperateResult unpriced = quotation.SaveBill(Xml("<Data><CMDTYPE>insert</CMDTYPE><MASTER><SGUID>" + Supplier("PU-S9") + "</SGUID></MASTER><MATS><R><GUID>X</GUID>" + Mat(Material("PU-Q2", "PU")) + "<RN1>6</RN1></R></MATS>"
+                + "<QUOTEPLAN><R><QMGUID>X</QMGUID><PMGUID>" + planLine + "</PMGUID></R></QUOTEPLAN></Data>"));
             Ok(unpriced);
             Assert.Equal("询价物料的单价或金额栏位未填写完整，不能确认。", quotation.Confirm(Xml("<Data><GUID>" + unpriced.GUID + "</GUID></Data>")).ERROR);
             Ok(quotation.Delete(Xml("<Data><GUID>" + unpriced.GUID + "</GUID></Data>")));
             Assert.Equal(0L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM WM_QUOTATIONDETAIL WHERE BILLGUID='" + unpriced.GUID + "'")));
+            Assert.Equal(0L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM WM_PURCHASEPLANQUOTATION WHERE QGUID='" + unpriced.GUID + "'")));
+            string aux = Passed(quotation.SaveBill(Xml("<Data><CMDTYPE>insert</CMDTYPE><MASTER><SGUID>" + Supplier("PU-S9") + "</SGUID></MASTER><MATS><R><GUID>A</GUID>"
+                + Mat(Material("PU-Q2", "PU")).Replace("<UNITFLAG>1</UNITFLAG>", "<UNITFLAG>0</UNITFLAG>") + "<P>2.5</P><RN1>3</RN1><RN0>12</RN0><ADDEDTAX>0.13</ADDEDTAX></R></MATS></Data>"))).GUID;
+            Assert.Equal("30/33.9", Convert.ToString(Scalar("SELECT CONCAT(MONEY,'/',TMONEY) FROM WM_QUOTATIONDETAIL WHERE BILLGUID='" + aux + "'")));
             string quote = ConfirmedQuotation(planLine, Supplier("PU-S9"), 5);
             Assert.Equal("此单据已确认，不能删除。", quotation.Delete(Xml("<Data><GUID>" + quote + "</GUID></Data>")).ERROR);
             PriceSheet sheet = new PriceSheet();
