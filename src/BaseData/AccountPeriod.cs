@@ -189,8 +189,9 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.BaseData
                     catch
                     {
                         // A failure inside the transaction rolls back both the delete and the
-                        // inserts. ERROR is not set in this path.
+                        // inserts. The exception is then passed on, so ERROR is set below.
                         trans.Rollback();
+                        throw;
                     }
                 }
             }
