@@ -1429,7 +1429,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.BaseData
                         }
 
                         //库存上限不能小于库存下限
-                        if (ubound < lbound)
+                        if (!string.IsNullOrEmpty(dr[24].ToString()) && ubound < lbound)
                         {
                             errMsg.Append("第" + (total + 1) + "行库存上限不能小于库存下限\r\n");
                             error++;
@@ -2027,9 +2027,9 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.BaseData
 
                         // The merged unit price is the summed amount divided by the summed
                         // quantity. For example, N1 = 10 and FM = 25 give FP1 = 2.5. When the
-                        // summed quantity is exactly "0", the averaged FP1 of the grouped rows is
+                        // summed quantity is zero, the averaged FP1 of the grouped rows is
                         // used instead, so there is no division by zero.
-                        double fp1 = Convert.ToDouble(dr["N1"].ToString() != "0" ? Convert.ToDouble(dr["FM"]) / Convert.ToDouble(dr["N1"].ToString()) : Convert.ToDouble(dr["FP1"].ToString()));
+                        double fp1 = Convert.ToDouble(n1 != 0 ? Convert.ToDouble(dr["FM"]) / n1 : Convert.ToDouble(dr["FP1"].ToString()));
                         db.AddInParameter(cmdSD2, "FP1", DbType.Double, fp1);
                         double? fp0 = null;
                         if (conv != "")
