@@ -363,9 +363,9 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.BaseData
                     string remark = xmlDom.SelectSingleNode("//REMARK").InnerText.Trim();
                     string state = xmlDom.SelectSingleNode("//STOPFLAG").InnerText.Trim();
                     //判断编码是否存在
-                    string sqlCmd = "SELECT STATE FROM WM_WAREHOUSE WHERE WHID=" + SqlHelper.Parameter("WHID", SolvarixDB.Business);
+                    string sqlCmd = "SELECT STATE FROM WM_WAREHOUSE WHERE GUID=" + SqlHelper.Parameter("GUID", SolvarixDB.Business);
                     DbCommand cmd = db.GetSqlStringCommand(sqlCmd);
-                    db.AddInParameter(cmd, "WHID", DbType.String, whID);
+                    db.AddInParameter(cmd, "GUID", DbType.String, guid);
                     string curState = Convert.ToString(db.ExecuteScalar(cmd, trans));
                     if (curState == "")
                     {
