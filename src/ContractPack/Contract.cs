@@ -1199,7 +1199,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.ContractPack
             //GUID
             string strGUID = xmlDoc.SelectSingleNode("//MASTER/GUID").InnerText.Trim();
             //单据编号
-            string strContractID = xmlDoc.SelectSingleNode("//MASTER/BILLID").InnerText.Trim();
+            string strContractID = xmlDoc.SelectSingleNode("//MASTER/CONTRACTID").InnerText.Trim();
             //时间戳
             double dTimeStamp = Convert.ToDouble(xmlDoc.SelectSingleNode("//MASTER/UPDATESTAMP").InnerText.Trim());
             try
