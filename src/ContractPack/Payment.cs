@@ -656,11 +656,14 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.ContractPack
                     S[guid] = S[guid] + dCm;
                 }
                 if (S[guid] > dRM) throw new Exception("合同[" + dt.Rows[i]["GUID"].ToString() + "]中的金额不能超出范围。");
-
-                if (callBack)
+            }
+            if (callBack)
+            {
+                for (int i = 0; i < dt.Rows.Count; i++)
                 {
+                    double dCm = dt.Rows[i]["CM"] == DBNull.Value ? 0 : Convert.ToDouble(dt.Rows[i]["CM"]);
                     Contract contract = new Contract();
-                    contract.PaymentCallBack(guid, dCm);
+                    contract.PaymentCallBack(dt.Rows[i]["GUID"].ToString(), dCm);
                 }
             }
             #endregion
