@@ -139,7 +139,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
                 dbCmd = db.GetSqlStringCommand(cmdText);
                 db.AddInParameter(dbCmd, "p1", DbType.Double, mat.N1.Value + fn1);
                 if (mat.N0 != null)
-                    db.AddInParameter(dbCmd, "p2", DbType.Double, mat.N0.Value + fn0.Value);
+                    db.AddInParameter(dbCmd, "p2", DbType.Double, mat.N0.Value + (fn0 ?? 0));
                 db.AddInParameter(dbCmd, "p3", DbType.Double, CLOSESTATE);
                 db.AddInParameter(dbCmd, "p4", DbType.String, mat.OBDID);
                 db.ExecuteNonQuery(dbCmd, dbTran);
