@@ -1605,7 +1605,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
                 db.AddInParameter(cmd, "GUID", DbType.String, guid);
                 db.ExecuteNonQuery(cmd, dbTran);
 
-                sql = "UPDATE WM_IOBILLDETAIL SET FP1=FM/N1,FP0=FM/N0 " + " WHERE N1<>0 AND GUID=" + SqlHelper.Parameter("GUID", SolvarixDB.Business);
+                sql = "UPDATE WM_IOBILLDETAIL SET FP1=FM/N1,FP0=CASE WHEN N0=0 THEN FP0 ELSE FM/N0 END " + " WHERE N1<>0 AND GUID=" + SqlHelper.Parameter("GUID", SolvarixDB.Business);
                 cmd = db.GetSqlStringCommand(sql);
                 db.AddInParameter(cmd, "GUID", DbType.String, guid);
                 db.ExecuteNonQuery(cmd, dbTran);
