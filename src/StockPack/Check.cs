@@ -730,16 +730,16 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
                         // 生成出库、入库单对象
                         BillArg jcArgOut = new BillArg();
                         jcArgOut.AccountDate = Convert.ToDateTime(xmlDoc.SelectSingleNode("/Data/ACCOUNTDATE").InnerText);
-                        // REMARK is read without a null check here, so a request without that node
-                        // fails at this point.
-                        jcArgOut.Remark = xmlDoc.SelectSingleNode("/Data/REMARK").InnerText.Trim();
+                        // REMARK is optional; a request without that node gets an empty remark.
+                        XmlNode xnRemark = xmlDoc.SelectSingleNode("/Data/REMARK");
+                        jcArgOut.Remark = (xnRemark == null) ? string.Empty : xnRemark.InnerText.Trim();
                         jcArgOut.WHID = xmlDoc.SelectSingleNode("/Data/WHID").InnerText.Trim();
                         jcArgOut.BillFlag = BillFlag.Normal;
                         jcArgOut.State = 0;
 
                         BillArg jcArgIn = new BillArg();
                         jcArgIn.AccountDate = Convert.ToDateTime(xmlDoc.SelectSingleNode("/Data/ACCOUNTDATE").InnerText);
-                        jcArgIn.Remark = xmlDoc.SelectSingleNode("/Data/REMARK").InnerText.Trim();
+                        jcArgIn.Remark = (xnRemark == null) ? string.Empty : xnRemark.InnerText.Trim();
                         jcArgIn.WHID = xmlDoc.SelectSingleNode("/Data/WHID").InnerText.Trim();
                         jcArgIn.BillFlag = BillFlag.Normal;
                         jcArgIn.State = 0;
