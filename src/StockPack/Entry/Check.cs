@@ -101,9 +101,9 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack.Entry
             {
                 mat.MUnit = dr["MAINUNIT"].ToString();
                 mat.N1 = mat.N;
-                // A null or non-zero real price is used as is; only a zero price falls back to
+                // A non-zero real price is used as is; a null or zero price falls back to
                 // LSTOCKPRI, then to 0.
-                if (realPrice[0] != 0 || realPrice[0]==null)
+                if (realPrice[0] != null && realPrice[0] != 0)
                 {
                     mat.FP1 = realPrice[0];
                 }
@@ -133,7 +133,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack.Entry
             {
                 mat.MUnit = dr["ASSUNIT"].ToString();
                 mat.N0 = mat.N;
-                if (realPrice[1] != 0 || realPrice[1]==null)
+                if (realPrice[1] != null && realPrice[1] != 0)
                 {
                     mat.FP0 = realPrice[1];
                 }
