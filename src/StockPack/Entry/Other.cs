@@ -61,10 +61,10 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack.Entry
                 mat.MUnit = dr["MAINUNIT"].ToString();
                 mat.N1 = mat.N;
                 mat.FP1 = mat.P;
-                // When there is a nonzero quantity and the amount is nonzero or null, the price is
+                // When there is a nonzero quantity and the amount is present and nonzero, the price is
                 // recomputed as amount divided by quantity. For example, FM 100 with N1 4 gives
                 // FP1 25.
-                if (mat.N1.Value != 0 && (mat.FM != 0 || mat.FM == null))
+                if (mat.N1.Value != 0 && (mat.FM != 0 && mat.FM != null))
                 {
                     mat.FP1 = mat.FM / mat.N1;
                 }
@@ -81,7 +81,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack.Entry
                 mat.MUnit = dr["ASSUNIT"].ToString();
                 mat.N0 = mat.N;
                 mat.FP0 = mat.P;
-                if (mat.N0.Value != 0 && (mat.FM != 0 || mat.FM == null))
+                if (mat.N0.Value != 0 && (mat.FM != 0 && mat.FM != null))
                 {
                     mat.FP0 = mat.FM / mat.N0;
                 }
