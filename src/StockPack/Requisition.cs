@@ -2194,6 +2194,11 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
         {
             // Only lines linked to a purchase requirement line (OBMGUID) take part. The others are
             // dropped by the inner join.
+            if (callBack)
+            {
+                // Checks every line before any quantity is drawn down.
+                CheckNumber(billGuid, false);
+            }
             Database db = DatabaseFactory.CreateDatabase(SolvarixDB.Business);
             string sql = @"SELECT A.OBGUID,A.OBMGUID,A.MCODE,A.UNITFLAG,A.CONV,A.RN1,A.CN1,A.RN0,A.CN0,
                             B.CN1-B.REQUISITEN1 AS LEFTN1,B.CN0- B.REQUISITEN0 AS LEFTN0,B.GUID 
