@@ -89,7 +89,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
                         isClose = false;
                         if (curmatOutStockWHNumber != null)
                         {
-                            double? tenEnterWHTotalNumber=mat.N0.Value + curmatOutStockWHNumber;    //主辅数量转换的误差
+                            double? tenEnterWHTotalNumber=(mat.N0 ?? 0) + curmatOutStockWHNumber;    //主辅数量转换的误差
                             // Example: approved 10 / aux 5, out 9.99 / aux 4.8, this line 0 / aux
                             // 0.2 gives aux 5 >= 5, so the row closes.
                             if (tenEnterWHTotalNumber >= curmatWHNumber)
@@ -118,7 +118,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
                 db.AddInParameter(cmd, "p1", DbType.Double, mat.N1.Value + curmatOutStockNumber);
                 if (mat.N0 != null)
                 {
-                    db.AddInParameter(cmd, "p2", DbType.Double, mat.N0.Value + curmatOutStockWHNumber.Value);
+                    db.AddInParameter(cmd, "p2", DbType.Double, mat.N0.Value + (curmatOutStockWHNumber ?? 0));
                 }
                 db.AddInParameter(cmd, "p3", DbType.Double, closeState);
                 db.AddInParameter(cmd, "p4", DbType.String, mat.OBDID);
