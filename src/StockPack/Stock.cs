@@ -1274,9 +1274,9 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
                                 price1 = Convert.ToDouble(drMat[1]);
                                 if (drMat[0] != DBNull.Value)
                                 {
-                                    // The fallback other-unit price is CONV times LSTOCKPRI.
-                                    // Example: LSTOCKPRI 5 and CONV 10 give 50.
-                                    price0 = Convert.ToDouble(drMat[0]) * Convert.ToDouble(drMat[1]);
+                                    // The fallback other-unit price is LSTOCKPRI divided by CONV.
+                                    // Example: LSTOCKPRI 5 and CONV 10 give 0.5.
+                                    price0 = Convert.ToDouble(drMat[1]) / Convert.ToDouble(drMat[0]);
                                 }
                             }
                         }
@@ -1309,7 +1309,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
             DbCommand cmd = db.GetSqlStringCommand(sql);
             db.AddInParameter(cmd, "MGUID", DbType.String, guid);
             db.AddInParameter(cmd, "WHID", DbType.String, whid);
-            DataSet ds = db.ExecuteDataSet(cmd);
+            DataSet ds = db.ExecuteDataSet(cmd, dbTrans);
             List<double?> retList = new List<double?>();
             if (ds.Tables[0].Rows.Count == 0)
             {
@@ -1346,7 +1346,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
             DbCommand cmd = db.GetSqlStringCommand(sql);
             db.AddInParameter(cmd, "MGUID", DbType.String, guid);
             db.AddInParameter(cmd, "WHID", DbType.String, whid);
-            object obj = db.ExecuteScalar(cmd);
+            object obj = db.ExecuteScalar(cmd, dbTrans);
             if (obj == null)
             {
                 return 0;
@@ -1945,7 +1945,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
 
             // Plan price joins on material only, so every warehouse row of a material shows the
             // same PLANP1.
-            sql += " LEFT JOIN (" + calnp + ") MATP ON MAT.MGUID=MATP.MGUID) TMPTBL) TMPTBL1";
+            sql += " LEFT JOIN (SELECT DISTINCT MGUID,PLANP FROM (" + calnp + ") MATPP) MATP ON MAT.MGUID=MATP.MGUID) TMPTBL) TMPTBL1";
             sql += " WHERE 1=1 ";
             // NOINOUTNODIS and NOENDMONEYNODIS must be present in the request; each drops rows
             // with no movement or with no closing balance when set to 1.
