@@ -700,6 +700,14 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
             XmlNode remarkNode = xmlDoc.SelectSingleNode("/Data/REMARK");
             //检查时间
             base.CheckTimeStamp(billGuid, dbOldStamp, db, dbTran);
+            string stateCmd = "SELECT STATE FROM WM_TRANSFER WHERE GUID=" + SqlHelper.Parameter("GUID", SolvarixDB.Business);
+            DbCommand stateQuery = db.GetSqlStringCommand(stateCmd);
+            db.AddInParameter(stateQuery, "GUID", DbType.String, billGuid);
+            object stateResult = db.ExecuteScalar(stateQuery, dbTran);
+            if (stateResult != null && !string.IsNullOrEmpty(stateResult.ToString()) && stateResult.ToString() != "0")
+            {
+                throw new Exception("单据已提交，不能修改。");
+            }
             int accountYear, accountMonth;
             DateTime accountDate = Convert.ToDateTime(accountDateNode.InnerText);
             WM.BaseData.AccountPeriod.CheckAccountDate(accountDate, db, dbTran, out accountYear, out accountMonth);
@@ -775,13 +783,13 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
                         //获取记账参数
                         BillArg billToGothruct = new BillArg();
                         billToGothruct.AccountDate = Convert.ToDateTime(xmlDoc.SelectSingleNode("/Data/ACCOUNTDATE").InnerText);
-                        billToGothruct.Remark = xmlDoc.SelectSingleNode("/Data/REMARK").InnerText.Trim();
+                        billToGothruct.Remark = xmlDoc.SelectSingleNode("/Data/REMARK") == null ? "" : xmlDoc.SelectSingleNode("/Data/REMARK").InnerText.Trim();
                         billToGothruct.WHID = xmlDoc.SelectSingleNode("/Data/WHID_OUT").InnerText.Trim();
 
 
                         BillArg billToGothructIn = new BillArg();
                         billToGothructIn.AccountDate = Convert.ToDateTime(xmlDoc.SelectSingleNode("/Data/ACCOUNTDATE").InnerText);
-                        billToGothructIn.Remark = xmlDoc.SelectSingleNode("/Data/REMARK").InnerText.Trim();
+                        billToGothructIn.Remark = xmlDoc.SelectSingleNode("/Data/REMARK") == null ? "" : xmlDoc.SelectSingleNode("/Data/REMARK").InnerText.Trim();
                         billToGothructIn.WHID = xmlDoc.SelectSingleNode("/Data/WHID_IN").InnerText.Trim();
 
                         // Lines are read back from the table inside the transaction, so the posted
@@ -794,7 +802,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
                             billMatInfoIn = new BillMaterial();
                             billMatInfo.ShowOrder = Convert.ToInt32(drDetail["SHOWORDER"]);
                             billMatInfo.MGuid = Convert.ToString(drDetail["MGUID"]);
-                            billMatInfo.UnitFlag = Convert.ToInt32(drDetail["UNITFLAG"]);
+                            billMatInfo.UnitFlag = DBNull.Value == drDetail["UNITFLAG"] ? 0 : Convert.ToInt32(drDetail["UNITFLAG"]);
                             // Quantity and price are taken in the unit the line was entered in:
                             // N1/FP1 for management units, N0/FP0 otherwise. A null in the chosen
                             // column throws and rolls back the confirm.
@@ -843,7 +851,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
 
                             billMatInfoIn.ShowOrder = Convert.ToInt32(drDetail["SHOWORDER"]);
                             billMatInfoIn.MGuid = Convert.ToString(drDetail["MGUID"]);
-                            billMatInfoIn.UnitFlag = Convert.ToInt32(drDetail["UNITFLAG"]);
+                            billMatInfoIn.UnitFlag = DBNull.Value == drDetail["UNITFLAG"] ? 0 : Convert.ToInt32(drDetail["UNITFLAG"]);
                             if (1 == billMatInfoIn.UnitFlag && null != billMatInfoIn.UnitFlag)
                             {
                                 billMatInfoIn.N = Convert.ToDouble(drDetail["N1"]);
