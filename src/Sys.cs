@@ -38,8 +38,8 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM
                 }
                 else
                 {
-                    // GetState always stores a value, using 0 when the read fails, so the second
-                    // lookup cannot return null.
+                    // GetState leaves the value unset when the read fails, and a null lookup
+                    // converts to 0, so the state is read again on the next request.
                     GetState();
                     return Convert.ToInt32(System.Web.HttpContext.Current.Application["WM.SysCurrentState"]);
                 }
@@ -66,9 +66,8 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM
             }
             catch
             {
-                // Any database error is cached as 0, and that value stays until application state
-                // is reset or Initialize sets it to 1.
-                System.Web.HttpContext.Current.Application["WM.SysCurrentState"] = 0;
+                // Any database error leaves the state uncached, so the next lookup reads it again.
+                System.Web.HttpContext.Current.Application.Remove("WM.SysCurrentState");
             }
         }
 
