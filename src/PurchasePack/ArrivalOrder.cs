@@ -1824,15 +1824,14 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
                 //更新采购到货单明细
                 sql = "UPDATE WM_ARRIVALORDERDETAIL SET FN1="
                     + SqlHelper.Parameter("p1", SolvarixDB.Business);
-                // FN0 is written only when the incoming material carries an auxiliary quantity.
-                // Line 1721 then reads fn0.Value, so a row whose FN0 is NULL throws here when
-                // mat.N0 has a value.
+                // FN0 is written only when the incoming material carries an auxiliary quantity;
+                // a row whose FN0 is still NULL counts it as 0.
                 if (mat.N0.HasValue) { sql = sql + ",FN0 = " + SqlHelper.Parameter("p2", SolvarixDB.Business); }
                 sql = sql + ",CLOSESTATE = " + SqlHelper.Parameter("p3", SolvarixDB.Business) + " WHERE GUID=" + SqlHelper.Parameter("p4", SolvarixDB.Business);
 
                 cmd = db.GetSqlStringCommand(sql);
                 db.AddInParameter(cmd, "p1", DbType.Double, mat.N1.Value + fn1);
-                if (mat.N0.HasValue) { db.AddInParameter(cmd, "p2", DbType.Double, mat.N0.Value + fn0.Value); }
+                if (mat.N0.HasValue) { db.AddInParameter(cmd, "p2", DbType.Double, mat.N0.Value + (fn0 ?? 0)); }
                 db.AddInParameter(cmd, "p3", DbType.Double, closeState);
                 db.AddInParameter(cmd, "p4", DbType.String, mat.OBDID);
 

@@ -409,8 +409,8 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
                     state = 1;
 
                 sql = "UPDATE WM_REQUISITIONDETAIL SET FN1=" + SqlHelper.Parameter("p1", SolvarixDB.Business);
-                // FN0 is written only when the stock-out line carries a second-unit quantity. Then
-                // fn0.Value is read, which throws if the stored FN0 was null.
+                // FN0 is written only when the stock-out line carries a second-unit quantity; a
+                // stored FN0 that is still null counts as 0.
                 if (mat.N0 != null)
                 {
                     sql += ",FN0 = " + SqlHelper.Parameter("p2", SolvarixDB.Business);
@@ -420,7 +420,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
                 db.AddInParameter(cmd, "p1", DbType.Double, mat.N1.Value + fn1);
                 if (mat.N0 != null)
                 {
-                    db.AddInParameter(cmd, "p2", DbType.Double, mat.N0.Value + fn0.Value);
+                    db.AddInParameter(cmd, "p2", DbType.Double, mat.N0.Value + (fn0 ?? 0));
                 }
                 db.AddInParameter(cmd, "p3", DbType.Double, state);
                 db.AddInParameter(cmd, "p4", DbType.String, mat.OBDID);
