@@ -1343,7 +1343,11 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
         /// <param name="billGuid"></param>
         public virtual void CheckNumber(string billGuid, bool callBack)
         {
-
+            if (callBack)
+            {
+                // Checks every line before any quantity is written back.
+                CheckNumber(billGuid, false);
+            }
             Database db = DatabaseFactory.CreateDatabase(SolvarixDB.Business);
 
             // The INNER JOIN skips arrival lines with no purchase-order line (empty OBMGUID). Such
@@ -1405,8 +1409,8 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
 
                 // callBack is true only when the workflow ends with approval (line 1928). It
                 // writes the arrived quantity back to the purchase-order line and recomputes the
-                // order's close state. This runs row by row without a shared transaction, so rows
-                // already written back stay written if a later row throws.
+                // order's close state. This runs row by row without a shared transaction, after
+                // every row has passed the checks.
                 if (callBack)
                 {
                     double? CN0 = null;

@@ -1442,6 +1442,11 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
         /// </summary>
         public void CheckNumber(string billGuid, bool callBack)
         {
+            if (callBack)
+            {
+                // Checks every line before any quantity is written back.
+                CheckNumber(billGuid, false);
+            }
             Database db = DatabaseFactory.CreateDatabase(SolvarixDB.Business);
 
             string strSql = @"SELECT A.PN1,A.ON1,A.CN1,A.PN0,A.ON0,A.CN0,
@@ -1504,8 +1509,8 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
                         // InvalidOperationException and aborts the approval.
                         cn1 = cn0.Value / convert.Value;
                     }
-                    // These calls open their own database work outside any transaction here, so a
-                    // failure on a later row leaves earlier rows already called back.
+                    // These calls open their own database work outside any transaction here, so
+                    // every row is checked before the first one is called back.
                     PurchasePlan pPlan = new PurchasePlan();
                     pPlan.OrderCallBack(dt.Rows[i]["GUID"].ToString(), cn1, cn0);
                     pPlan.UpdateCloseState(dt.Rows[i]["BILLGUID"].ToString());
@@ -1518,6 +1523,11 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
         /// </summary>
         public void CheckReqNumber(string billGuid, bool callBack)
         {
+            if (callBack)
+            {
+                // Checks every line before any quantity is written back.
+                CheckReqNumber(billGuid, false);
+            }
             Database db = DatabaseFactory.CreateDatabase(SolvarixDB.Business);
 
             string strSql = @"SELECT A.PN1,A.ON1,A.CN1,A.PN0,A.ON0,A.CN0,

@@ -1216,6 +1216,11 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
         /// </summary>
         public void CheckNumber(string billGuid, bool callBack)
         {
+            if (callBack)
+            {
+                // Checks every line before any quantity is written back.
+                CheckNumber(billGuid, false);
+            }
             Database db = DatabaseFactory.CreateDatabase(SolvarixDB.Business);
             // LEFTN is the still-open quantity on the requirement line: confirmed quantity minus
             // what earlier plans already took. It runs outside any transaction, on its own
