@@ -101,7 +101,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack.Delivery
                         _db.AddInParameter(command, "GUID", DbType.String, biilmatGUID);
                         _db.ExecuteNonQuery(command, _dbTransaction);
                         //重新计算当前物料的货价
-                        strSql = "UPDATE WM_IOBILLDETAIL SET FP1=FM/N1,FP0=FM/N0  WHERE N1<>0 AND GUID=" + SqlHelper.Parameter("GUID", SolvarixDB.Business);
+                        strSql = "UPDATE WM_IOBILLDETAIL SET FP1=FM/N1,FP0=CASE WHEN N0=0 THEN FP0 ELSE FM/N0 END WHERE N1<>0 AND GUID=" + SqlHelper.Parameter("GUID", SolvarixDB.Business);
                         command = _db.GetSqlStringCommand(strSql);
                         _db.AddInParameter(command, "GUID", DbType.String, biilmatGUID);
                         _db.ExecuteNonQuery(command, _dbTransaction);
