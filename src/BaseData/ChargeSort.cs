@@ -221,8 +221,8 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.BaseData
             {
                 conn.Open();
                 DbTransaction dbTrans = conn.BeginTransaction();
-                string tris;
-                string rir;
+                string curShowOrder;
+                string refShowOrder;
                 try
                 {
                     string currGuid = xmlDom.SelectSingleNode("//CURGUID").InnerText.Trim();
@@ -239,11 +239,11 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.BaseData
                     // catch this for the row being updated only.
                     db.SetParameterValue(dbCmd, "ID", currGuid);
                     // Example: if the current row has SHOWORDER 5 and the reference row has 7,
-                    // then tris is "5" and rir is "7". The current row gets 7 and the reference
-                    // row gets 5.
-                    tris = Convert.ToString(db.ExecuteScalar(dbCmd, dbTrans));
+                    // then curShowOrder is "5" and refShowOrder is "7". The current row gets 7
+                    // and the reference row gets 5.
+                    curShowOrder = Convert.ToString(db.ExecuteScalar(dbCmd, dbTrans));
                     db.SetParameterValue(dbCmd, "ID", refGuid);
-                    rir = Convert.ToString(db.ExecuteScalar(dbCmd, dbTrans));
+                    refShowOrder = Convert.ToString(db.ExecuteScalar(dbCmd, dbTrans));
 
 
                     /////////////////修改//////
@@ -253,7 +253,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.BaseData
                         + SqlHelper.Parameter("ID", SolvarixDB.Business);
 
                     DbCommand dbCmd2 = db.GetSqlStringCommand(strSql2);
-                    db.AddInParameter(dbCmd2, "SHOWORDER", DbType.String, rir);
+                    db.AddInParameter(dbCmd2, "SHOWORDER", DbType.String, refShowOrder);
                     db.AddInParameter(dbCmd2, "ID", DbType.String, currGuid);
                     db.ExecuteNonQuery(dbCmd2, dbTrans);
 
@@ -270,7 +270,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.BaseData
                         + SqlHelper.Parameter("ID", SolvarixDB.Business);
 
                     DbCommand dbCmd3 = db.GetSqlStringCommand(strSql3);
-                    db.AddInParameter(dbCmd3, "SHOWORDER", DbType.String, tris);
+                    db.AddInParameter(dbCmd3, "SHOWORDER", DbType.String, curShowOrder);
                     db.AddInParameter(dbCmd3, "ID", DbType.String, refGuid);
 
                     db.ExecuteNonQuery(dbCmd3, dbTrans);

@@ -2035,7 +2035,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
             string customstringname = args.CustomStringName;
             string opinion = args.Opinion;
             string userguid = args.UserGuid;
-            string persionname = UserInfo.GetUserInfo(userguid)["PERSONNAME"];
+            string personName = UserInfo.GetUserInfo(userguid)["PERSONNAME"];
 
             string sql = "";
             try
@@ -2072,7 +2072,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
                             }
                             DbCommand cmd = db.GetSqlStringCommand(sql);
                             db.AddInParameter(cmd, "GUID", DbType.String, guid);
-                            db.AddInParameter(cmd, "LASTAPPROVER", DbType.String, persionname);
+                            db.AddInParameter(cmd, "LASTAPPROVER", DbType.String, personName);
                             db.ExecuteNonQuery(cmd);
                         }
                         else if (state == BillSysState.Invalid)
@@ -2098,7 +2098,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
                             sql += " WHERE GUID=" + SqlHelper.Parameter("GUID", SolvarixDB.Business);
                             DbCommand cmd = db.GetSqlStringCommand(sql);
                             db.AddInParameter(cmd, "GUID", DbType.String, guid);
-                            if (!string.IsNullOrEmpty(name)) { db.AddInParameter(cmd, "APPROVER", DbType.String, persionname); }
+                            if (!string.IsNullOrEmpty(name)) { db.AddInParameter(cmd, "APPROVER", DbType.String, personName); }
                             db.ExecuteNonQuery(cmd);
                         }
                     }

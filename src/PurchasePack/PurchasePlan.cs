@@ -1650,8 +1650,8 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
                 {
                     // Node IDs that match a BillSysState name are system states. Any other ID is
                     // an ordinary approval step.
-                    string[] syssteats = System.Enum.GetNames(typeof(BillSysState));
-                    if (syssteats.Contains<string>(wfnodeid))
+                    string[] sysStates = System.Enum.GetNames(typeof(BillSysState));
+                    if (sysStates.Contains<string>(wfnodeid))
                     {
                         BillSysState syssteat = (BillSysState)System.Enum.Parse(typeof(BillSysState), wfnodeid);
                         if (syssteat == BillSysState.End)

@@ -158,11 +158,11 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
                 XmlDocument doc = new XmlDocument();
                 XmlElement root = doc.CreateElement("Data");
                 doc.AppendChild(root);
-                XmlNode mairNode = xmlDoc1.SelectSingleNode("/Root/MASTER");
+                XmlNode masterNode = xmlDoc1.SelectSingleNode("/Root/MASTER");
                 XmlNode matsNode = xmlDoc2.SelectSingleNode("/MATS");
                 // Plain string concatenation of the two fragments. It relies on DataSetToXml
                 // producing well-formed XML for each part.
-                root.InnerXml = mairNode.OuterXml + matsNode.OuterXml;
+                root.InnerXml = masterNode.OuterXml + matsNode.OuterXml;
                 result.XML = doc.OuterXml;
             }
             catch (Exception ex)

@@ -781,16 +781,16 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
                             Update(xmlDoc, db, dbTran, out billGuid, out billID, out timeStamp);
                         }
                         //获取记账参数
-                        BillArg billToGothruct = new BillArg();
-                        billToGothruct.AccountDate = Convert.ToDateTime(xmlDoc.SelectSingleNode("/Data/ACCOUNTDATE").InnerText);
-                        billToGothruct.Remark = xmlDoc.SelectSingleNode("/Data/REMARK") == null ? "" : xmlDoc.SelectSingleNode("/Data/REMARK").InnerText.Trim();
-                        billToGothruct.WHID = xmlDoc.SelectSingleNode("/Data/WHID_OUT").InnerText.Trim();
+                        BillArg billArgOut = new BillArg();
+                        billArgOut.AccountDate = Convert.ToDateTime(xmlDoc.SelectSingleNode("/Data/ACCOUNTDATE").InnerText);
+                        billArgOut.Remark = xmlDoc.SelectSingleNode("/Data/REMARK") == null ? "" : xmlDoc.SelectSingleNode("/Data/REMARK").InnerText.Trim();
+                        billArgOut.WHID = xmlDoc.SelectSingleNode("/Data/WHID_OUT").InnerText.Trim();
 
 
-                        BillArg billToGothructIn = new BillArg();
-                        billToGothructIn.AccountDate = Convert.ToDateTime(xmlDoc.SelectSingleNode("/Data/ACCOUNTDATE").InnerText);
-                        billToGothructIn.Remark = xmlDoc.SelectSingleNode("/Data/REMARK") == null ? "" : xmlDoc.SelectSingleNode("/Data/REMARK").InnerText.Trim();
-                        billToGothructIn.WHID = xmlDoc.SelectSingleNode("/Data/WHID_IN").InnerText.Trim();
+                        BillArg billArgIn = new BillArg();
+                        billArgIn.AccountDate = Convert.ToDateTime(xmlDoc.SelectSingleNode("/Data/ACCOUNTDATE").InnerText);
+                        billArgIn.Remark = xmlDoc.SelectSingleNode("/Data/REMARK") == null ? "" : xmlDoc.SelectSingleNode("/Data/REMARK").InnerText.Trim();
+                        billArgIn.WHID = xmlDoc.SelectSingleNode("/Data/WHID_IN").InnerText.Trim();
 
                         // Lines are read back from the table inside the transaction, so the posted
                         // values are exactly the rows just saved, not the raw client input.
@@ -896,13 +896,13 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
                             {
                                 billMatInfoIn.MatBatch = "";
                             }
-                            billToGothruct.BillMaterials.Add(billMatInfo);
-                            billToGothructIn.BillMaterials.Add(billMatInfoIn);
+                            billArgOut.BillMaterials.Add(billMatInfo);
+                            billArgIn.BillMaterials.Add(billMatInfoIn);
 
                         }
                         // The state change to 1 comes after the stock posting, so a failed posting
                         // leaves the bill in edit state once the transaction is rolled back.
-                        BillFrameWork.TransferStockConfirm(billGuid, billToGothruct, billToGothructIn, db, dbTran);
+                        BillFrameWork.TransferStockConfirm(billGuid, billArgOut, billArgIn, db, dbTran);
                         string sqlCmd = "UPDATE WM_TRANSFER SET STATE=1 WHERE  GUID=" + SqlHelper.Parameter("GUID", SolvarixDB.Business);
                         DbCommand cmd = db.GetSqlStringCommand(sqlCmd);
                         db.AddInParameter(cmd, "GUID", DbType.String, billGuid);

@@ -90,7 +90,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack.Delivery
                     // still recomputed below.
                     if (!string.IsNullOrEmpty(Convert.ToString(o)))//损益单据没有货价调整
                     {
-                        string biilmatGUID = o.ToString();
+                        string billMatGuid = o.ToString();
                         // The same leftover is added to both FM and DM, so the difference money
                         // moves together with the actual money; for example a leftover of 0.03
                         // raises both by 0.03.
@@ -98,12 +98,12 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack.Delivery
                         command = _db.GetSqlStringCommand(strSql);
                         _db.AddInParameter(command, "ADDFM", DbType.Double, origFM);
                         _db.AddInParameter(command, "ADDDM", DbType.Double, origFM);
-                        _db.AddInParameter(command, "GUID", DbType.String, biilmatGUID);
+                        _db.AddInParameter(command, "GUID", DbType.String, billMatGuid);
                         _db.ExecuteNonQuery(command, _dbTransaction);
                         //重新计算当前物料的货价
                         strSql = "UPDATE WM_IOBILLDETAIL SET FP1=FM/N1,FP0=CASE WHEN N0=0 THEN FP0 ELSE FM/N0 END WHERE N1<>0 AND GUID=" + SqlHelper.Parameter("GUID", SolvarixDB.Business);
                         command = _db.GetSqlStringCommand(strSql);
-                        _db.AddInParameter(command, "GUID", DbType.String, biilmatGUID);
+                        _db.AddInParameter(command, "GUID", DbType.String, billMatGuid);
                         _db.ExecuteNonQuery(command, _dbTransaction);
                     }
                     // Bill totals are recomputed once per material that had a leftover, so they
