@@ -225,7 +225,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
                     sql += (u_billid == null || string.IsNullOrEmpty(u_billid.InnerText)) ? "" : " AND " + SqlHelper.SqlLike("A.BILLID", u_billid.InnerText.Trim(), true, true);
                     sql += (u_supplier == null || string.IsNullOrEmpty(u_supplier.InnerText)) ? "" : " AND A.SGUID =" + SqlHelper.Parameter("SGUID", SolvarixDB.Business) + " ";
                     // Material filters apply inside the subquery, so a bill matches when any one
-                    // of its open lines matches. The closing parenthesis is appended at line 221.
+                    // of its open lines matches. The closing parenthesis is appended after them.
                     sql += " AND A.GUID IN (SELECT BILLGUID FROM WM_IOBILLDETAIL C WHERE C. RUBRICN1<C.N1 AND C.INVOICETYPE IN (" + (int)InvoiceKind.EvaluationCurrent + "," + (int)InvoiceKind.EvaluationBefore + ")";
                     sql += (u_mcode == null || string.IsNullOrEmpty(u_mcode.InnerText)) ? "" : " AND " + SqlHelper.SqlLike("C.MCODE", u_mcode.InnerText.Trim(), true, true);
                     sql += (u_mname == null || string.IsNullOrEmpty(u_mname.InnerText)) ? "" : " AND " + SqlHelper.SqlLike("C.MNAME", u_mname.InnerText.Trim(), true, true);
@@ -1407,7 +1407,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
                         + "]中的物料[" + dt.Rows[i]["MCODE"].ToString() + "]到货价已超出订单价格或系统设置的范围。");
                 }
 
-                // callBack is true only when the workflow ends with approval (line 1928). It
+                // callBack is true only when the workflow ends with approval (in Forwards). It
                 // writes the arrived quantity back to the purchase-order line and recomputes the
                 // order's close state. This runs row by row without a shared transaction, after
                 // every row has passed the checks.
