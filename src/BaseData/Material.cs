@@ -2029,7 +2029,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.BaseData
                         // quantity. For example, N1 = 10 and FM = 25 give FP1 = 2.5. When the
                         // summed quantity is zero, the averaged FP1 of the grouped rows is
                         // used instead, so there is no division by zero.
-                        double fp1 = Convert.ToDouble(n1 != 0 ? Convert.ToDouble(dr["FM"]) / n1 : Convert.ToDouble(dr["FP1"].ToString()));
+                        double fp1 = n1 != 0 ? Convert.ToDouble(dr["FM"]) / n1 : Convert.ToDouble(dr["FP1"].ToString());
                         db.AddInParameter(cmdSD2, "FP1", DbType.Double, fp1);
                         double? fp0 = null;
                         if (conv != "")
@@ -2052,7 +2052,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.BaseData
                             // and DM is the rounded amount minus PM. For example, N1 = 10, PP1 =
                             // 2.4 and FM = 25 give PM = 24 and DM = 1. Both stay null when the
                             // surviving material has no plan price.
-                            pm = (BillFrameWork.Round((Convert.ToDouble(n1) * Convert.ToDouble(pp1)), 2));
+                            pm = (BillFrameWork.Round((n1 * Convert.ToDouble(pp1)), 2));
                             dm = BillFrameWork.Round(Convert.ToDouble(dr["FM"]), 2) - pm;
                         }
                         db.AddInParameter(cmdSD2, "PM", DbType.Double, pm);

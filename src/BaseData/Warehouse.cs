@@ -382,7 +382,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.BaseData
                     db.AddInParameter(cmd, "WHNAME", DbType.String, whName);
                     db.AddInParameter(cmd, "GUID", DbType.String, guid);
                     string temp = Convert.ToString(db.ExecuteScalar(cmd, trans));
-                    if (Convert.ToString(temp) != "0")
+                    if (temp != "0")
                     {
                         throw new Exception("该名称已存在。");
                     }
