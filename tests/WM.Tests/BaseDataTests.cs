@@ -41,6 +41,10 @@ namespace WM.Tests
             Assert.NotNull(Ok(wh.GetNeed(Xml("<Data><PARENTGUID>-1</PARENTGUID></Data>"))).SelectSingleNode("//R[WHID='BDW2']"));
             Ok(wh.Delete(Xml("<Data><GUID>" + g2 + "</GUID></Data>")));
             Assert.Null(Scalar("SELECT GUID FROM WM_WAREHOUSE WHERE WHID='BDW2'"));
+            // a warehouse may be given a new code
+            string g3 = Guid("WM_WAREHOUSE", "WHID='" + Warehouse("BDW3") + "'");
+            Ok(wh.Update(Xml(WarehouseXml(g3, "BDW3X", "BDW3 store", "0"))));
+            Assert.Equal("BDW3X", Scalar("SELECT WHID FROM WM_WAREHOUSE WHERE GUID='" + g3 + "'"));
         }
 
         [Fact]
@@ -198,6 +202,13 @@ namespace WM.Tests
             Ok(Mat.Import("BDI1", 0, Sheet(MatTitles, MatRow("BDI-1", "BD import 1", "A"), MatRow("BDI-2", "BD import 2", "B")), out log));
             Assert.True(log.Contains("共2条，导入成功2条，失败0条"), log);
             Assert.Equal("BD import 2", Scalar("SELECT MNAME FROM WM_MATCODE WHERE MCODE='BDI-2' AND MSID='BDI1'"));
+            // stock control with only a lower bound is imported
+            string[] lowOnly = MatRow("BDI-6", "BD import 6", "A");
+            lowOnly[23] = "1";
+            lowOnly[25] = "5";
+            Ok(Mat.Import("BDI1", 0, Sheet(MatTitles, lowOnly), out log));
+            Assert.True(log.Contains("共1条，导入成功1条，失败0条"), log);
+            Assert.Equal(5.0, Convert.ToDouble(Scalar("SELECT LBOUND FROM WM_MATCODE WHERE MCODE='BDI-6' AND CTRLFLAG=1")));
         }
 
         [Fact]
