@@ -163,9 +163,16 @@ namespace WM.Tests
             Started();
             string sguid = Supplier("PU-S7");
             string planLine = Line("WM_PURCHASEPLANDETAIL", ApprovedPlan(Line("WM_REQUIREMENTDETAIL", ApprovedRequirement(Material("PU-A2", "PU"), 8)), 8));
-            string orderLine = Line("WM_PURCHASEORDERDETAIL", ApprovedOrder(planLine, sguid, 8, 10));
+            string order = ApprovedOrder(planLine, sguid, 8, 10), orderLine = Line("WM_PURCHASEORDERDETAIL", order);
             Assert.Contains("到货数量不能超出订单范围", Error(() => ApprovedArrival(new ArrivalOrder(), "WM_PURCHASEORDERDETAIL", orderLine, sguid, 9, 90)));
             Assert.Contains("到货价已超出订单价格", Error(() => ApprovedArrival(new ArrivalOrder(), "WM_PURCHASEORDERDETAIL", orderLine, sguid, 2, 30)));
+            // final approval of two lines (5 + 5 > the 8 ordered) writes neither back to the order line
+            string two = NewGuid(), head = "<GUID>" + two + "</GUID><SGUID>" + sguid + "</SGUID><BILLFLAG>1</BILLFLAG><ARRIVALDATE>" + Today + "</ARRIVALDATE>";
+            string twoLine = "<R>" + Mat(Material("PU-A2", "PU")) + "<OBGUID>" + order + "</OBGUID><OBMGUID>" + orderLine + "</OBMGUID><ADDEDTAX>0.1</ADDEDTAX><MONEY>50</MONEY><TMONEY>55</TMONEY><RN>5</RN></R>";
+            Ok(new ArrivalOrder().SaveBill(Xml("<Data><CMDTYPE>insert</CMDTYPE><MASTER>" + head + "</MASTER><MATS>" + twoLine + twoLine + "</MATS></Data>")));
+            Ok(new ArrivalOrder().SaveBill(Xml("<Data><CMDTYPE>audit</CMDTYPE><MASTER>" + head + "<BILLID>x</BILLID><UPDATESTAMP>" + Stamp("WM_ARRIVALORDER", two) + "</UPDATESTAMP><AGREE>1</AGREE></MASTER></Data>")));
+            Assert.Contains("到货数量不能超出订单范围", Error(() => End(new ArrivalOrder(), two)));
+            Assert.Equal(0.0, Convert.ToDouble(Scalar("SELECT AN1 FROM WM_PURCHASEORDERDETAIL WHERE GUID='" + orderLine + "'")));
             string arrival = ApprovedArrival(new ArrivalOrder(), "WM_PURCHASEORDERDETAIL", orderLine, sguid, 5, 50);
             string arrivalLine = Line("WM_ARRIVALORDERDETAIL", arrival);
             ArrivalOrder bill = new ArrivalOrder();

@@ -146,6 +146,14 @@ namespace WM.Tests
 
             req.BlankOut(new RouteArgs { DataGuid = guid });
             Assert.Null(Ok(req.Find(Xml("<Data><DEPTGUID>RQ-D1</DEPTGUID></Data>"))).SelectSingleNode("//R[GUID='" + guid + "']"));
+
+            // final approval checks every line before any quantity is drawn from the requirement
+            Execute("INSERT INTO WM_REQUIREMENT(GUID,BILLID,STATE,CLOSESTATE) VALUES('RQ-NEED','XQ-RQ5',2,0)");
+            Execute("INSERT INTO WM_REQUIREMENTDETAIL(GUID,BILLGUID,MGUID,MCODE,CN1,REQUISITEN1,CLOSESTATE) VALUES('RQ-NEED-1','RQ-NEED','" + m + "','RQ-M5',5,0,0)");
+            string over = Guid.NewGuid().ToString("N").ToUpper();
+            Passed(req.SaveBill(Request("insert", "<GUID>" + over + "</GUID><AGREE>1</AGREE>", 1, new[] { m, "3", "RQ-NEED", "RQ-NEED-1" }, new[] { m, "4", "RQ-NEED", "RQ-NEED-1" })));
+            Assert.Equal("采购需求[XQ-RQ5]中的物料[RQ-M5]]领用数量不能超出需求范围。", Assert.Throws<Exception>(() => Forwards(req, over, "End")).Message);
+            Assert.Equal("0", Convert.ToString(Scalar("SELECT REQUISITEN1 FROM WM_REQUIREMENTDETAIL WHERE GUID='RQ-NEED-1'")));
         }
 
         [Fact]

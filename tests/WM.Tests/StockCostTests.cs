@@ -100,6 +100,14 @@ namespace WM.Tests
             Assert.Null(Ok(stock.GetBalance(Xml(moved + "0</HASTRANSFER></Data>"))).SelectSingleNode("/Data/MATS/R"));
             Assert.Null(Ok(stock.GetBalanceNew(Xml(moved + "0</HASTRANSFER></Data>"))).SelectSingleNode("/Data/MATS/R"));
             Assert.Equal("2", Ok(stock.GetBalanceNew(Xml(moved + "1</HASTRANSFER></Data>"))).SelectSingleNode("/Data/MATS/R[WHID='ST-W5']/EN1").InnerText);
+
+            // a plan-priced material stocked in two warehouses has exactly one row per warehouse
+            string pm = Material("ST-PQ", "ST", 4);
+            Ok(Proxy.Confirm(Xml(Bill(31, OtherType(0), Today, 1, Line(pm, 2, 4, 8, "ST-W4"), "<BILLID>ST-PQ-IN1</BILLID>", "ST-W4"))));
+            Ok(Proxy.Confirm(Xml(Bill(31, OtherType(0), Today, 1, Line(pm, 3, 4, 12, "ST-W5"), "<BILLID>ST-PQ-IN2</BILLID>", "ST-W5"))));
+            Execute("INSERT INTO WM_MATPLANPRICE(APGUID,MGUID,MCODE,PLANP) SELECT GUID,'" + pm + "','ST-PQ',4 FROM WM_ACCOUNTPERIOD WHERE BDATE<=NOW() AND EDATE>=CURDATE()");
+            XmlDocument planned = Ok(stock.GetBalanceNew(Xml(period.Replace(filter, "<MCODE>ST-PQ</MCODE>"))));
+            Assert.Equal("1|1", planned.SelectNodes("/Data/MATS/R[WHID='ST-W4']").Count + "|" + planned.SelectNodes("/Data/MATS/R[WHID='ST-W5']").Count);
         }
     }
 }
