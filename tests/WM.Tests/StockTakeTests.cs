@@ -77,6 +77,9 @@ namespace WM.Tests
             Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM WM_IOBILLDETAIL WHERE OBID='" + added.GUID + "'"));
             Ok(check.Delete(Xml("<Data><GUID>" + added.GUID + "</GUID></Data>")));
             Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM WM_CHECKDETAIL WHERE BILLGUID='" + added.GUID + "'"));
+            // REMARK is optional on confirm (the warehouse is still frozen).
+            Passed(check.Confirm(Xml(CheckXml("", wh, Line(m1, 9, 10)).Replace("<REMARK>count</REMARK>", ""))));
+            Assert.Equal(9, Stock(wh, m1));
         }
 
         [Fact]
@@ -131,6 +134,17 @@ namespace WM.Tests
             Assert.Equal(0, Stock(b, m));
             Ok(transfer.Delete(Xml("<Data><GUID>" + added.GUID + "</GUID></Data>")));
             Assert.Null(Scalar("SELECT GUID FROM WM_TRANSFER WHERE GUID='" + added.GUID + "'"));
+            // REMARK is optional on confirm.
+            Passed(transfer.Confirm(Xml(TransferXml("", a, b, m, 2, 4).Replace("<REMARK>move</REMARK>", ""))));
+            Assert.Equal(8, Stock(a, m));
+            Assert.Equal(2, Stock(b, m));
+            // A line saved with an empty UNITFLAG is taken in the material's auxiliary unit.
+            string boxed = Material("TK-T3", "TKS");
+            Execute("UPDATE WM_MATCODE SET ASSUNIT='盒',CONV=1 WHERE GUID='" + boxed + "'");
+            StockIn(a, boxed, 5, 2);
+            Passed(transfer.Confirm(Xml(TransferXml("", a, b, boxed, 3, 6).Replace("<UNITFLAG>1</UNITFLAG>", "<UNITFLAG/><CONV>1</CONV>"))));
+            Assert.Equal(2, Stock(a, boxed));
+            Assert.Equal(3, Stock(b, boxed));
         }
 
         [Fact]
@@ -146,6 +160,7 @@ namespace WM.Tests
             Fails("调出仓库或调入仓库状态为禁用或冻结，暂时不能使用。", transfer.Add(Xml(TransferXml("", a, frozen, m, 1, 1))));
             OperateResult confirmed = Passed(transfer.Confirm(Xml(TransferXml("", a, b, m, 3, 3))));
             Fails("单据已提交，不能删除。", transfer.Delete(Xml("<Data><GUID>" + confirmed.GUID + "</GUID></Data>")));
+            Fails("单据已提交，不能修改。", transfer.Update(Xml(TransferXml("<GUID>" + confirmed.GUID + "</GUID><BILLID>" + confirmed.CUSTOMERINFO + "</BILLID><UPDATESTAMP>" + confirmed.UPDATESTAMP + "</UPDATESTAMP>", a, b, m, 1, 1))));
             Assert.Equal(confirmed.GUID, Ok(transfer.Find(Xml("<Data><STATE>1</STATE><WHID_IN>" + b + "</WHID_IN></Data>"))).SelectSingleNode("//R/GUID").InnerText);
             // the close-state filter (STATE of both joined tables)
             Ok(transfer.Find(Xml("<Data><CLOSESTATE>0</CLOSESTATE></Data>")));
