@@ -48,6 +48,11 @@ namespace WM.Tests
             Assert.NotNull(Ok(new Contract().Find(Xml("<Data><CREATORGUID>" + User + "</CREATORGUID><SGUID>" + Supplier("CT-S1") + "</SGUID></Data>"))).SelectSingleNode("//R[CONTRACTID='CT-HT01']"));
             Assert.NotNull(Ok(new Contract().Query(Xml("<Data><SGUID>CT-S1</SGUID><CONTRACTID>HT01</CONTRACTID></Data>"))).SelectSingleNode("//R[CONTRACTID='CT-HT01' and PAYMONEY='0']"));
             Assert.NotNull(Ok(new Contract().QueryMats(Xml("<Data><CONTRACTID>CT-HT01</CONTRACTID><MNAME>螺栓</MNAME></Data>"))).SelectSingleNode("//R[RN1='10' and MMONEY='1000']"));
+
+            // An audit payload needs no BILLID: the contract's number is its CONTRACTID.
+            OperateResult plain = Passed(new Contract().SaveBill(Xml(ContractXml("insert", Guid.NewGuid().ToString("N").ToUpper(), "CT-HT09", "", ""))));
+            Passed(new Contract().SaveBill(Xml(ContractXml("audit", plain.GUID, "CT-HT09", "<UPDATESTAMP>" + plain.UPDATESTAMP + "</UPDATESTAMP><AGREE>CT-无编号</AGREE>", ""))));
+            Assert.Equal("CT-无编号", Convert.ToString(Scalar("SELECT AGREE FROM WM_CONTRACT WHERE GUID='" + plain.GUID + "'")));
         }
 
         [Fact]
@@ -125,6 +130,16 @@ namespace WM.Tests
             string draft = NewPayment("CT-HT07", "1");
             Ok(new Payment().Delete(Xml("<Data><GUID>" + draft + "</GUID></Data>")));
             Assert.Equal(0L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM WM_PAYMENTDETAIL WHERE BILLGUID='" + draft + "'")));
+
+            // One payment for two contracts: CT-HT08's two rows of 600 are each within its 1000 but not together,
+            // so the approval fails (whatever order the rows are read in) and neither contract is paid anything.
+            string other = ApprovedContract("CT-HT08");
+            string both = NewPayment("CT-HT08", "600", PayRow("CT-HT07", "100") + PayRow("CT-HT08", "600"));
+            Register(both, "600", "100", "600");
+            ex = Assert.Throws<Exception>(() => new Payment().Forwards(Route(both, "End")));
+            Assert.Equal("合同[" + other + "]中的金额不能超出范围。", ex.Message);
+            Assert.Equal(0.0, Convert.ToDouble(Scalar("SELECT PAYMONEY FROM WM_CONTRACT WHERE GUID='" + other + "'")));
+            Assert.Equal(0.0, Convert.ToDouble(Scalar("SELECT PAYMONEY FROM WM_CONTRACT WHERE GUID='" + contract + "'")));
         }
 
         private static string ContractXml(string cmd, string guid, string id, string extra, string lines)
@@ -152,20 +167,28 @@ namespace WM.Tests
             return guid;
         }
 
-        private static string NewPayment(string contractId, string rm)
+        private static string NewPayment(string contractId, string rm, string moreRows = "")
         {
             return Passed(new Payment().SaveBill(Xml("<Data><CMDTYPE>insert</CMDTYPE><MASTER><GUID>" + Guid.NewGuid().ToString("N").ToUpper() + "</GUID><BILLID/>"
                 + "<SGUID>" + Supplier("CT-S1") + "</SGUID><PAYDEPTID>CT-D1</PAYDEPTID><PAYDEPT>CT-财务</PAYDEPT><PAYDATE>" + DateTime.Today.ToString("yyyy-MM-dd") + "</PAYDATE><REMARK/></MASTER>"
-                + "<MATS><R><CONTRACTID>" + contractId + "</CONTRACTID><RM>" + rm + "</RM><REMARK/></R></MATS></Data>"))).GUID;
+                + "<MATS>" + PayRow(contractId, rm) + moreRows + "</MATS></Data>"))).GUID;
         }
 
-        /// <summary>Registers the amount actually paid on the payment's one line (CMDTYPE audit).</summary>
-        private static void Register(string payment, string cm)
+        private static string PayRow(string contractId, string rm)
+        {
+            return "<R><CONTRACTID>" + contractId + "</CONTRACTID><RM>" + rm + "</RM><REMARK/></R>";
+        }
+
+        /// <summary>Registers the amounts actually paid on the payment's lines, in line order (CMDTYPE audit).</summary>
+        private static void Register(string payment, params string[] cm)
         {
             XmlDocument bill = Ok(new Payment().GetAll(Xml("<Data><GUID>" + payment + "</GUID></Data>")));
+            string rows = "";
+            for (int i = 0; i < cm.Length; i++)
+                rows += "<R><GUID>" + bill.SelectNodes("//MATS/R/GUID")[i].InnerText + "</GUID><CM>" + cm[i] + "</CM></R>";
             Ok(new Payment().SaveBill(Xml("<Data><CMDTYPE>audit</CMDTYPE><MASTER><GUID>" + payment + "</GUID><BILLID>" + bill.SelectSingleNode("//MASTER/BILLID").InnerText + "</BILLID>"
                 + "<UPDATESTAMP>" + bill.SelectSingleNode("//MASTER/UPDATESTAMP").InnerText + "</UPDATESTAMP></MASTER>"
-                + "<MATS><R><GUID>" + bill.SelectSingleNode("//MATS/R/GUID").InnerText + "</GUID><CM>" + cm + "</CM></R></MATS></Data>")));
+                + "<MATS>" + rows + "</MATS></Data>")));
         }
 
         private static RouteArgs Route(string guid, string state)
