@@ -225,7 +225,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
                     sql += (u_billid == null || string.IsNullOrEmpty(u_billid.InnerText)) ? "" : " AND " + SqlHelper.SqlLike("A.BILLID", u_billid.InnerText.Trim(), true, true);
                     sql += (u_supplier == null || string.IsNullOrEmpty(u_supplier.InnerText)) ? "" : " AND A.SGUID =" + SqlHelper.Parameter("SGUID", SolvarixDB.Business) + " ";
                     // Material filters apply inside the subquery, so a bill matches when any one
-                    // of its open lines matches. The closing parenthesis is appended at line 221.
+                    // of its open lines matches. The closing parenthesis is appended after them.
                     sql += " AND A.GUID IN (SELECT BILLGUID FROM WM_IOBILLDETAIL C WHERE C. RUBRICN1<C.N1 AND C.INVOICETYPE IN (" + (int)InvoiceKind.EvaluationCurrent + "," + (int)InvoiceKind.EvaluationBefore + ")";
                     sql += (u_mcode == null || string.IsNullOrEmpty(u_mcode.InnerText)) ? "" : " AND " + SqlHelper.SqlLike("C.MCODE", u_mcode.InnerText.Trim(), true, true);
                     sql += (u_mname == null || string.IsNullOrEmpty(u_mname.InnerText)) ? "" : " AND " + SqlHelper.SqlLike("C.MNAME", u_mname.InnerText.Trim(), true, true);
@@ -1343,7 +1343,11 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
         /// <param name="billGuid"></param>
         public virtual void CheckNumber(string billGuid, bool callBack)
         {
-
+            if (callBack)
+            {
+                // Checks every line before any quantity is written back.
+                CheckNumber(billGuid, false);
+            }
             Database db = DatabaseFactory.CreateDatabase(SolvarixDB.Business);
 
             // The INNER JOIN skips arrival lines with no purchase-order line (empty OBMGUID). Such
@@ -1403,10 +1407,10 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
                         + "]中的物料[" + dt.Rows[i]["MCODE"].ToString() + "]到货价已超出订单价格或系统设置的范围。");
                 }
 
-                // callBack is true only when the workflow ends with approval (line 1928). It
+                // callBack is true only when the workflow ends with approval (in Forwards). It
                 // writes the arrived quantity back to the purchase-order line and recomputes the
-                // order's close state. This runs row by row without a shared transaction, so rows
-                // already written back stay written if a later row throws.
+                // order's close state. This runs row by row without a shared transaction, after
+                // every row has passed the checks.
                 if (callBack)
                 {
                     double? CN0 = null;
@@ -1824,15 +1828,14 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
                 //更新采购到货单明细
                 sql = "UPDATE WM_ARRIVALORDERDETAIL SET FN1="
                     + SqlHelper.Parameter("p1", SolvarixDB.Business);
-                // FN0 is written only when the incoming material carries an auxiliary quantity.
-                // Line 1721 then reads fn0.Value, so a row whose FN0 is NULL throws here when
-                // mat.N0 has a value.
+                // FN0 is written only when the incoming material carries an auxiliary quantity;
+                // a row whose FN0 is still NULL counts it as 0.
                 if (mat.N0.HasValue) { sql = sql + ",FN0 = " + SqlHelper.Parameter("p2", SolvarixDB.Business); }
                 sql = sql + ",CLOSESTATE = " + SqlHelper.Parameter("p3", SolvarixDB.Business) + " WHERE GUID=" + SqlHelper.Parameter("p4", SolvarixDB.Business);
 
                 cmd = db.GetSqlStringCommand(sql);
                 db.AddInParameter(cmd, "p1", DbType.Double, mat.N1.Value + fn1);
-                if (mat.N0.HasValue) { db.AddInParameter(cmd, "p2", DbType.Double, mat.N0.Value + fn0.Value); }
+                if (mat.N0.HasValue) { db.AddInParameter(cmd, "p2", DbType.Double, mat.N0.Value + (fn0 ?? 0)); }
                 db.AddInParameter(cmd, "p3", DbType.Double, closeState);
                 db.AddInParameter(cmd, "p4", DbType.String, mat.OBDID);
 
@@ -2032,7 +2035,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
             string customstringname = args.CustomStringName;
             string opinion = args.Opinion;
             string userguid = args.UserGuid;
-            string persionname = UserInfo.GetUserInfo(userguid)["PERSONNAME"];
+            string personName = UserInfo.GetUserInfo(userguid)["PERSONNAME"];
 
             string sql = "";
             try
@@ -2069,7 +2072,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
                             }
                             DbCommand cmd = db.GetSqlStringCommand(sql);
                             db.AddInParameter(cmd, "GUID", DbType.String, guid);
-                            db.AddInParameter(cmd, "LASTAPPROVER", DbType.String, persionname);
+                            db.AddInParameter(cmd, "LASTAPPROVER", DbType.String, personName);
                             db.ExecuteNonQuery(cmd);
                         }
                         else if (state == BillSysState.Invalid)
@@ -2095,7 +2098,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
                             sql += " WHERE GUID=" + SqlHelper.Parameter("GUID", SolvarixDB.Business);
                             DbCommand cmd = db.GetSqlStringCommand(sql);
                             db.AddInParameter(cmd, "GUID", DbType.String, guid);
-                            if (!string.IsNullOrEmpty(name)) { db.AddInParameter(cmd, "APPROVER", DbType.String, persionname); }
+                            if (!string.IsNullOrEmpty(name)) { db.AddInParameter(cmd, "APPROVER", DbType.String, personName); }
                             db.ExecuteNonQuery(cmd);
                         }
                     }

@@ -1216,6 +1216,11 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
         /// </summary>
         public void CheckNumber(string billGuid, bool callBack)
         {
+            if (callBack)
+            {
+                // Checks every line before any quantity is written back.
+                CheckNumber(billGuid, false);
+            }
             Database db = DatabaseFactory.CreateDatabase(SolvarixDB.Business);
             // LEFTN is the still-open quantity on the requirement line: confirmed quantity minus
             // what earlier plans already took. It runs outside any transaction, on its own
@@ -1645,8 +1650,8 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.PurchasePack
                 {
                     // Node IDs that match a BillSysState name are system states. Any other ID is
                     // an ordinary approval step.
-                    string[] syssteats = System.Enum.GetNames(typeof(BillSysState));
-                    if (syssteats.Contains<string>(wfnodeid))
+                    string[] sysStates = System.Enum.GetNames(typeof(BillSysState));
+                    if (sysStates.Contains<string>(wfnodeid))
                     {
                         BillSysState syssteat = (BillSysState)System.Enum.Parse(typeof(BillSysState), wfnodeid);
                         if (syssteat == BillSysState.End)

@@ -409,8 +409,8 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
                     state = 1;
 
                 sql = "UPDATE WM_REQUISITIONDETAIL SET FN1=" + SqlHelper.Parameter("p1", SolvarixDB.Business);
-                // FN0 is written only when the stock-out line carries a second-unit quantity. Then
-                // fn0.Value is read, which throws if the stored FN0 was null.
+                // FN0 is written only when the stock-out line carries a second-unit quantity; a
+                // stored FN0 that is still null counts as 0.
                 if (mat.N0 != null)
                 {
                     sql += ",FN0 = " + SqlHelper.Parameter("p2", SolvarixDB.Business);
@@ -420,7 +420,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
                 db.AddInParameter(cmd, "p1", DbType.Double, mat.N1.Value + fn1);
                 if (mat.N0 != null)
                 {
-                    db.AddInParameter(cmd, "p2", DbType.Double, mat.N0.Value + fn0.Value);
+                    db.AddInParameter(cmd, "p2", DbType.Double, mat.N0.Value + (fn0 ?? 0));
                 }
                 db.AddInParameter(cmd, "p3", DbType.Double, state);
                 db.AddInParameter(cmd, "p4", DbType.String, mat.OBDID);
@@ -2194,6 +2194,11 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
         {
             // Only lines linked to a purchase requirement line (OBMGUID) take part. The others are
             // dropped by the inner join.
+            if (callBack)
+            {
+                // Checks every line before any quantity is drawn down.
+                CheckNumber(billGuid, false);
+            }
             Database db = DatabaseFactory.CreateDatabase(SolvarixDB.Business);
             string sql = @"SELECT A.OBGUID,A.OBMGUID,A.MCODE,A.UNITFLAG,A.CONV,A.RN1,A.CN1,A.RN0,A.CN0,
                             B.CN1-B.REQUISITEN1 AS LEFTN1,B.CN0- B.REQUISITEN0 AS LEFTN0,B.GUID 

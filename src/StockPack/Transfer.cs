@@ -700,6 +700,14 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
             XmlNode remarkNode = xmlDoc.SelectSingleNode("/Data/REMARK");
             //检查时间
             base.CheckTimeStamp(billGuid, dbOldStamp, db, dbTran);
+            string stateCmd = "SELECT STATE FROM WM_TRANSFER WHERE GUID=" + SqlHelper.Parameter("GUID", SolvarixDB.Business);
+            DbCommand stateQuery = db.GetSqlStringCommand(stateCmd);
+            db.AddInParameter(stateQuery, "GUID", DbType.String, billGuid);
+            object stateResult = db.ExecuteScalar(stateQuery, dbTran);
+            if (stateResult != null && !string.IsNullOrEmpty(stateResult.ToString()) && stateResult.ToString() != "0")
+            {
+                throw new Exception("单据已提交，不能修改。");
+            }
             int accountYear, accountMonth;
             DateTime accountDate = Convert.ToDateTime(accountDateNode.InnerText);
             WM.BaseData.AccountPeriod.CheckAccountDate(accountDate, db, dbTran, out accountYear, out accountMonth);
@@ -773,16 +781,16 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
                             Update(xmlDoc, db, dbTran, out billGuid, out billID, out timeStamp);
                         }
                         //获取记账参数
-                        BillArg billToGothruct = new BillArg();
-                        billToGothruct.AccountDate = Convert.ToDateTime(xmlDoc.SelectSingleNode("/Data/ACCOUNTDATE").InnerText);
-                        billToGothruct.Remark = xmlDoc.SelectSingleNode("/Data/REMARK").InnerText.Trim();
-                        billToGothruct.WHID = xmlDoc.SelectSingleNode("/Data/WHID_OUT").InnerText.Trim();
+                        BillArg billArgOut = new BillArg();
+                        billArgOut.AccountDate = Convert.ToDateTime(xmlDoc.SelectSingleNode("/Data/ACCOUNTDATE").InnerText);
+                        billArgOut.Remark = xmlDoc.SelectSingleNode("/Data/REMARK") == null ? "" : xmlDoc.SelectSingleNode("/Data/REMARK").InnerText.Trim();
+                        billArgOut.WHID = xmlDoc.SelectSingleNode("/Data/WHID_OUT").InnerText.Trim();
 
 
-                        BillArg billToGothructIn = new BillArg();
-                        billToGothructIn.AccountDate = Convert.ToDateTime(xmlDoc.SelectSingleNode("/Data/ACCOUNTDATE").InnerText);
-                        billToGothructIn.Remark = xmlDoc.SelectSingleNode("/Data/REMARK").InnerText.Trim();
-                        billToGothructIn.WHID = xmlDoc.SelectSingleNode("/Data/WHID_IN").InnerText.Trim();
+                        BillArg billArgIn = new BillArg();
+                        billArgIn.AccountDate = Convert.ToDateTime(xmlDoc.SelectSingleNode("/Data/ACCOUNTDATE").InnerText);
+                        billArgIn.Remark = xmlDoc.SelectSingleNode("/Data/REMARK") == null ? "" : xmlDoc.SelectSingleNode("/Data/REMARK").InnerText.Trim();
+                        billArgIn.WHID = xmlDoc.SelectSingleNode("/Data/WHID_IN").InnerText.Trim();
 
                         // Lines are read back from the table inside the transaction, so the posted
                         // values are exactly the rows just saved, not the raw client input.
@@ -794,7 +802,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
                             billMatInfoIn = new BillMaterial();
                             billMatInfo.ShowOrder = Convert.ToInt32(drDetail["SHOWORDER"]);
                             billMatInfo.MGuid = Convert.ToString(drDetail["MGUID"]);
-                            billMatInfo.UnitFlag = Convert.ToInt32(drDetail["UNITFLAG"]);
+                            billMatInfo.UnitFlag = DBNull.Value == drDetail["UNITFLAG"] ? 0 : Convert.ToInt32(drDetail["UNITFLAG"]);
                             // Quantity and price are taken in the unit the line was entered in:
                             // N1/FP1 for management units, N0/FP0 otherwise. A null in the chosen
                             // column throws and rolls back the confirm.
@@ -843,7 +851,7 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
 
                             billMatInfoIn.ShowOrder = Convert.ToInt32(drDetail["SHOWORDER"]);
                             billMatInfoIn.MGuid = Convert.ToString(drDetail["MGUID"]);
-                            billMatInfoIn.UnitFlag = Convert.ToInt32(drDetail["UNITFLAG"]);
+                            billMatInfoIn.UnitFlag = DBNull.Value == drDetail["UNITFLAG"] ? 0 : Convert.ToInt32(drDetail["UNITFLAG"]);
                             if (1 == billMatInfoIn.UnitFlag && null != billMatInfoIn.UnitFlag)
                             {
                                 billMatInfoIn.N = Convert.ToDouble(drDetail["N1"]);
@@ -888,13 +896,13 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
                             {
                                 billMatInfoIn.MatBatch = "";
                             }
-                            billToGothruct.BillMaterials.Add(billMatInfo);
-                            billToGothructIn.BillMaterials.Add(billMatInfoIn);
+                            billArgOut.BillMaterials.Add(billMatInfo);
+                            billArgIn.BillMaterials.Add(billMatInfoIn);
 
                         }
                         // The state change to 1 comes after the stock posting, so a failed posting
                         // leaves the bill in edit state once the transaction is rolled back.
-                        BillFrameWork.TransferStockConfirm(billGuid, billToGothruct, billToGothructIn, db, dbTran);
+                        BillFrameWork.TransferStockConfirm(billGuid, billArgOut, billArgIn, db, dbTran);
                         string sqlCmd = "UPDATE WM_TRANSFER SET STATE=1 WHERE  GUID=" + SqlHelper.Parameter("GUID", SolvarixDB.Business);
                         DbCommand cmd = db.GetSqlStringCommand(sqlCmd);
                         db.AddInParameter(cmd, "GUID", DbType.String, billGuid);
