@@ -783,13 +783,14 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.StockPack
                         //获取记账参数
                         BillArg billArgOut = new BillArg();
                         billArgOut.AccountDate = Convert.ToDateTime(xmlDoc.SelectSingleNode("/Data/ACCOUNTDATE").InnerText);
-                        billArgOut.Remark = xmlDoc.SelectSingleNode("/Data/REMARK") == null ? "" : xmlDoc.SelectSingleNode("/Data/REMARK").InnerText.Trim();
+                        XmlNode remarkNode = xmlDoc.SelectSingleNode("/Data/REMARK");
+                        billArgOut.Remark = remarkNode == null ? "" : remarkNode.InnerText.Trim();
                         billArgOut.WHID = xmlDoc.SelectSingleNode("/Data/WHID_OUT").InnerText.Trim();
 
 
                         BillArg billArgIn = new BillArg();
                         billArgIn.AccountDate = Convert.ToDateTime(xmlDoc.SelectSingleNode("/Data/ACCOUNTDATE").InnerText);
-                        billArgIn.Remark = xmlDoc.SelectSingleNode("/Data/REMARK") == null ? "" : xmlDoc.SelectSingleNode("/Data/REMARK").InnerText.Trim();
+                        billArgIn.Remark = remarkNode == null ? "" : remarkNode.InnerText.Trim();
                         billArgIn.WHID = xmlDoc.SelectSingleNode("/Data/WHID_IN").InnerText.Trim();
 
                         // Lines are read back from the table inside the transaction, so the posted
