@@ -602,11 +602,11 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.BaseData
                                     db.ExecuteNonQuery(cmd, dbTrans);
                                 }
                             }
-                            // The commit covers the state change and all price updates together,
-                            // so any failure rolls back the whole confirmation, including the
-                            // insert or update done by Add or Update.
-                            dbTrans.Commit();
                         }
+                        // The commit covers the state change and all price updates together,
+                        // so any failure rolls back the whole confirmation, including the
+                        // insert or update done by Add or Update.
+                        dbTrans.Commit();
                     }
                     catch
                     {

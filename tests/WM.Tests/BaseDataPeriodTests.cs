@@ -1,5 +1,6 @@
 using System;
 using System.Data.Common;
+using System.Text.RegularExpressions;
 using System.Xml;
 using Microsoft.Practices.EnterpriseLibrary.Data;
 using Solvarix.Common;
@@ -149,6 +150,9 @@ namespace WM.Tests
             Ok(other);
             Ok(pa.Delete(Xml("<Data><GUID>" + other.GUID + "</GUID></Data>")));
             Assert.Null(Scalar("SELECT BILLGUID FROM WM_PRICEADJUSTDETAIL WHERE BILLGUID='" + other.GUID + "'"));
+            OperateResult empty = pa.SaveBill(Xml(Regex.Replace(AdjustXml("confirm", null, mguid, "15"), "<MATS>.*</MATS>", "")));
+            Ok(empty);
+            Assert.Equal(1, Convert.ToInt32(Scalar("SELECT STATE FROM WM_PRICEADJUSTMENT WHERE GUID='" + empty.GUID + "'")));
         }
 
         /// <summary>A plan-priced material (PRICEPLAN 3); returns its GUID.</summary>
