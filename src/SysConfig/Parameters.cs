@@ -349,8 +349,8 @@ namespace Solvarix.SyncPlant.MIS.Bll.WM.SysConfig
                 DbCommand dbCommand = db.GetSqlStringCommand(sql);
                 db.AddInParameter(dbCommand, "SPID", DbType.String, spid);
                 spValue = db.ExecuteScalar(dbCommand).ToString();
-                // ToString never returns null here, so the else branch is not reached.
-                if (spValue != null)
+                // A value stored empty or NULL (a setting posted blank) reads as the default "0".
+                if (!string.IsNullOrEmpty(spValue))
                     return spValue;
                 else
                     return "0";

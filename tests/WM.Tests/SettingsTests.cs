@@ -188,6 +188,7 @@ namespace WM.Tests
             try
             {
                 Ok(Parameters.Update(Xml("<Data><REQUISITIONCHECKWHENAPPLY></REQUISITIONCHECKWHENAPPLY></Data>")));
+                Assert.Equal(0, Parameters.RequisitionCheckWhenApply);
                 Ok(Parameters.Update(Xml("<Data><ACTION>save</ACTION><REQUISITIONCHECKWHENAPPLY>1</REQUISITIONCHECKWHENAPPLY></Data>")));
                 Assert.Equal(1, Parameters.RequisitionCheckWhenApply);
                 Assert.Equal("1", Parameters.Get("RequisitionCheckWhenApply"));
